@@ -1,0 +1,75 @@
+using Fast.Database.Discover;
+using Fast.Database.Models;
+using Fast.Shared;
+using Serilog;
+using Microsoft.Extensions.Configuration;
+using Microsoft.EntityFrameworkCore;
+using DocumentFormat.OpenXml.Vml.Spreadsheet;
+
+namespace Fast.Web.Logic
+{
+    public partial class JobsHelper
+    {
+        public async Task CreateDealTicketsCatalog()
+        {
+            // The context is not disposed here; each job creates its own.
+            var x = ProgramShared.CreateContext();
+
+            // Inner join keeps only confirmations whose ticket number matches a deal; a
+            // confirmation with no deal is left out, and a deal with several confirmations appears
+            // once per confirmation.
+            var list = x.DealConfirmations
+                .Join(x.Deals, dc => dc.TicketNum, d => d.TicketNum, (dc, d) => new { dc, d })
+                .Where(h => h.dc.TicketFile != null && h.dc.TicketFile != "")
+                .Select(h => new
+                {
+                    TicketNum = h.d.TicketNum,
+                    TradingDate = h.d.TradingDate,
+                    Counterparty = h.d.Counterparty == null ? "" : h.d.Counterparty.Name,
+                    InternalEntity = h.d.InternalEntity == null ? "" : h.d.InternalEntity.Name,
+                    Product = h.d.Product.Name,
+                    TicketDate = h.dc.TicketDate,
+                    FileNameOriginal = h.dc.TicketFile,
+                    FileNameOnDisk = h.dc.TicketFileNameOnDisk
+                })
+                .AsNoTracking()
+                .ToList();
+
+            // AsNoTracking skips change tracking, since these rows are only read to build the
+            // catalog.
+            await CreateCatalogAsync("DealTickets", list);
+        }
+
+        public async Task CreateGasInvoicesCatalog()
+        {
+            var x = ProgramShared.CreateContext();
+            // Unlike deal tickets, invoices are not filtered on file name, so rows without a
+            // stored file still appear.
+            var list = x.InvoiceGas.Select(q => new
+            {
+                InvoiceNum = q.InvoiceNum,
+                Month = q.Month,
+                Counterparty = q.Counterparty.Name,
+                InternalEntity = q.InternalEntity.Name,
+                FileNameOriginal = q.FileNameOriginal,
+                FileNameOnDisk = q.FileNameOnDisk,
+            }).AsNoTracking().ToList();
+            await CreateCatalogAsync(InvoicesGas, list);
+        }
+
+        public async Task CreateCrudeInvoicesCatalog()
+        {
+            var x = ProgramShared.CreateContext();
+            var list = x.InvoiceCrudes.Select(q => new
+            {
+                InvoiceNum = q.InvoiceNum,
+                Month = q.Month,
+                Counterparty = q.Counterparty.Name,
+                InternalEntity = q.InternalEntity.Name,
+                FileNameOriginal = q.FileNameOriginal,
+                FileNameOnDisk = q.FileNameOnDisk,
+            }).AsNoTracking().ToList();
+            await CreateCatalogAsync(InvoicesCrude, list);
+        }
+    }
+}
