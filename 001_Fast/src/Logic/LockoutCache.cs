@@ -42,7 +42,7 @@ namespace Fast.Logic
             {
                 try
                 {
-                    using (MyDbContext context = Shared.ProgramShared.CreateContext(writeable: false))
+                    using (MyDbContext context = Shared.ProgramShared.CreateContext(useTracking: false))
                     {
                         var lockDates = await context.AppUsers
                             .Select(x => new { x.Id, x.LockoutEnd })

@@ -2,7 +2,6 @@ using Fast.Database.Models;
 using Fast.Models;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Kiota.Abstractions.Extensions;
 using System.Security.Claims;
 
 namespace Fast.Logic

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Text.Encodings.Web;
-using DocumentFormat.OpenXml.Drawing.Charts;
 
 
 namespace Fast.Logic;

@@ -188,7 +188,7 @@ namespace Fast.Logic.Valuation
 
             private void SetUnitPriceId(int unitOfMeasureId, int currencyId)
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     UnitPriceId = db.UnitPriceCombinations
                         .Where(x => x.UnitOfMeasureId == unitOfMeasureId && x.CurrencyTypeId == currencyId)
@@ -206,7 +206,7 @@ namespace Fast.Logic.Valuation
 
             private void LoadExpirationBusinessDayCounts()
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     // For each product month, the query pairs the month's row with the next
                     // month's row, whose expiration falls inside this month. BD1 counts business
@@ -247,7 +247,7 @@ namespace Fast.Logic.Valuation
 
             private void LoadFuturesDefaultIndexes()
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     var result = db.MarketIndices.Where(x => x.IsFutureDefault == true).Select(n => new { n.Id, n.ProductId }).ToList();
                     // Each product may have only one futures-default index; a duplicate ProductId
@@ -290,7 +290,7 @@ namespace Fast.Logic.Valuation
 
             private void LoadForwardPrices()
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     // Min throws on an empty list, so at least one position range is required.
                     DateOnly minPositionDate = positionDateRanges.Min(x => x.FromDate);
@@ -330,7 +330,7 @@ namespace Fast.Logic.Valuation
             private void LoadDailyPrices(List<DateRange> positionDateRanges)
             {
 
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
 
                     DateOnly minPositionDate = positionDateRanges.Min(x => x.FromDate);
@@ -381,7 +381,7 @@ namespace Fast.Logic.Valuation
             private void LoadMonthlyPrices(List<DateRange> positionDateRanges)
             {
 
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
 
                     DateOnly minPositionMonth = Util.Date.FirstDayOfMonth(positionDateRanges.Min(x => x.FromDate));
@@ -429,7 +429,7 @@ namespace Fast.Logic.Valuation
 
             private void LoadIndexes()
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     // The left join maps a published index to its internal index. Indexes with no
                     // mapping map to themselves, so MappedIndexId never differs from Id unless a
@@ -712,7 +712,7 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double GetCalendarMonthPrice(int indexId, int productId, DateOnly date, Fast.Models.Enums.PriceCalcType priceCalcType)
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     DateOnly monthStart = Util.Date.FirstDayOfMonth(date);
                     DateOnly monthEnd = Util.Date.LastDayOfMonth(date);
@@ -757,7 +757,7 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double GetPromptMonthPrice(int monthShiftNum, int indexId, int productId, DateOnly date, Fast.Models.Enums.PriceCalcType priceCalcType)
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     DateOnly monthStart = Util.Date.FirstDayOfMonth(date);
                     DateOnly prevMonthStart = monthStart.AddMonths(-1);
@@ -797,7 +797,7 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double GetArgusPrice(int indexId, DateOnly date, Fast.Models.Enums.PriceCalcType priceCalcType)
             {
-                using (var db = CreateContext(createContext: false))
+                using (var db = CreateContext(useTracking: false))
                 {
                     DateOnly monthStart = Util.Date.FirstDayOfMonth(date);
                     DateOnly prevMonthStart = monthStart.AddMonths(-1);

@@ -264,21 +264,21 @@ public class CommonController : ControllerBase
 		var screens1 = screens.Select(s => new { s, fullMatch = s.Path != null && s.Path == windowUrl }).ToList();
 		var screens2 = screens1.Select(t => new { t, containsMatch = t.s.Path != null && t.s.Path.Contains(windowUrl) }).ToList();
 		var screens3 = screens2.Select(t => new { t, hashWithParamsMatch = t.t.s.Path != null && t.t.s.Path.Contains(hashWithParams) }).ToList();
-		var screens4 = screens3.Select(t => new { t, hashOnlyMatch = t.t.s.Path != null && t.t.s.Path.Contains(hashOnly) }).ToList();
+		var screens4 = screens3.Select(t => new { t, hashOnlyMatch = t.t.t.s.Path != null && t.t.t.s.Path.Contains(hashOnly) }).ToList();
 		// Keeps visible screens that match in any of four ways, then ranks them: an exact path
 		// match first, then a path containing the whole URL, then one containing the fragment with
 		// its query, then one containing the fragment alone. Only the first is used.
-		var screens5 = screens4.Where(t => t.t.t.s.IsVisible && (t.t.t.fullMatch || t.t.t.containsMatch || t.t.hashWithParamsMatch || t.hashOnlyMatch))
-			.OrderBy(t => t.t.t.s.Path).OrderByDescending(t => t.t.t.fullMatch).ThenByDescending(t => t.t.t.containsMatch).ThenByDescending(t => t.t.hashWithParamsMatch).ThenByDescending(t => t.hashOnlyMatch);
+		var screens5 = screens4.Where(t => t.t.t.t.s.IsVisible && (t.t.t.t.fullMatch || t.t.t.containsMatch || t.t.hashWithParamsMatch || t.hashOnlyMatch))
+			.OrderBy(t => t.t.t.t.s.Path).OrderByDescending(t => t.t.t.t.fullMatch).ThenByDescending(t => t.t.t.containsMatch).ThenByDescending(t => t.t.hashWithParamsMatch).ThenByDescending(t => t.hashOnlyMatch);
 
 		var screenItem = screens5.Select(t => new ScreenItem()
 		{
-			Id = t.t.t.s.Id,
-			Name = t.t.t.s.Name ?? "",
-			Keywords = t.t.t.s.Keywords ?? "",
-			Path = t.t.t.s.Path ?? "",
-			IsVisible = t.t.t.s.IsVisible,
-			UserHasPermission = t.t.t.s.UserHasPermission
+			Id = t.t.t.t.s.Id,
+			Name = t.t.t.t.s.Name ?? "",
+			Keywords = t.t.t.t.s.Keywords ?? "",
+			Path = t.t.t.t.s.Path ?? "",
+			IsVisible = t.t.t.t.s.IsVisible,
+			UserHasPermission = t.t.t.t.s.UserHasPermission
 		}).FirstOrDefault();
 
 		if (screenItem != null)

@@ -1,0 +1,47 @@
+using Fast.Database.Models;
+using Fast.Logic;
+using Fast.Shared;
+using Microsoft.AspNetCore.Authorization.Policy;
+using Microsoft.AspNetCore.Mvc;
+using Serilog;
+
+namespace Fast.Web;
+
+public class Program
+{
+    public static void Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var config = builder.Configuration;
+
+        ProgramShared.ConnectionString = config.GetConnectionString("Default") ?? "";
+        ProgramShared.IsAuthenticationEnabled = config.GetValue<bool>("IsAuthenticationEnabled");
+        ProgramShared.UseLocalFiles = config.GetValue("UseLocalFiles", true);
+        var cacheRefreshInterval = TimeSpan.FromSeconds(config.GetValue("CacheRefreshSeconds", 300));
+        ProgramShared.AuthCache = new AuthCache(cacheRefreshInterval);
+        new ScreenCache(cacheRefreshInterval);
+
+        using (var db = ProgramShared.CreateContext())
+            db.EnsureSchema();
+
+        builder.Host.UseSerilog((context, logger) => logger.ReadFrom.Configuration(context.Configuration).Enrich.FromLogContext().WriteTo.Console());
+
+        var services = builder.Services;
+        services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.IncludeFields = true);
+        services.PostConfigure<ApiBehaviorOptions>(SerilogPostConfigure.Configure);
+        services.AddDbContext<MyDbContext>(ProgramShared.ConfigureContext);
+        services.AddHttpContextAccessor();
+        services.AddAuthentication();
+        services.AddAuthorization();
+        if (!ProgramShared.IsAuthenticationEnabled)
+            services.AddSingleton<IPolicyEvaluator, DisableAuthenticationPolicyEvaluator>();
+
+        var app = builder.Build();
+        app.UseRouting();
+        app.UseAuthentication();
+        app.UseMiddleware<SerilogMiddleware>();
+        app.UseAuthorization();
+        app.MapControllers();
+        app.Run();
+    }
+}

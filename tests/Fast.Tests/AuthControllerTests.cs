@@ -1,0 +1,52 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Fast.Database.Models;
+
+namespace Fast.Tests;
+
+[Collection("Database")]
+public class AuthControllerTests
+{
+    private readonly DatabaseFixture fixture;
+    private readonly HttpClient client;
+
+    public AuthControllerTests(DatabaseFixture fixture)
+    {
+        this.fixture = fixture;
+        fixture.Reset();
+        client = fixture.Factory.CreateClient(new() { AllowAutoRedirect = false });
+    }
+
+    [Theory]
+    [InlineData("/x", "/x")]
+    [InlineData("http://elsewhere/", "/")]
+    public async Task Login_RedirectsOnlyToLocalUrls(string returnUrl, string expected)
+    {
+        var response = await client.GetAsync("api/Auth/Login?returnUrl=" + Uri.EscapeDataString(returnUrl));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal(expected, response.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task CheckCookieStatus_ReportsSystemSignedIn()
+    {
+        var json = await client.GetFromJsonAsync<JsonElement>("api/Auth/CheckCookieStatus");
+        Assert.Equal("System", json.GetProperty("username").GetString());
+        Assert.True(json.GetProperty("isAuthenticated").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Logout_RedirectsToTheTenantLogoutUrl()
+    {
+        using (var db = fixture.Db())
+        {
+            db.AppSettings.Add(new AppSetting { Name = "AzureAd-TenantId", Value = "tenant-1" });
+            db.SaveChanges();
+        }
+        var response = await client.GetAsync("api/Auth/Logout");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("https://login.microsoftonline.com/tenant-1/oauth2/v2.0/logout?post_logout_redirect_uri=%2F", response.Headers.Location!.OriginalString);
+        Assert.Contains(response.Headers.GetValues("Set-Cookie"), x => x.StartsWith("FastAppBffCookie="));
+    }
+}
