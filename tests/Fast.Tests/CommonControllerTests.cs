@@ -32,6 +32,8 @@ public class CommonControllerTests
         db.Screens.AddRange(module, deals, prices,
             new Screen { Name = "Dashboard", Description = "Dashboard", Path = "#/dash", IsVisible = true, Parent = module, SecurityAction = view });
         db.SaveChanges();
+        // Loads the new screens into the cache; concurrent readers are otherwise served the last load.
+        Fast.Logic.ScreenCache.GetScreens(new()).Wait();
         return (deals, prices);
     }
 

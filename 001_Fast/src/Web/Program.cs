@@ -1,6 +1,9 @@
 using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
+using Hangfire;
+using Hangfire.Dashboard;
+using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
@@ -35,6 +38,8 @@ public class Program
         services.AddAuthorization();
         if (!ProgramShared.IsAuthenticationEnabled)
             services.AddSingleton<IPolicyEvaluator, DisableAuthenticationPolicyEvaluator>();
+        services.AddHangfire(hangfire => hangfire.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(ProgramShared.ConnectionString)));
+        services.AddHangfireServer();
 
         var app = builder.Build();
         app.UseRouting();
@@ -42,6 +47,12 @@ public class Program
         app.UseMiddleware<SerilogMiddleware>();
         app.UseAuthorization();
         app.MapControllers();
+        // With authentication off the dashboard is open, as every other endpoint is then.
+        app.UseHangfireDashboard("/hangfire", new DashboardOptions
+        {
+            Authorization = [],
+            AsyncAuthorization = ProgramShared.IsAuthenticationEnabled ? [new DelegateHangfireAuthorizationFilter(app.Services)] : []
+        });
         app.Run();
     }
 }
