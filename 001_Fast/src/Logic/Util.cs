@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Security.Claims;
 using Fast.Database.Models;
 using Fast.Shared;
@@ -45,5 +46,101 @@ public class Util
                 messages.Add(e.Message);
             return string.Join(Environment.NewLine, messages);
         }
+
+        /// <summary>
+        /// "[abc]" gives "abc": one leading '[' and one trailing ']' are removed.
+        /// </summary>
+        public static string StripBrackets(string text)
+        {
+            if (text.StartsWith('['))
+                text = text[1..];
+            if (text.EndsWith(']'))
+                text = text[..^1];
+            return text;
+        }
+    }
+    public static double Nz(double? value) => value ?? 0;
+
+    public static DateOnly ToDateOnly(DateTime value) => DateOnly.FromDateTime(value);
+
+    public static class Date
+    {
+        public static DateOnly FirstDayOfMonth(DateOnly date) => new(date.Year, date.Month, 1);
+
+        public static DateOnly LastDayOfMonth(DateOnly date) => new(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month));
+
+        public static DateOnly LastDayOfMonth(DateTime date) => LastDayOfMonth(DateOnly.FromDateTime(date));
+
+        /// <summary>
+        /// Every day from fromDate through toDate.
+        /// </summary>
+        public static IEnumerable<DateOnly> EachDay(DateOnly fromDate, DateOnly toDate)
+        {
+            for (var d = fromDate; d <= toDate; d = d.AddDays(1))
+                yield return d;
+        }
+
+        /// <summary>
+        /// The first day of every month from the month of fromDate through the month of toDate.
+        /// </summary>
+        public static IEnumerable<DateOnly> EachMonth(DateOnly fromDate, DateOnly toDate)
+        {
+            for (var m = FirstDayOfMonth(fromDate); m <= toDate; m = m.AddMonths(1))
+                yield return m;
+        }
+
+        /// <summary>
+        /// Days from fromDate through toDate that are neither Saturday, Sunday nor in holidays.
+        /// </summary>
+        public static int GetBusinessDaysCount(DateOnly fromDate, DateOnly toDate, HashSet<DateOnly> holidays)
+        {
+            return EachDay(fromDate, toDate).Count(d => d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday && !holidays.Contains(d));
+        }
+
+        /// <summary>
+        /// Rows whose [fromProp, toProp] period overlaps any of the ranges.
+        /// </summary>
+        public static Expression<Func<T, bool>> GetDateRangeExpression<T>(List<DateRange> ranges, string fromProp, string toProp)
+        {
+            var x = Expression.Parameter(typeof(T), "x");
+            var from = GetProperty(x, fromProp);
+            var to = GetProperty(x, toProp);
+            Expression body = Expression.Constant(false);
+            foreach (var r in ranges)
+                body = Expression.OrElse(body, Expression.AndAlso(
+                    Expression.LessThanOrEqual(from, DateConstant(r.ToDate, from.Type)),
+                    Expression.GreaterThanOrEqual(to, DateConstant(r.FromDate, to.Type))));
+            return Expression.Lambda<Func<T, bool>>(body, x);
+        }
+
+        /// <summary>
+        /// Rows whose prop falls in any of the ranges. With useExclusiveToDate the test is
+        /// prop &lt; ToDate + 1 day, which for dates includes the whole ToDate as well.
+        /// </summary>
+        public static Expression<Func<T, bool>> GetDateRangeExpression<T>(List<DateRange> ranges, string prop, bool useExclusiveToDate = false)
+        {
+            var x = Expression.Parameter(typeof(T), "x");
+            var value = GetProperty(x, prop);
+            Expression body = Expression.Constant(false);
+            foreach (var r in ranges)
+            {
+                Expression upper = useExclusiveToDate
+                    ? Expression.LessThan(value, DateConstant(r.ToDate.AddDays(1), value.Type))
+                    : Expression.LessThanOrEqual(value, DateConstant(r.ToDate, value.Type));
+                body = Expression.OrElse(body, Expression.AndAlso(
+                    Expression.GreaterThanOrEqual(value, DateConstant(r.FromDate, value.Type)), upper));
+            }
+            return Expression.Lambda<Func<T, bool>>(body, x);
+        }
+
+        private static MemberExpression GetProperty(ParameterExpression x, string name)
+        {
+            // Interfaces do not list the members of the interfaces they extend, so look there too.
+            var property = x.Type.GetProperty(name)
+                ?? x.Type.GetInterfaces().Select(i => i.GetProperty(name)).First(p => p != null)!;
+            return Expression.Property(x, property);
+        }
+
+        private static ConstantExpression DateConstant(DateOnly date, Type type) => Expression.Constant(date, type);
     }
 }

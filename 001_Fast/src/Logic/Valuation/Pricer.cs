@@ -8,7 +8,6 @@ using static Fast.Shared.ProgramShared;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
 using Fast.Logic.Valuation.Pairs;
-using Fast.Logic.Valuation.Extensions;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualBasic;
@@ -1313,7 +1312,9 @@ namespace Fast.Logic.Valuation
                 ValPriceKey key = new ValPriceKey(indexId, date, Fast.Models.Enums.ValPriceType.PostedOrForwardPrice);
                 if (PriceResults.ContainsKey(key))
                 {
-                    priceResult = PriceResults[key];
+                    // Returned as stored: the fallback below would mark a cached forward price
+                    // as posted.
+                    return PriceResults[key];
                 }
                 else if (IsHybrid(indexId))
                 {

@@ -69,6 +69,10 @@ namespace Fast.Logic.Valuation
         public async Task<List<ValuationResult>> GetValuationValues(string TicketNum)
         {
             var newValParams = new ValParams { TicketNum = TicketNum };
+            // The ticket is valued over its own positions, from its start to its end date.
+            using (var db = ProgramShared.CreateContext(false))
+                newValParams.PositionDateRanges = db.VwValDeals.Where(x => x.TicketNum == TicketNum && x.StartDate != null && x.EndDate != null).AsEnumerable()
+                    .Select(x => new DateRange(Fast.Models.Enums.DateStyle.Unknown, x.StartDate!.Value, x.EndDate!.Value)).ToList();
             var results = await GetValuationValues(newValParams);
             return results;
         }
@@ -671,7 +675,7 @@ namespace Fast.Logic.Valuation
             // Forward months start at the first month wholly after the as-of date: with AsOfDate
             // 2024-03-31, s1 is 2024-04-01; with 2024-03-15, s1 is also 2024-04-01, so the rest of
             // March gets no monthly row and days after the as-of date get no daily row.
-            DateOnly s1 = Util.Date.FirstDayOfMonth(valParams.AsOfDate.AddDays(1));
+            DateOnly s1 = Util.Date.FirstDayOfMonth(valParams.AsOfDate).AddMonths(1);
             foreach (DateOnly t in allPositionMonths)
             {
                 // t is the first of a month, so a deal starting mid-month (t1 after t) fails t1 <=

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Fast.Database.Models;
 using Fast.Logic.Valuation;
 using Fast.Logic.Valuation.Pairs;
-using Fast.Logic.Valuation.Pairs.ConverterKeys;
 
 namespace Fast.Logic.Valuation;
 

@@ -307,7 +307,7 @@ namespace Fast.Logic.Valuation
             // Spreads the monthly futures volume evenly over the calendar days of the start month.
             // For example, if a contract is 1000, then 10 contracts in a 30-day month gives
             // 333.33, which rounds to 333 per day.
-            var result = numOfContracts * volPerFutures / daysInMonth;
+            var result = (double)numOfContracts * volPerFutures / daysInMonth;
             result = Math.Round(result, 0, MidpointRounding.AwayFromZero);
             return result;
         }

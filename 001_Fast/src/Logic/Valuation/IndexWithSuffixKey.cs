@@ -1,0 +1,6 @@
+namespace Fast.Logic.Valuation;
+
+/// <summary>
+/// Cache key of an averaged suffix price (index, suffix such as CMTD, product, month).
+/// </summary>
+public record IndexWithSuffixKey(int IndexId, string Suffix, int ProductId, DateOnly Date);
