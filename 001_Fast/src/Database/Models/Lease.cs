@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
+namespace Fast.Database.Models;
+
+[Table("lease")]
+public class Lease
+{
+    [Key]
+    [Column("id")]
+    public int Id { get; set; }
+
+    [Column("name", TypeName = "citext")]
+    public string? Name { get; set; }
+}
