@@ -1,5 +1,4 @@
 using Fast.Models.Enums;
-using Util;
 
 namespace Fast.Logic
 {

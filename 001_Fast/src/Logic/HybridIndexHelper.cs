@@ -4,7 +4,6 @@ using Fast.Database.Models;
 using Flee.PublicTypes;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
-using Util;
 
 namespace Fast.Logic
 {

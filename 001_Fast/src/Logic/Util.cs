@@ -36,6 +36,14 @@ public class Util
         }
 
         /// <summary>
+        /// "[abc]" gives "abc": the brackets around a formula's variable are taken off.
+        /// </summary>
+        public static string StripBrackets(string text)
+        {
+            return text.TrimStart('[').TrimEnd(']');
+        }
+
+        /// <summary>
         /// The message of the exception and of each inner exception, one per line.
         /// </summary>
         public static string GetExceptionMessage(Exception ex)
