@@ -27,6 +27,7 @@ public partial class MyDbContext : DbContext
     public virtual DbSet<DealPurposeType> DealPurposeTypes { get; set; }
     public virtual DbSet<DealStatus> DealStatuses { get; set; }
     public virtual DbSet<Deal> Deals { get; set; }
+    public virtual DbSet<DealVolume> DealVolumes { get; set; }
     public virtual DbSet<Favorite> Favorites { get; set; }
     public virtual DbSet<GasActual> GasActuals { get; set; }
     public virtual DbSet<GasNomination> GasNominations { get; set; }
@@ -77,9 +78,14 @@ public partial class MyDbContext : DbContext
     public virtual DbSet<UserScreenSort> UserScreenSorts { get; set; }
     public virtual DbSet<Zone> Zones { get; set; }
 
+    public virtual DbSet<VwValDeal> VwValDeals { get; set; }
+    public virtual DbSet<VwValDealVolume> VwValDealVolumes { get; set; }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.HasPostgresExtension("citext");
+        modelBuilder.Entity<VwValDeal>().ToView("vw_val_deal");
+        modelBuilder.Entity<VwValDealVolume>().ToView("vw_val_deal_volume");
     }
 
     /// <summary>

@@ -55,18 +55,8 @@ public class Util
             return string.Join(Environment.NewLine, messages);
         }
 
-        /// <summary>
-        /// "[abc]" gives "abc": one leading '[' and one trailing ']' are removed.
-        /// </summary>
-        public static string StripBrackets(string text)
-        {
-            if (text.StartsWith('['))
-                text = text[1..];
-            if (text.EndsWith(']'))
-                text = text[..^1];
-            return text;
-        }
     }
+
     public static double Nz(double? value) => value ?? 0;
 
     public static DateOnly ToDateOnly(DateTime value) => DateOnly.FromDateTime(value);

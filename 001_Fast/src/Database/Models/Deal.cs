@@ -115,6 +115,45 @@ public class Deal
     [Column("hedge_fee")]
     public double? HedgeFee { get; set; }
 
+    [Column("settle_type_id")]
+    public int? SettleTypeId { get; set; }
+
+    [Column("fixed_price_button")]
+    public int? FixedPriceButton { get; set; }
+
+    [Column("market_posting_index_id")]
+    public int? MarketPostingIndexId { get; set; }
+
+    [Column("is_variable_volume")]
+    public bool? IsVariableVolume { get; set; }
+
+    [Column("volume")]
+    public double? Volume { get; set; }
+
+    [Column("basis")]
+    public double? Basis { get; set; }
+
+    [Column("premium_or_discount")]
+    public double? PremiumOrDiscount { get; set; }
+
+    [Column("tax_credit")]
+    public double? TaxCredit { get; set; }
+
+    [Column("cost_execution_margin")]
+    public double? CostExecutionMargin { get; set; }
+
+    [Column("cost_sales_margin")]
+    public double? CostSalesMargin { get; set; }
+
+    [Column("cost_nymex_execution")]
+    public double? CostNymexExecution { get; set; }
+
+    [Column("tne_fuel_percent")]
+    public double? TnEFuelPercent { get; set; }
+
+    [Column("tne_expense")]
+    public double? TnEExpense { get; set; }
+
     [Column("b2fgroup_id")]
     public int? B2fgroupId { get; set; }
 
