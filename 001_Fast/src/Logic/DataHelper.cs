@@ -488,7 +488,7 @@ public static class DataHelper
             {
                 Pipe = q,
                 IsInactive = q.Name != null && q.Name.Contains("inactive", StringComparison.CurrentCultureIgnoreCase),
-                ProductIds = q.ProductIds.Split(",", StringSplitOptions.None)
+                ProductIds = q.ProductIds.Split(",", StringSplitOptions.RemoveEmptyEntries)
                                          .Select(int.Parse)
             })
             .OrderBy(a => a.IsInactive)
@@ -666,9 +666,8 @@ public static class DataHelper
 
         // Execute base query with all needed includes
         var db = createContext();
-        // The latest rows are chosen as of today's date, because no asOfDate is passed here. The
-        // asOfDate argument only decides below whether each meter counts as active or inactive.
-        var recentMetersTask = RecentMeterProductsQueryable(db)
+        // The latest rows are chosen as of asOfDate (today when it is null).
+        var recentMetersTask = RecentMeterProductsQueryable(db, asOfDate)
             .Include(x => x.Meter)
             .Include(x => x.SourceZone)
             .Include(x => x.MeterProductSourcePoints)
@@ -837,11 +836,11 @@ public static class DataHelper
             mi.ZoneId = f.ZoneId;
             mi.PipeId = f.PipeId;
             mi.MeterNameAndNum = f.MeterNameAndNum;
-            // Entries are trimmed but empty ones are kept. So "3, 7" parses to [3, 7], while
-            // "3,,7" or a trailing comma makes int.Parse throw. A null string gives an empty list.
-            mi.PlantIds = f.PlantIdsStr == null ? [] : f.PlantIdsStr.Split(",", StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
+            // Entries are trimmed and empty ones dropped, so "3, 7" and "3,,7" parse to [3, 7]. A
+            // null or empty string gives an empty list.
+            mi.PlantIds = f.PlantIdsStr == null ? [] : f.PlantIdsStr.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
             mi.PointIds = f.PointIds == null ? [] : f.PointIds;
-            mi.ProducerIds = f.ProducerIdsStr == null ? [] : f.ProducerIdsStr.Split(",", StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
+            mi.ProducerIds = f.ProducerIdsStr == null ? [] : f.ProducerIdsStr.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
             mi.IsGasMeter = f.IsGasMeter;
             mi.IsCrudeMeter = f.IsCrudeMeter;
             mi.ProductId = f.ProductId;
@@ -860,11 +859,10 @@ public static class DataHelper
             mi.ZoneId = f.ZoneId;
             mi.PipeId = f.PipeId;
             mi.MeterNameAndNum = f.MeterNameAndNum;
-            // This uses the same parsing rule as the active list: blank entries or non-numeric
-            // entries throw.
-            mi.PlantIds = f.PlantIdsStr == null ? [] : f.PlantIdsStr.Split(",", StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
+            // This uses the same parsing rule as the active list.
+            mi.PlantIds = f.PlantIdsStr == null ? [] : f.PlantIdsStr.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
             mi.PointIds = f.PointIds == null ? [] : f.PointIds;
-            mi.ProducerIds = f.ProducerIdsStr == null ? [] : f.ProducerIdsStr.Split(",", StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
+            mi.ProducerIds = f.ProducerIdsStr == null ? [] : f.ProducerIdsStr.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => int.Parse(x)).ToList();
             mi.IsGasMeter = f.IsGasMeter;
             mi.IsCrudeMeter = f.IsCrudeMeter;
             mi.ProductId = f.ProductId;

@@ -257,7 +257,7 @@ namespace Fast.Logic
 
                 if (!string.IsNullOrWhiteSpace(formulaWithNames))
                 {
-                    Match match = BrakcetPatternMatcher().Match(formulaWithNames);
+                    Match match = BrakcetPatternMatcher().Match(subFormula);
                     while (match.Success)
                     {
                         if (hybridVariableTags.Contains(match.Value))
@@ -411,10 +411,10 @@ namespace Fast.Logic
 
                         if (mi.IndexTypeId == 2)
                         {
-                            string newMiText = string.IsNullOrWhiteSpace(postfix) ? "()" : $"(){bulletSymbol}{postfix}";
+                            string newMiText = string.IsNullOrWhiteSpace(postfix) ? $"({mi.HybridIndexDefinition})" : $"({mi.HybridIndexDefinition}){bulletSymbol}{postfix}";
 
                             formulaWithNames = formulaWithNames.Replace(formulateText, newMiText);
-                            ReplaceHybridsWithNormalIndexes(formulaWithNames);
+                            formulaWithNames = ReplaceHybridsWithNormalIndexes(formulaWithNames);
                         }
                     }
                     else
