@@ -1,5 +1,6 @@
 using Fast.Database.Models;
 using Fast.Logic;
+using Product = Fast.Database.Models.Product;
 using Fast.Models;
 using Fast.Models.Enums;
 using ProductCategory = Fast.Models.Enums.ProductCategory;

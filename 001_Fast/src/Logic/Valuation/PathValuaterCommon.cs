@@ -1,6 +1,5 @@
 using System.Text;
 using Fast.Database.Models;
-using Fast.Logic.Matching;
 using Fast.Logic.RateControl;
 
 namespace Fast.Logic.Valuation;
