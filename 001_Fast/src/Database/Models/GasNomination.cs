@@ -16,6 +16,19 @@ public class GasNomination
     [Column("day")]
     public DateOnly Day { get; set; }
 
+    /// <summary>
+    /// The supply nomination (gas_supply) the receipt side comes from; with MarketNomId the key of
+    /// the saved actuals.
+    /// </summary>
+    [Column("supply_nom_id")]
+    public int SupplyNomId { get; set; }
+
+    /// <summary>
+    /// The market nomination the delivery side goes to.
+    /// </summary>
+    [Column("market_nom_id")]
+    public int MarketNomId { get; set; }
+
     [Column("receipt_deal_id")]
     public int? ReceiptDealId { get; set; }
 

@@ -296,17 +296,20 @@ public class PathValuaterGas
     }
 
     /// <summary>
-    /// Returns every nomination in range as one row, with delivery and receipt read straight from
-    /// the same nomination.
+    /// Returns every nomination in range that joins a supply straight to a market (no transfer deal
+    /// on either side) as one row, with delivery and receipt read straight from the same nomination.
     /// </summary>
     async Task<List<PathValuationResult>> GetSingleLegNomsAsync()
     {
         using var context = ProgramShared.CreateContext();
 
         var query = context.GasNominations
+            .Where(n => n.ReceiptTransferDealId == null && n.DeliveryTransferDealId == null)
             .Select(n => new PathValuationResult
             {
                 Day = n.Day,
+                SupplyNomId = n.SupplyNomId,
+                MarketNomId = n.MarketNomId,
 
                 ReceiptDealId = n.ReceiptDealId,
                 ReceiptDeal = n.ReceiptDeal.TicketNum,
@@ -366,6 +369,8 @@ public class PathValuaterGas
             .Select(n => new PathValuationResult
             {
                 Day = n.Day,
+                SupplyNomId = n.SupplyNomId,
+                MarketNomId = n.MarketNomId,
 
                 ReceiptDealId = n.ReceiptDealId,
                 ReceiptDeal = n.ReceiptDeal.TicketNum,
@@ -426,6 +431,8 @@ public class PathValuaterGas
             .Select(n => new PathValuationResult
             {
                 Day = n.Day,
+                SupplyNomId = n.SupplyNomId,
+                MarketNomId = n.MarketNomId,
 
                 ReceiptDealId = n.ReceiptDealId,
                 ReceiptDeal = n.ReceiptDeal.TicketNum,
