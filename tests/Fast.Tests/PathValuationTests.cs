@@ -21,8 +21,11 @@ public class PathValuationTests
 {
     private static readonly DateOnly Day1 = new(2025, 6, 10), Day2 = new(2025, 6, 11);
 
+    private readonly DatabaseFixture fixture;
+
     public PathValuationTests(DatabaseFixture fixture)
     {
+        this.fixture = fixture;
         fixture.Reset();
         using var db = fixture.Db();
         db.Database.ExecuteSqlRaw(Seed);
@@ -49,7 +52,7 @@ public class PathValuationTests
         insert into rate_schedule (id, name, pipeline_id) values (1, 'FT', 1);
         insert into tariff_type (id, name) values (1, 'Commodity'), (2, 'Fuel'), (4, 'ACA');
         insert into pipeline_contract (id, name, product_id, rate_schedule_id, start_date, end_date, is_capacity_release, demand_charge, rate_unit_time_option) values
-            (1, 'K1', 1, 1, '2025-01-01', null, false, null, null), (2, 'CR1', 1, 1, '2025-01-01', '2025-12-31', true, 3.00, null),
+            (1, 'K1', 1, 1, '2024-01-01', null, false, null, null), (2, 'CR1', 1, 1, '2025-01-01', '2025-12-31', true, 3.00, null),
             (3, 'CR2', 1, 1, '2025-01-01', null, true, 0.25, 1);
         insert into pipeline_tariff (id, rate_schedule_id, tariff_type_id, effective_date, tariff_rate) values
             (1, 1, 1, '2025-01-01', null), (2, 1, 2, '2025-01-01', null), (3, 1, 4, '2025-01-01', 0.0015), (4, 1, 4, '2024-01-01', 0.0012);
@@ -147,5 +150,39 @@ public class PathValuationTests
         Assert.Equal(0.005, rates.GetPtrPercent(Day1, 1, 3, 2, 3, null, 1));
         Assert.Equal((0.015, 0.01, (double?)null), (rates.GetPtrPercent(Day1, 4, 2, 2, null, null, null), rates.GetPtrPercent(new(2025, 5, 10), 4, 2, 2, null, null, null), rates.GetPtrPercent(Day1, 4, 2, 3, null, null, null)));
         Assert.Equal((0d, (double?)null), (rates.GetPtrPercent(Day1, 4, 4, 2, null, null, null), rates.GetPtrPercent(Day1, 4, null, 2, null, null, null)));
+    }
+
+    [Fact]
+    public async Task RateRules_SeasonDiscountWindowsAndDemandCharge()
+    {
+        var rates = await RateCalculator.GetInstanceAsync(Product.NaturalGas);
+        double? Commodity(int contract, DateOnly day, int from, int to) => rates.GetRate(contract, day, from, to, TariffType.CommodityCharge);
+
+        // Summer runs Apr 1 to the end of October; the winter rows on either side of the year.
+        Assert.Equal([0.20, 0.10, 0.10, 0.20, 0.20], new DateOnly[] { new(2025, 3, 31), new(2025, 4, 1), new(2025, 10, 31), new(2025, 11, 1), new(2025, 1, 15) }.Select(d => Commodity(1, d, 1, 2)));
+        // The tariff of the newest effective date on or before the day; nothing outside the contract.
+        Assert.Equal(0.0012, rates.GetRate(1, new(2024, 6, 10), 1, 2, TariffType.AnnualChargeAdjustment));
+        Assert.Null(Commodity(2, new(2026, 1, 10), 3, 4));
+        // The meter discount only inside its window.
+        Assert.Equal([0.03, 0.05, 0.05, 0.03], new DateOnly[] { new(2025, 5, 31), new(2025, 6, 1), new(2025, 6, 30), new(2025, 7, 1) }.Select(d => Commodity(2, d, 3, 4)));
+        // The August fuel discount: from any meter of zone 1, to meter M2 only.
+        var aug = new DateOnly(2025, 8, 10);
+        Assert.Equal((0.015, 0.02, 0.01), (rates.GetFuelPercent(1, aug, 1, 2), rates.GetFuelPercent(1, aug, 1, 3), rates.GetFuelPercent(1, aug, 3, 2)));
+        // Capacity release: a monthly demand charge spread over the month's days, a daily one as is.
+        Assert.Equal(0.03 + 0.0015 + 3.00 / 31, rates.GetTransRate(2, new(2025, 7, 10), 4, 2, false, false), 9);
+        Assert.Equal(0.03 + 0.0015 + 0.25, rates.GetTransRate(3, Day1, 4, 2, false, false), 9);
+        await Assert.ThrowsAsync<NotImplementedException>(() => RateCalculator.GetInstanceAsync((Product)2));
+    }
+
+    [Fact]
+    public async Task GetValuationValues_SavedTransportRateReplacesTheLegs()
+    {
+        using (var db = fixture.Db())
+            db.Database.ExecuteSqlRaw("insert into gas_actual (id, actual_type_id, supply_nom_id, market_nom_id, last_transfer_id, transport_rate, is_linked, saved_by, save_date) values (6, 1, 4, 202, 6, 0.30, false, 48, '2025-06-12')");
+
+        var b2 = (await new PathValuaterGas().GetValuationValues(Params())).Single(x => x.ReceiptDeal == "GAS30" && x.Day == Day2);
+
+        Assert.Equal((true, 0.30m, 2.70m, 28109.7m), (b2.IsReceiptTransportOverridden, b2.ReceiptTransportTotal, b2.ReceiptInvoicePrice, b2.ReceiptInvoiceAmount));
+        Assert.Equal((0m, null), (b2.Leg1PipeAmount, b2.Leg1Meter));
     }
 }
