@@ -66,7 +66,12 @@ public class ValuationTests
             (6, 'FUT2', 3, '2025-03-06', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 3.30, null, null, null, null, null, null, null, 5, 'ACME-Apr25-1', 0, 0.02, 1),
             (7, 'FUT3', 3, '2025-03-07', '2025-04-01', '2025-04-30', -1, 1, 1, 1, null, null, null, 3.50, null, null, null, null, null, null, null, 3, 'ACME-Apr25-1', 1, 0, 1),
             (8, 'GAS4', 1, '2025-03-01', '2025-05-01', '2025-05-31', 1, 1, 1, 1, null, null, 1, 3.00, 1, 100, 1, null, 10, null, null, null, 'ACME-Apr25-1', null, null, null),
-            (9, 'FUT4', 3, '2025-04-02', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 9.99, null, null, null, null, null, null, null, 50, 'ACME-Apr25-1', 0, 0, 1);
+            (9, 'FUT4', 3, '2025-04-02', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 9.99, null, null, null, null, null, null, null, 50, 'ACME-Apr25-1', 0, 0, 1),
+            (10, 'VAR1', 1, '2025-02-20', '2025-03-03', '2025-03-05', 1, 1, 1, 0, null, null, 1, 3.00, 1, null, 1, null, 10, null, null, null, null, null, null, null),
+            (11, 'VAR2', 1, '2025-02-20', '2025-03-01', '2025-03-31', 1, 1, 1, 0, null, null, 1, 3.00, 1, null, 2, null, 10, null, null, null, null, null, null, null);
+        update deal set is_variable_volume = true where id in (10, 11);
+        insert into deal_volume (deal_id, start_date, end_date, physical_volume) values
+            (10, '2025-03-03', '2025-03-03', 7000), (10, '2025-03-04', '2025-03-04', 8000), (11, '2025-03-01', '2025-03-31', 31000);
         """;
 
     private static ValParams Params(int? unit = null) => new()
@@ -94,7 +99,11 @@ public class ValuationTests
     {
         var rows = await new Valuater().GetValuationValues(Params());
 
-        Assert.Equal(["BAS1", "FUT1", "FUT2", "FUT3", "GAS1", "GAS2", "SWP1"], rows.Select(x => x.TicketNum).Distinct().Order());
+        Assert.Equal(["BAS1", "FUT1", "FUT2", "FUT3", "GAS1", "GAS2", "SWP1", "VAR1", "VAR2"], rows.Select(x => x.TicketNum).Distinct().Order());
+        // Variable volumes: VAR1 only on the days that have one; VAR2's March total spread over
+        // its 31 days.
+        Assert.Equal([(3, 7000d), (4, 8000d)], rows.Where(x => x.TicketNum == "VAR1").OrderBy(x => x.PositionStartDate).Select(x => (x.PositionStartDate.Day, x.PositionAmount)));
+        Assert.Equal(31, rows.Count(x => x.TicketNum == "VAR2" && x.PositionAmount == 1000));
         // Fixed price 3.00 buy of 10000 a day against daily index 10: posted on 03-05, the 03-07
         // price over the weekend and the holiday, the last posted price after the as-of date in
         // March, the March forward before the first posting, the April forward in April.
@@ -146,7 +155,7 @@ public class ValuationTests
         Assert.Equal(["BAS1", "GAS2"], await Tickets(p => p.CounterpartyIds = [2]));
         Assert.Empty(await Tickets(p => p.ProductIds = [3]));
         Assert.Equal(["BAS1", "SWP1"], await Tickets(p => p.TradeDateRanges = [Range(new(2025, 2, 21), new(2025, 2, 21))]));
-        Assert.Equal(["BAS1", "GAS1", "GAS2", "SWP1"], await Tickets(p => p.PositionDateRanges = [Range(new(2025, 3, 3), new(2025, 3, 3))]));
+        Assert.Equal(["BAS1", "GAS1", "GAS2", "SWP1", "VAR1", "VAR2"], await Tickets(p => p.PositionDateRanges = [Range(new(2025, 3, 3), new(2025, 3, 3))]));
         var ex = await Assert.ThrowsAsync<Exception>(() => new Valuater().GetValuationValues(new ValParams { AsOfDate = AsOf }));
         Assert.Equal("Valuation requires a position date range", ex.Message);
     }
