@@ -228,6 +228,7 @@ public class ValuationTests
         Assert.Equal(3.60, pricer.GetPostedOrForwardPrice(10, new(2025, 3, 13)).Price);
         var april = pricer.GetPostedOrForwardPrice(10, new(2025, 4, 2));
         Assert.Equal((3.70, false), (april.Price, april.IsPosted));
+        Assert.False(pricer.GetPostedOrForwardPrice(10, new(2025, 4, 2)).IsPosted); // again, from the cache
         Assert.Equal(3.25, pricer.GetPostedOrForwardPrice(12, new(2025, 3, 20)).Price);
         Assert.Equal(3.65, pricer.GetPostedOrForwardPrice(12, new(2025, 4, 20)).Price);
         Assert.Equal(3.25, pricer.GetMostRecentPostedPrice(12, new(2025, 4, 20)).Price);
