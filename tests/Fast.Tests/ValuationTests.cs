@@ -62,7 +62,7 @@ public class ValuationTests
             (2, 'GAS2', 1, '2025-02-25', '2025-03-03', '2025-03-07', -1, 1, 2, 0, 10, null, 0, null, null, 5000, 1, null, 10, 0.05, 1, null, null, null, null, null),
             (3, 'SWP1', 6, '2025-02-21', '2025-03-01', '2025-04-30', 1, 1, 1, 0, 12, null, null, 3.00, 1, 1000, 1, 2, null, null, null, null, null, null, null, null),
             (4, 'FUT1', 3, '2025-03-05', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 3.00, null, null, null, null, null, null, null, 10, 'ACME-Apr25-1', 0, 0.01, 1),
-            (5, 'BAS1', 7, '2025-02-21', '2025-03-01', '2025-04-30', 1, 1, 2, 0, 12, 10, null, null, null, 1000, 1, 1, null, -0.10, null, null, null, null, null, null),
+            (5, 'BAS1', 7, '2025-02-21', '2025-03-01', '2025-04-30', 1, 1, 2, 0, 12, 10, null, null, null, 1000, 1, 1, null, -0.10, null, null, null, null, null, 1),
             (6, 'FUT2', 3, '2025-03-06', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 3.30, null, null, null, null, null, null, null, 5, 'ACME-Apr25-1', 0, 0.02, 1),
             (7, 'FUT3', 3, '2025-03-07', '2025-04-01', '2025-04-30', -1, 1, 1, 1, null, null, null, 3.50, null, null, null, null, null, null, null, 3, 'ACME-Apr25-1', 1, 0, 1),
             (8, 'GAS4', 1, '2025-03-01', '2025-05-01', '2025-05-31', 1, 1, 1, 1, null, null, 1, 3.00, 1, 100, 1, null, 10, null, null, null, 'ACME-Apr25-1', null, null, null),
@@ -197,7 +197,11 @@ public class ValuationTests
         var gas2 = grouped.Single(x => x.TicketNum == "GAS2");
         Assert.Equal((-25000d, 3.20, 3.25), (gas2.SumPositionAmount, Math.Round(gas2.AvgContractPrice, 9), Math.Round(gas2.AvgInvoicePrice, 9)));
         Assert.Equal(-81250, gas2.SumNotionalAmount, 6);
-        Assert.False(grouped.Single(x => x.TicketNum == "SWP1").MinIsPosted);
+        var swp = grouped.Single(x => x.TicketNum == "SWP1");
+        Assert.Equal((false, 3.00), (swp.MinIsPosted, swp.MonthlyContractPrice));
+        // The basis swap's daily and monthly rows make one group, with its purpose and premium.
+        var bas = grouped.Single(x => x.TicketNum == "BAS1");
+        Assert.Equal((1, -0.10, -0.10), (bas.DealPurposeId, Math.Round(bas.AvgPremDisc, 9), bas.MonthlyContractPrice));
 
         var byMonth = Valuater.GroupResultsByMonth(rows).Where(x => x.TicketNum == "GAS1").OrderBy(x => x.Month).ToList();
         Assert.Equal([new DateOnly(2025, 3, 1), new DateOnly(2025, 4, 1)], byMonth.Select(x => x.Month));

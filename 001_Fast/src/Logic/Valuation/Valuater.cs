@@ -231,7 +231,7 @@ namespace Fast.Logic.Valuation
                     IsMonthlyIndexDeal = a.IsMonthlyIndexDeal,
                     DealPurposeId = a.a.a.a.a.a.a.a.a.a.DealPurposeId,
                     LastNonZeroContractPrice = nonZeroContractPricesByDeal.Contains(a.a.a.a.a.a.a.a.a.a.a.a.TicketNum) ? nonZeroContractPricesByDeal[a.a.a.a.a.a.a.a.a.a.a.a.TicketNum].First() : mostRecentNonZeroContractPrice,
-                    MonthlyContractPrice = valuationResults.First().ContractPrice,
+                    MonthlyContractPrice = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.First().ContractPrice,
                     AvgBasis = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Average(v => v.BasisPrice),
                     AvgPremDisc = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Average(v => v.PremOrDisc),
                 })
@@ -365,7 +365,7 @@ namespace Fast.Logic.Valuation
                     IsMonthlyIndexDeal = a.IsMonthlyIndexDeal,
                     DealPurposeId = a.a.a.a.a.a.a.a.a.a.DealPurposeId,
                     LastNonZeroContractPrice = nonZeroContractPricesByDeal.Contains(a.a.a.a.a.a.a.a.a.a.a.a.TicketNum) ? nonZeroContractPricesByDeal[a.a.a.a.a.a.a.a.a.a.a.a.TicketNum].First() : mostRecentNonZeroContractPrice,
-                    MonthlyContractPrice = valuationResults.First().ContractPrice,
+                    MonthlyContractPrice = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.First().ContractPrice,
                     Month = new DateOnly(a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Key.Year, a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Key.Month, 1),
                     AvgBasis = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Average(v => v.BasisPrice),
                     AvgPremDisc = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Average(v => v.PremOrDisc),
@@ -699,6 +699,9 @@ namespace Fast.Logic.Valuation
                     v.BuyButton = Convert.ToInt32(Deal.BuyButton);
                     v.Deal = Deal;
                     v.TransactionTypeId = Convert.ToInt32(Deal.TransactionTypeId);
+                    v.DealPurposeId = Deal.DealPurposeId;
+                    v.BasisPrice = Deal.Basis ?? 0;
+                    v.PremOrDisc = Deal.PremiumOrDiscount ?? 0;
                     var variableVolume = GetVariableVolume((int)Deal.Id, s2, false);
                     if (variableVolume != null)
                     {
@@ -818,6 +821,9 @@ namespace Fast.Logic.Valuation
                     v.BuyButton = Convert.ToInt32(Deal.BuyButton);
                     v.Deal = Deal;
                     v.TransactionTypeId = Convert.ToInt32(Deal.TransactionTypeId);
+                    v.DealPurposeId = Deal.DealPurposeId;
+                    v.BasisPrice = Deal.Basis ?? 0;
+                    v.PremOrDisc = Deal.PremiumOrDiscount ?? 0;
                     var variableVolume = GetVariableVolume((int)Deal.Id, s2, false);
                     if (variableVolume != null)
                     {
