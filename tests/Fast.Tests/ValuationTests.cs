@@ -62,11 +62,16 @@ public class ValuationTests
             (2, 'GAS2', 1, '2025-02-25', '2025-03-03', '2025-03-07', -1, 1, 2, 0, 10, null, 0, null, null, 5000, 1, null, 10, 0.05, 1, null, null, null, null, null),
             (3, 'SWP1', 6, '2025-02-21', '2025-03-01', '2025-04-30', 1, 1, 1, 0, 12, null, null, 3.00, 1, 1000, 1, 2, null, null, null, null, null, null, null, null),
             (4, 'FUT1', 3, '2025-03-05', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 3.00, null, null, null, null, null, null, null, 10, 'ACME-Apr25-1', 0, 0.01, 1),
-            (5, 'BAS1', 7, '2025-02-21', '2025-03-01', '2025-04-30', 1, 1, 2, 0, 12, 10, null, null, null, 1000, 1, 1, null, -0.10, null, null, null, null, null, null),
+            (5, 'BAS1', 7, '2025-02-21', '2025-03-01', '2025-04-30', 1, 1, 2, 0, 12, 10, null, null, null, 1000, 1, 1, null, -0.10, null, null, null, null, null, 1),
             (6, 'FUT2', 3, '2025-03-06', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 3.30, null, null, null, null, null, null, null, 5, 'ACME-Apr25-1', 0, 0.02, 1),
             (7, 'FUT3', 3, '2025-03-07', '2025-04-01', '2025-04-30', -1, 1, 1, 1, null, null, null, 3.50, null, null, null, null, null, null, null, 3, 'ACME-Apr25-1', 1, 0, 1),
             (8, 'GAS4', 1, '2025-03-01', '2025-05-01', '2025-05-31', 1, 1, 1, 1, null, null, 1, 3.00, 1, 100, 1, null, 10, null, null, null, 'ACME-Apr25-1', null, null, null),
-            (9, 'FUT4', 3, '2025-04-02', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 9.99, null, null, null, null, null, null, null, 50, 'ACME-Apr25-1', 0, 0, 1);
+            (9, 'FUT4', 3, '2025-04-02', '2025-04-01', '2025-04-30', 1, 1, 1, 1, null, null, null, 9.99, null, null, null, null, null, null, null, 50, 'ACME-Apr25-1', 0, 0, 1),
+            (10, 'VAR1', 1, '2025-02-20', '2025-03-03', '2025-03-05', 1, 1, 1, 0, null, null, 1, 3.00, 1, null, 1, null, 10, null, null, null, null, null, null, null),
+            (11, 'VAR2', 1, '2025-02-20', '2025-03-01', '2025-03-31', 1, 1, 1, 0, null, null, 1, 3.00, 1, null, 2, null, 10, null, null, null, null, null, null, null);
+        update deal set is_variable_volume = true where id in (10, 11);
+        insert into deal_volume (deal_id, start_date, end_date, physical_volume) values
+            (10, '2025-03-03', '2025-03-03', 7000), (10, '2025-03-04', '2025-03-04', 8000), (11, '2025-03-01', '2025-03-31', 31000);
         """;
 
     private static ValParams Params(int? unit = null) => new()
@@ -94,7 +99,11 @@ public class ValuationTests
     {
         var rows = await new Valuater().GetValuationValues(Params());
 
-        Assert.Equal(["BAS1", "FUT1", "FUT2", "FUT3", "GAS1", "GAS2", "SWP1"], rows.Select(x => x.TicketNum).Distinct().Order());
+        Assert.Equal(["BAS1", "FUT1", "FUT2", "FUT3", "GAS1", "GAS2", "SWP1", "VAR1", "VAR2"], rows.Select(x => x.TicketNum).Distinct().Order());
+        // Variable volumes: VAR1 only on the days that have one; VAR2's March total spread over
+        // its 31 days.
+        Assert.Equal([(3, 7000d), (4, 8000d)], rows.Where(x => x.TicketNum == "VAR1").OrderBy(x => x.PositionStartDate).Select(x => (x.PositionStartDate.Day, x.PositionAmount)));
+        Assert.Equal(31, rows.Count(x => x.TicketNum == "VAR2" && x.PositionAmount == 1000));
         // Fixed price 3.00 buy of 10000 a day against daily index 10: posted on 03-05, the 03-07
         // price over the weekend and the holiday, the last posted price after the as-of date in
         // March, the March forward before the first posting, the April forward in April.
@@ -146,7 +155,7 @@ public class ValuationTests
         Assert.Equal(["BAS1", "GAS2"], await Tickets(p => p.CounterpartyIds = [2]));
         Assert.Empty(await Tickets(p => p.ProductIds = [3]));
         Assert.Equal(["BAS1", "SWP1"], await Tickets(p => p.TradeDateRanges = [Range(new(2025, 2, 21), new(2025, 2, 21))]));
-        Assert.Equal(["BAS1", "GAS1", "GAS2", "SWP1"], await Tickets(p => p.PositionDateRanges = [Range(new(2025, 3, 3), new(2025, 3, 3))]));
+        Assert.Equal(["BAS1", "GAS1", "GAS2", "SWP1", "VAR1", "VAR2"], await Tickets(p => p.PositionDateRanges = [Range(new(2025, 3, 3), new(2025, 3, 3))]));
         var ex = await Assert.ThrowsAsync<Exception>(() => new Valuater().GetValuationValues(new ValParams { AsOfDate = AsOf }));
         Assert.Equal("Valuation requires a position date range", ex.Message);
     }
@@ -188,7 +197,11 @@ public class ValuationTests
         var gas2 = grouped.Single(x => x.TicketNum == "GAS2");
         Assert.Equal((-25000d, 3.20, 3.25), (gas2.SumPositionAmount, Math.Round(gas2.AvgContractPrice, 9), Math.Round(gas2.AvgInvoicePrice, 9)));
         Assert.Equal(-81250, gas2.SumNotionalAmount, 6);
-        Assert.False(grouped.Single(x => x.TicketNum == "SWP1").MinIsPosted);
+        var swp = grouped.Single(x => x.TicketNum == "SWP1");
+        Assert.Equal((false, 3.00), (swp.MinIsPosted, swp.MonthlyContractPrice));
+        // The basis swap's daily and monthly rows make one group, with its purpose and premium.
+        var bas = grouped.Single(x => x.TicketNum == "BAS1");
+        Assert.Equal((1, -0.10, -0.10), (bas.DealPurposeId, Math.Round(bas.AvgPremDisc, 9), bas.MonthlyContractPrice));
 
         var byMonth = Valuater.GroupResultsByMonth(rows).Where(x => x.TicketNum == "GAS1").OrderBy(x => x.Month).ToList();
         Assert.Equal([new DateOnly(2025, 3, 1), new DateOnly(2025, 4, 1)], byMonth.Select(x => x.Month));
@@ -219,6 +232,7 @@ public class ValuationTests
         Assert.Equal(3.60, pricer.GetPostedOrForwardPrice(10, new(2025, 3, 13)).Price);
         var april = pricer.GetPostedOrForwardPrice(10, new(2025, 4, 2));
         Assert.Equal((3.70, false), (april.Price, april.IsPosted));
+        Assert.False(pricer.GetPostedOrForwardPrice(10, new(2025, 4, 2)).IsPosted); // again, from the cache
         Assert.Equal(3.25, pricer.GetPostedOrForwardPrice(12, new(2025, 3, 20)).Price);
         Assert.Equal(3.65, pricer.GetPostedOrForwardPrice(12, new(2025, 4, 20)).Price);
         Assert.Equal(3.25, pricer.GetMostRecentPostedPrice(12, new(2025, 4, 20)).Price);
