@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Starts PostgreSQL and the program on http://127.0.0.1:5000.
+# Starts PostgreSQL, the Gotenberg stand-in and the program on http://127.0.0.1:5000.
 cd "$(dirname "$0")"
 ./db.sh || exit 1
+# The Gotenberg stand-in that GotenbergSharpClient:ServiceUrl points at.
+python3 stubs/gotenberg/server.py 5102 &
 exec dotnet run --project Fast.csproj

@@ -52,8 +52,9 @@ namespace Fast.Logic
             // The sheet name is quoted so names with spaces are valid in the reference.
             string fullRef = $"'{sheetName}'!{refersTo}";
 
+            // Set through the property, so the element takes its schema place before calcPr.
             var definedNames = workbookPart.Workbook.DefinedNames
-                ?? workbookPart.Workbook.AppendChild(new DefinedNames());
+                ?? (workbookPart.Workbook.DefinedNames = new DefinedNames());
 
             // Spaces are removed because defined names cannot contain them. Sheets whose names
             // differ only by spaces end up sharing one name.
@@ -79,6 +80,14 @@ namespace Fast.Logic
             var match = Regex.Match(cellReference, @"\d+");
             if (!match.Success) return 0;
             return uint.Parse(match.Value);
+        }
+
+        /// <summary>
+        /// Both parts of a reference such as "AB12": row 12, column 28.
+        /// </summary>
+        public static (uint row, uint column) GetRowAndColumn(string cellReference)
+        {
+            return (GetRowIndex(cellReference), (uint)GetColumnIndex(cellReference));
         }
 
         public static int GetColumnIndex(string cellReference)
@@ -147,7 +156,7 @@ namespace Fast.Logic
                 return;
 
             // An empty sheet gives 1. Rows without an index count as 0.
-            uint maxRow = sheetData.Elements<Row>().Select(r => r.RowIndex?.Value ?? 0).DefaultIfEmpty(1).Max();
+            uint maxRow = sheetData.Elements<Row>().Select(r => r.RowIndex?.Value ?? 0).DefaultIfEmpty(1u).Max();
 
             foreach (var tableDefPart in worksheetPart.TableDefinitionParts)
             {

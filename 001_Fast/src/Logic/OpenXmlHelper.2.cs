@@ -148,7 +148,7 @@ namespace Fast.Logic
             }
 
             // add as we want to use it for numfmt
-            var cellformat = cellFormats.Elements<CellFormat>().FirstOrDefault(x => x.NumberFormatId == formatId &&
+            var cellformat = cellFormats.Elements<CellFormat>().FirstOrDefault(x => x.NumberFormatId?.Value == formatId &&
                x.ApplyNumberFormat == true);
 
             uint dateStyleIndex = 0;

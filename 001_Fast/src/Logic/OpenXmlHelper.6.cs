@@ -386,7 +386,7 @@ public partial class OpenXmlHelper
 
         // If Cell already exists in Row it will modify. If not exits, it will create and add to row.
         Cell cell = GetOrCreateCell(sheetData, rowIndex, colIndex, true);
-        SetCellValue(cell, value, dataType: dataType);
+        SetCellValue(cell, value, explicitType: dataType);
         return cell;
     }
 

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Fast.Util;
 
 namespace Fast.Logic
 {
@@ -165,7 +164,7 @@ namespace Fast.Logic
             else
             {
                 properties = allItemProps
-                    .Where(p => !stringsToRemove.Any(suffix => p.Name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)))
+                    .Where(p => !stringsToRemove.Any(suffix => p.Name.EndsWith(suffix, StringComparison.Ordinal)))
                     .ToArray();
             }
 
@@ -303,6 +302,7 @@ namespace Fast.Logic
 
 
             // 2. Post-process number and date formats by header (after SSTable is shifted)
+            var explicitFormatHeaders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var prop in properties)
             {
                 var dva = prop.GetCustomAttribute<DisplayAttribute>();
@@ -320,7 +320,8 @@ namespace Fast.Logic
                         {
                             numberFormat = ConvertKendoNumberFormatToExcelNumberFormat(format);
                             var displayName = !string.IsNullOrWhiteSpace(dva!.Name) ? dva.Name! : Util.String.GetColDisplayName(prop);
-                            ApplyColumnFormatByHeader(doc, sheetData, headers, displayName, numberFormat, applyToLookup: true);
+                            ApplyColumnFormatByHeader(doc, sheetData, headers, displayName, numberFormat, exactMatch: true);
+                            explicitFormatHeaders.Add(displayName);
                         }
                         catch
                         {
@@ -331,7 +332,7 @@ namespace Fast.Logic
             }
             
             // Apply date formats to ALL remaining columns that don't have explicit format
-            SetGeneralColumnFormats(doc, sheetData, headers);
+            SetGeneralColumnFormats(doc, sheetData, headers.Where(h => !explicitFormatHeaders.Contains(h.Name)).ToList());
         }
 
         // Overload to fill from DataTable with column names from header row
@@ -491,7 +492,7 @@ namespace Fast.Logic
             var sheets = workbookPart.Workbook.Sheets ?? workbookPart.Workbook.AppendChild(new Sheets());
             // The new SheetId is the highest existing id + 1. It is not a count, so with ids 1 and
             // 3 the new sheet gets 4, avoiding any clash after deletions.
-            uint sheetId = sheets.Elements<Sheet>().Select(s => (uint)s.SheetId!).DefaultIfEmpty(0).Max() + 1;
+            uint sheetId = sheets.Elements<Sheet>().Select(s => (uint)s.SheetId!).DefaultIfEmpty(0u).Max() + 1;
             var sheet = new Sheet
             {
                 Id = workbookPart.GetIdOfPart(worksheetPart),

@@ -3,14 +3,8 @@ using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Fast.Authentication;
-using Fast.Excel;
-using Microsoft.AspNetCore.OData.Edm;
-using Microsoft.AspNetCore.OData.Results;
-using Microsoft.AspNetCore.OData.Routing.Controllers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Microsoft.OData.ModelBuilder;
 using DocumentFormat.OpenXml.Validation;
 
 
@@ -19,9 +13,6 @@ using System.Data;
 using System.Linq.Expressions;
 using DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using System.Text.Json;
-using Fast.Authorization;
-using Azure.Core;
-using Fast.Localization;
 using CellValues = DocumentFormat.OpenXml.Spreadsheet.CellValues;
 using DocumentFormat.OpenXml.Office2010.ExcelAc;
 using Microsoft.AspNetCore.Mvc.Formatters;
@@ -173,6 +164,7 @@ namespace Fast.Logic
             public required string Name { get; set; }
             public int ColumnIndex { get; set; }
             public uint StyleIndex { get; set; }
+            public string ColumnName => GetColumnName(ColumnIndex);
         }
 
 
@@ -339,115 +331,6 @@ namespace Fast.Logic
         }
 
         
-        // Dictionary of built-in number formats
-        private static readonly Dictionary<uint, string> BuiltInFormats = new Dictionary<uint, string>()
-{
-    { 0, "General" },
-    { 1, "0" },
-    { 2, "0.00" },
-    { 3, "#,##0" },
-    { 4, "#,##0.00" },
-    { 5, "$#,##0_);($#,##0)" },
-    { 6, "$#,##0_);[Red]($#,##0)" },
-    { 7, "$#,##0.00_);($#,##0.00)" },
-    { 8, "$#,##0.00_);[Red]($#,##0.00)" },
-    { 9, "0%" },
-    { 10, "0.00%" },
-    { 11, "0.00E+00" },
-    { 12, "# ?/?" },
-    { 13, "# ??/??" },
-    { 14, "m/d/yyyy" },
-    { 15, "d-mmm-yy" },
-    { 16, "d-mmm" },
-    { 17, "mmm-yy" },
-    { 18, "h:mm AM/PM" },
-    { 19, "h:mm:ss AM/PM" },
-    { 20, "h:mm" },
-    { 21, "h:mm:ss" },
-    { 22, "m/d/yyyy h:mm" },
-    { 37, "#,##0_);(#,##0)" },
-    { 38, "#,##0_);[Red](#,##0)" },
-    { 39, "#,##0.00_);(#,##0.00)" },
-    { 40, "#,##0.00_);[Red](#,##0.00)" },
-    { 41, "_(* #,##0_);_(* (#,##0);_(* \"-\"_);_(@_)" },
-    { 42, "_(\"$\"* #,##0_);_(\"$\"* (#,##0);_(* \"-\"_);_(@_)" },
-    { 43, "_(* #,##0.00_);_(* (#,##0.00);_(* \"-\"??_);_(@_)" },
-    { 44, "_(\"$\"* #,##0.00_);_(\"$\"* (#,##0.00);_(* \"-\"??_);_(@_)" },
-    { 45, "mm:ss" },
-    { 46, "[h]:mm:ss" },
-    { 47, "mmss.0" },
-    { 48, "##0.0E+0" },
-    { 49, "@" },
-    { 50, "m/d/yyyy" },
-    { 51, "d-mmm-yy" },
-    { 52, "d-mmm" },
-    { 53, "mmm-yy" },
-    { 54, "h:mm" },
-    { 55, "h:mm:ss" },
-    { 56, "h:mm AM/PM" },
-    { 57, "h:mm:ss AM/PM" },
-    { 58, "m/d/yyyy h:mm" },
-    { 59, "0" },
-    { 60, "0.00" },
-    { 61, "#,##0" },
-    { 62, "#,##0.00" },
-    { 63, "$#,##0_);($#,##0)" },
-    { 64, "$#,##0.00_);($#,##0.00)" },
-    { 65, "mm:ss" },
-    { 66, "[h]:mm:ss" },
-    { 67, "mmss.0" },
-    { 68, "m/d/yyyy" },
-    { 69, "d-mmm-yy" },
-    { 70, "d-mmm" },
-    { 71, "mmm-yy" },
-    { 72, "h:mm" },
-    { 73, "h:mm:ss" },
-    { 74, "h:mm AM/PM" },
-    { 75, "h:mm:ss AM/PM" },
-    { 76, "m/d/yyyy h:mm" },
-    { 77, "mm:ss" },
-    { 78, "[h]:mm:ss" },
-    { 79, "mmss.0" },
-    { 80, "0.000" },
-    { 81, "#,##0.00_);(#,##0.00)" },
-    { 82, "m/d/yyyy" },
-    { 83, "d-mmm-yy" },
-    { 84, "d-mmm" },
-    { 85, "mmm-yy" },
-    { 86, "h:mm" },
-    { 87, "h:mm:ss" },
-    { 88, "h:mm AM/PM" },
-    { 89, "h:mm:ss AM/PM" },
-    { 90, "m/d/yyyy h:mm" },
-    { 91, "mm:ss" },
-    { 92, "[h]:mm:ss" },
-    { 93, "mmss.0" },
-    { 94, "0.000" },
-    { 95, "#,##0" },
-    { 96, "#,##0.00" },
-    { 97, "$#,##0_);($#,##0)" },
-    { 98, "$#,##0.00_);($#,##0.00)" },
-    { 99, "@" },
-
-    { 100, "General" }, { 101, "General" }, { 102, "General" }, { 103, "General" },
-    { 104, "General" }, { 105, "General" }, { 106, "General" }, { 107, "General" },
-    { 108, "General" }, { 109, "General" }, { 110, "General" }, { 111, "General" },
-    { 112, "General" }, { 113, "General" }, { 114, "General" }, { 115, "General" },
-    { 116, "General" }, { 117, "General" }, { 118, "General" }, { 119, "General" },
-    { 120, "General" }, { 121, "General" }, { 122, "General" }, { 123, "General" },
-    { 124, "General" }, { 125, "General" }, { 126, "General" }, { 127, "General" },
-    { 128, "General" }, { 129, "General" }, { 130, "General" }, { 131, "General" },
-    { 132, "General" }, { 133, "General" }, { 134, "General" }, { 135, "General" },
-    { 136, "General" }, { 137, "General" }, { 138, "General" }, { 139, "General" },
-    { 140, "General" }, { 141, "General" }, { 142, "General" }, { 143, "General" },
-    { 144, "General" }, { 145, "General" }, { 146, "General" }, { 147, "General" },
-    { 148, "General" }, { 149, "General" }, { 150, "General" }, { 151, "General" },
-    { 152, "General" }, { 153, "General" }, { 154, "General" }, { 155, "General" },
-    { 156, "General" }, { 157, "General" }, { 158, "General" }, { 159, "General" },
-    { 160, "General" }, { 161, "General" }, { 162, "General" }, { 163, "General" }
-};
-
-
         public class TemplateFormulaInfo
         {
             public int ColumnIndex { get; set; }                 // 1-based

@@ -36,6 +36,25 @@ public class Util
         }
 
         /// <summary>
+        /// The column header for a property: its name split into words ("TradingDate" gives
+        /// "Trading Date", "TicketNum" gives "Ticket Num"); underscores become spaces.
+        /// </summary>
+        public static string GetColDisplayName(System.Reflection.PropertyInfo prop)
+        {
+            var name = prop.Name.Replace('_', ' ');
+            name = System.Text.RegularExpressions.Regex.Replace(name, @"(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
+            return System.Text.RegularExpressions.Regex.Replace(name, @"\s+", " ").Trim();
+        }
+
+        /// <summary>
+        /// A new GUID as 32 hex digits with hyphens ("D" form), usable as a file name.
+        /// </summary>
+        public static string GetNewGuid()
+        {
+            return Guid.NewGuid().ToString();
+        }
+
+        /// <summary>
         /// The message of the exception and of each inner exception, one per line.
         /// </summary>
         public static string GetExceptionMessage(Exception ex)
