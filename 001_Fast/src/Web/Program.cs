@@ -17,6 +17,7 @@ public class Program
         ProgramShared.ConnectionString = config.GetConnectionString("Default") ?? "";
         ProgramShared.IsAuthenticationEnabled = config.GetValue<bool>("IsAuthenticationEnabled");
         ProgramShared.UseLocalFiles = config.GetValue("UseLocalFiles", true);
+        ProgramShared.FileServiceSettings = config.GetSection("FileService");
         var cacheRefreshInterval = TimeSpan.FromSeconds(config.GetValue("CacheRefreshSeconds", 300));
         ProgramShared.AuthCache = new AuthCache(cacheRefreshInterval);
         new ScreenCache(cacheRefreshInterval);

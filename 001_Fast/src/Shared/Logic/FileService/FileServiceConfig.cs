@@ -18,6 +18,8 @@ namespace Fast.Shared.Logic.FileService
             LocalFolderMappings = new Dictionary<string, string>();
             SharePoint = new SharePointConfiguration();
             Performance = new PerformanceConfiguration();
+            // The "FileService" section of the settings fills what it names (SharePoint, ...).
+            ProgramShared.FileServiceSettings?.Bind(this);
         }
 
         /// <summary>
@@ -87,6 +89,16 @@ namespace Fast.Shared.Logic.FileService
         /// Default: 5 MB
         /// </summary>
         public int UploadChunkSize { get; set; } = 5 * 1024 * 1024;
+
+        /// <summary>
+        /// Graph API base URL; a local run points it at the stand-in stubs/graph
+        /// </summary>
+        public string GraphBaseUrl { get; set; } = "https://graph.microsoft.com/v1.0";
+
+        /// <summary>
+        /// Token endpoint for the client credentials sign-in; {0} is replaced by TenantId
+        /// </summary>
+        public string TokenUrl { get; set; } = "https://login.microsoftonline.com/{0}/oauth2/v2.0/token";
     }
 
     /// <summary>
