@@ -13,6 +13,9 @@ Start: python3 stubs/gotenberg/server.py [port]   (default 5102, listens on 127.
 import email.parser
 import email.policy
 import os
+import queue
+import shutil
+import signal
 import subprocess
 import sys
 import tempfile
@@ -33,6 +36,12 @@ def read_files(handler):
     return files
 
 
+# LibreOffice profiles, each used by one conversion at a time and kept for the next, so
+# conversions can run side by side and only the first ones pay for making a profile.
+profiles = queue.SimpleQueue()
+profile_root = tempfile.mkdtemp(prefix="gotenberg-profiles-")
+
+
 def convert(files, work):
     if len(files) != 1:
         raise ValueError("exactly one part named 'files' is expected")
@@ -41,9 +50,15 @@ def convert(files, work):
     with open(source, "wb") as f:
         f.write(data)
     out = os.path.join(work, "out")
-    # One LibreOffice profile per request, so conversions can run side by side.
-    subprocess.run(["soffice", "--headless", "--norestore", f"-env:UserInstallation=file://{work}/profile",
-                    "--convert-to", "pdf", "--outdir", out, source], check=True, capture_output=True, timeout=120)
+    try:
+        profile = profiles.get_nowait()
+    except queue.Empty:
+        profile = tempfile.mkdtemp(dir=profile_root)
+    try:
+        subprocess.run(["soffice", "--headless", "--norestore", f"-env:UserInstallation=file://{profile}",
+                        "--convert-to", "pdf", "--outdir", out, source], check=True, capture_output=True, timeout=120)
+    finally:
+        profiles.put(profile)
     with open(os.path.join(out, os.path.splitext(name)[0] + ".pdf"), "rb") as f:
         return f.read()
 
@@ -95,4 +110,8 @@ class Handler(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 5102
-    ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    try:
+        ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
+    finally:
+        shutil.rmtree(profile_root, ignore_errors=True)

@@ -113,8 +113,9 @@ namespace Fast.Logic
             {
                 if (disposing)
                 {
-                    documentMemoryStream?.Dispose();
+                    // The document is closed first: closing it writes into the stream.
                     wordprocessingDocument?.Dispose();
+                    documentMemoryStream?.Dispose();
                 }
 
                 disposed = true;

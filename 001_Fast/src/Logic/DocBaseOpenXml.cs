@@ -220,7 +220,7 @@ namespace Fast.Logic
                 byte[] imageBytes = fileService.ReadAllBytes(folderName, fileName, false);
                 ReplaceImageInDrawing(drawing, imageBytes);
             }
-            catch (FileNotFoundException)
+            catch (FileServiceFileNotFoundException)
             {
                 // Signature folders fall back to "Sample.jpg"; if that also fails the template
                 // picture stays. Other folders keep the template picture too.
