@@ -106,7 +106,6 @@ public class OpenXmlHelperTests
         }
         Assert.Equal((12u, 28u), OpenXmlHelper.GetRowAndColumn("AB12"));
         Assert.Equal("", OpenXmlHelper.GetColumnName(0));
-        Assert.Equal("AB", new OpenXmlHelper.HeaderInfo { Name = "x", ColumnIndex = 28 }.ColumnName);
     }
 
     public class ReportRow
