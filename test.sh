@@ -3,6 +3,18 @@
 cd "$(dirname "$0")"
 ./db.sh || exit 1
 dotnet build tests/Fast.Tests/Fast.Tests.csproj -nologo -v q || exit 1
+dotnet build stubs/graph/Graph.csproj -nologo -v q || exit 1
+# The Graph stand-in (stubs/graph) on a fresh drive folder, on 127.0.0.1:5101 or, if another run
+# holds that port, the next free one (the settings are overridden through the environment).
+graph_port=5101
+while (exec 3<>/dev/tcp/127.0.0.1/$graph_port) 2>/dev/null; do graph_port=$((graph_port + 1)); done
+graph_root=$(mktemp -d)
+dotnet stubs/graph/bin/Debug/net10.0/Graph.dll --Root "$graph_root" --urls "http://127.0.0.1:$graph_port" >"$graph_root.log" 2>&1 &
+graph_pid=$!
+trap 'kill $graph_pid 2>/dev/null; rm -rf "$graph_root" "$graph_root.log"' EXIT
+for i in $(seq 1 100); do (exec 3<>/dev/tcp/127.0.0.1/$graph_port) 2>/dev/null && break; sleep 0.1; done
+export FileService__SharePoint__GraphBaseUrl="http://127.0.0.1:$graph_port/v1.0"
+export FileService__SharePoint__TokenUrl="http://127.0.0.1:$graph_port/{0}/oauth2/v2.0/token"
 dotnet test tests/Fast.Tests/Fast.Tests.csproj --no-build -nologo --logger "trx;LogFileName=results.trx" --results-directory tests/results 2>&1 | tee tests/results.log
 status=${PIPESTATUS[0]}
 passed=$(grep -oE 'Passed: +[0-9]+' tests/results.log | tail -1 | grep -oE '[0-9]+')

@@ -41,7 +41,7 @@ public class FileServiceTests : IDisposable
 
     private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
 
-    [Theory, InlineData(true)]
+    [Theory, InlineData(true), InlineData(false)]
     public async Task WriteReadExistsListDelete_PutsGuidAndTicketNamesInShardFolders(bool local)
     {
         var files = Create(local);
@@ -68,7 +68,7 @@ public class FileServiceTests : IDisposable
         Assert.False(files.DeleteFile(folder, Guid1));
     }
 
-    [Theory, InlineData(true)]
+    [Theory, InlineData(true), InlineData(false)]
     public async Task CopyAndMove_ToAnotherFolder_RefuseAnExistingTargetUnlessOverwrite(bool local)
     {
         var files = Create(local);
@@ -86,7 +86,7 @@ public class FileServiceTests : IDisposable
         await Assert.ThrowsAsync<FileServiceFileNotFoundException>(() => files.MoveFileAsync(folder, Guid1, other, "x.pdf"));
     }
 
-    [Theory, InlineData(true)]
+    [Theory, InlineData(true), InlineData(false)]
     public async Task UploadFormFileThenDownload(bool local)
     {
         var files = Create(local);
@@ -104,7 +104,7 @@ public class FileServiceTests : IDisposable
         Assert.False(missing.Success);
     }
 
-    [Theory, InlineData(true)]
+    [Theory, InlineData(true), InlineData(false)]
     public async Task MissingFileThrowsNotFound_AndAPathOutsideTheFolderIsRefused(bool local)
     {
         var files = Create(local);
@@ -113,6 +113,27 @@ public class FileServiceTests : IDisposable
         Assert.Throws<UnauthorizedAccessException>(() => files.ReadAllBytes(folder, "../secret.txt"));
         await Assert.ThrowsAsync<FileServiceAccessDeniedException>(() => files.WriteAllBytesAsync(folder, "../../x.txt", Bytes("x"), false));
         Assert.Throws<UnauthorizedAccessException>(() => files.DirectoryExists(folder, "../other"));
+    }
+
+    [Fact]
+    public async Task SharePoint_FileAboveSimpleUploadSizeGoesThroughUploadSession()
+    {
+        // The stand-in refuses simple uploads above 4 MiB, as MaxSimpleUploadSize expects.
+        var files = Create(false, c => c.SharePoint.UploadChunkSize = 320 * 1024 * 3);
+        var big = new byte[4 * 1024 * 1024 + 5000];
+        new Random(1).NextBytes(big);
+
+        await files.WriteStreamAsync(folder, Guid1, new MemoryStream(big));
+
+        Assert.Equal(big, await files.ReadAllBytesAsync(folder, Guid1));
+        Assert.Equal(big.Length, (await files.GetFileInfoAsync(folder, Guid1))!.Size);
+    }
+
+    [Fact]
+    public async Task SharePoint_WrongClientSecretIsAccessDenied()
+    {
+        var files = Create(false, c => c.SharePoint.ClientSecret = "wrong");
+        await Assert.ThrowsAsync<FileServiceAccessDeniedException>(() => files.ReadAllBytesAsync(folder, Guid1));
     }
 
     [Theory]
