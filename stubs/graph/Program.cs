@@ -33,6 +33,8 @@ string? IdPath(string id)
     try { return Encoding.UTF8.GetString(Convert.FromBase64String(id.Replace('-', '+').Replace('_', '/'))); }
     catch (FormatException) { return null; }
 }
+// Names of sites, drives and items stay one folder level: no "..", no separators.
+bool BadName(string name) => name is "" or "." or ".." || name.Contains('/') || name.Contains('\\');
 string Escape(string path) => string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
 string Disk(string drive, string path) => Path.Combine(root, drive, path);
 
@@ -116,6 +118,8 @@ app.Map("/v1.0/{**rest}", async (HttpContext ctx) =>
         if (site.EndsWith("/drives"))
         {
             string name = site[..^"/drives".Length].Split(',').Last();
+            if (BadName(name))
+                return Error(400, "invalidRequest", "Invalid site id.");
             Directory.CreateDirectory(Disk(name, ""));
             return Results.Json(new { value = new[] { new { id = name, name = "Documents", driveType = "documentLibrary" } } });
         }
@@ -123,6 +127,8 @@ app.Map("/v1.0/{**rest}", async (HttpContext ctx) =>
         if (at < 0)
             return Error(400, "invalidRequest", "Expected a site path host:/sites/name.");
         string siteName = site[(at + ":/sites/".Length)..].Trim('/');
+        if (BadName(siteName))
+            return Error(400, "invalidRequest", "Invalid site name.");
         return Results.Json(new { id = $"{site[..at]},{siteName}", name = siteName, webUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}/sites/{siteName}" });
     }
 
@@ -151,7 +157,7 @@ app.Map("/v1.0/{**rest}", async (HttpContext ctx) =>
     }
     else
         return Error(400, "invalidRequest", "Unsupported request.");
-    if (path == null || path.Split('/').Any(s => s is "." or ".."))
+    if (path == null || BadName(drive) || (path != "" && path.Split('/').Any(BadName)))
         return Error(400, "invalidRequest", "Invalid item path.");
     if (!Directory.Exists(Disk(drive, "")))
         return Error(404, "itemNotFound", "The drive was not found.");
@@ -179,6 +185,8 @@ app.Map("/v1.0/{**rest}", async (HttpContext ctx) =>
             if (parent == null || !Directory.Exists(Disk(drive, parent)))
                 return Error(404, "itemNotFound", "The parent folder could not be found.");
             string name = body["name"]?.GetValue<string>() ?? Path.GetFileName(disk);
+            if (BadName(name))
+                return Error(400, "invalidRequest", "Invalid item name.");
             string newPath = parent == "" ? name : parent + "/" + name, newDisk = Disk(drive, newPath);
             if (newPath != path && (File.Exists(newDisk) || Directory.Exists(newDisk)))
             {
@@ -199,7 +207,7 @@ app.Map("/v1.0/{**rest}", async (HttpContext ctx) =>
             var body = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())!;
             string name = body["name"]!.GetValue<string>();
             if (!Directory.Exists(disk)) return Error(404, "itemNotFound", "The parent folder could not be found.");
-            if (body["folder"] == null || name is "" or "." or ".." || name.Contains('/'))
+            if (body["folder"] == null || BadName(name))
                 return Error(400, "invalidRequest", "Only folders with a valid name can be created here.");
             string folder = Disk(drive, Child(name));
             if (File.Exists(folder) || (Directory.Exists(folder) && body["@microsoft.graph.conflictBehavior"]?.GetValue<string>() == "fail"))
