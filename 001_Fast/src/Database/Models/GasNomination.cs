@@ -6,6 +6,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Fast.Database.Models;
 
+/// <summary>
+/// One nominated leg for one day, from a supply nomination to a market nomination. A leg that
+/// starts or ends at a transfer deal names it in ReceiptTransferDealId or DeliveryTransferDealId
+/// (the transfer is also the leg's receipt or delivery deal, so legs chain by ticket number).
+/// </summary>
 [Table("gas_nomination")]
 public class GasNomination
 {
