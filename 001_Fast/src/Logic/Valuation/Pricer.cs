@@ -293,9 +293,10 @@ namespace Fast.Logic.Valuation
                 {
                     // Min throws on an empty list, so at least one position range is required.
                     DateOnly minPositionDate = positionDateRanges.Min(x => x.FromDate);
-                    // The window starts three months before the earliest position. A curve last
-                    // posted before that date is not loaded.
-                    minPositionDate = minPositionDate.AddMonths(-3);
+                    // The window starts three months before the earliest position, or before the
+                    // as-of date when that is earlier, so positions far ahead still get the curve
+                    // of the as-of date. A curve last posted before that date is not loaded.
+                    minPositionDate = (minPositionDate < asOfDate ? minPositionDate : asOfDate).AddMonths(-3);
 
                     int forwardTypeId = Convert.ToInt32(IndexType.Forward);
 
@@ -362,7 +363,9 @@ namespace Fast.Logic.Valuation
                         })
                         .AsNoTracking();
 
-                    IEnumerable<PriceItem> newItems = prices.Concat(pricesFinal).AsEnumerable();
+                    // Read once: enumerating the query twice on one context fails while the
+                    // join below holds its first reader open.
+                    IEnumerable<PriceItem> newItems = prices.Concat(pricesFinal).ToList();
 
                     // When one index and date carry prices for several contract months, only the
                     // earliest contract month is kept. This makes the (index, date) key unique.
