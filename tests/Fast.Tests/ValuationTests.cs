@@ -251,6 +251,10 @@ public class ValuationTests
         Assert.Equal((3.225, true), (Math.Round(posted.Price!.Value, 9), posted.IsPosted));
         var forward = pricer.GetPostedOrForwardPrice(13, new(2025, 4, 10));
         Assert.Equal((3.675, false), (Math.Round(forward.Price!.Value, 9), forward.IsPosted));
+        // Neither the forward fallback nor an average over days changes a day's posted price.
+        Assert.True(pricer.IsMissingPrice(pricer.GetPostedPrice(13, new(2025, 4, 10)).Price));
+        Assert.Equal(3.20, pricer.GetPostedAvgPrice(13, [new(2025, 3, 4), new(2025, 3, 5)]).Price!.Value, 9);
+        Assert.Equal(3.175, pricer.GetPostedOrForwardPrice(13, new(2025, 3, 4)).Price!.Value, 9);
         // April contract of index 11 from 03-01 to its expiration 03-27: 3.70 (Fri), 3.72 (Sat),
         // 3.74 (holiday), 3.80 (Tue); the trade-day average keeps Friday and Tuesday.
         Assert.Equal(3.74, pricer.GetPostedOrForwardPrice(14, new(2025, 3, 5)).Price!.Value, 9);

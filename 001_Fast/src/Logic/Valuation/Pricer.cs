@@ -1368,6 +1368,8 @@ namespace Fast.Logic.Valuation
                 if (IsMissingPrice(priceResult.Price))
                 {
                     PricerResult forwardResult = GetForwardPrice(indexId, date);
+                    // A new result, so a hybrid's cached posted result keeps its missing price.
+                    priceResult = new PricerResult { IsMonthly = priceResult.IsMonthly, PriceParts = priceResult.PriceParts, FirstIndexDetail = priceResult.FirstIndexDetail, SecondIndexDetail = priceResult.SecondIndexDetail };
                     if (indexId != Indexes[indexId].MappedIndexId
                         && (IsHybrid(indexId) || IsHybrid(Indexes[indexId].MappedIndexId)))
                     {
@@ -1528,9 +1530,10 @@ namespace Fast.Logic.Valuation
                 PricerResult pricerResult;
                 if (IsHybrid(indexId))
                 {
-                    // The hybrid equation is cached and keyed by the first date only, so averages
-                    // over different date sets that start on the same day share one result.
-                    pricerResult = GetHybridIndexPrice(indexId, dates.FirstOrDefault(), Fast.Models.Enums.ValPriceType.PostedOrForwardPrice, (int IndexId, string Suffix) =>
+                    // The hybrid equation is cached under its own price type and keyed by the first
+                    // date only, so averages over different date sets that start on the same day
+                    // share one result.
+                    pricerResult = GetHybridIndexPrice(indexId, dates.FirstOrDefault(), Fast.Models.Enums.ValPriceType.PostedAvgPrice, (int IndexId, string Suffix) =>
                     {
                         if (!Indexes.ContainsKey(IndexId))
                         {

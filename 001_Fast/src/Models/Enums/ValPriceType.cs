@@ -7,5 +7,6 @@ public enum ValPriceType
 {
     ForwardPrice = 1,
     PostedOrForwardPrice = 2,
-    MostRecentPostedPrice = 3
+    MostRecentPostedPrice = 3,
+    PostedAvgPrice = 4
 }
