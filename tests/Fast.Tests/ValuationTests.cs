@@ -170,6 +170,11 @@ public class ValuationTests
         Assert.Equal(80000, fut.PnL, 6);
         var swp = Row(rows, "SWP1", new(2025, 3, 1));
         Assert.Equal((310000d, 0.30, 0.325), (swp.PositionAmount, Math.Round(swp.ContractPrice, 9), Math.Round(swp.MarketPrice, 9)));
+        // A suffix average is converted once, whether or not a converted one was read before.
+        var pricer = new Pricer(AsOf, [Range(new(2025, 3, 1), new(2025, 4, 30))], 2, 1);
+        await pricer.Load();
+        Assert.Equal(0.374, pricer.GetPostedOrForwardPrice(14, new(2025, 3, 5)).Price!.Value, 9);
+        Assert.Equal(0.374, pricer.GetPostedAvgPrice(14, [new(2025, 3, 5)]).Price!.Value, 9);
     }
 
     [Fact]

@@ -630,7 +630,7 @@ namespace Fast.Logic.Valuation
             /// <summary>
             /// A suffix is two letters for the averaging window (CM, PM, 2M, 3M, AG) followed by AD
             /// or TD. AD selects Average and TD selects TradeDays, which limits the average to
-            /// business days. Results are cached per index, suffix, product and month because each
+            /// business days. Results are cached per index, suffix, product, month and conversion because each
             /// one runs a database query.
             /// </summary>
             private PriceDetail GetIndexWithSuffixPrice(int indexId, string suffix, DateOnly date, bool makeUnitConversion = true)
@@ -642,7 +642,7 @@ namespace Fast.Logic.Valuation
                 };
                 date = Util.Date.FirstDayOfMonth(date);
                 int productId = Indexes[indexId].ProductId;
-                IndexWithSuffixKey key = new IndexWithSuffixKey(indexId, suffix, productId, date);
+                IndexWithSuffixKey key = new IndexWithSuffixKey(indexId, suffix, productId, date, makeUnitConversion);
                 if (IndexWithSuffixPriceDetails.ContainsKey(key))
                 {
                     priceDetail = IndexWithSuffixPriceDetails[key];
