@@ -630,8 +630,8 @@ namespace Fast.Logic.Valuation
             /// <summary>
             /// A suffix is two letters for the averaging window (CM, PM, 2M, 3M, AG) followed by AD
             /// or TD. AD selects Average and TD selects TradeDays, which limits the average to
-            /// business days. Results are cached per index, suffix, product, month and conversion because each
-            /// one runs a database query.
+            /// business days. Results are cached per index, suffix, product, month and conversion
+            /// because each one runs a database query.
             /// </summary>
             private PriceDetail GetIndexWithSuffixPrice(int indexId, string suffix, DateOnly date, bool makeUnitConversion = true)
             {
