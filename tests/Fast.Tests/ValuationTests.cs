@@ -50,7 +50,7 @@ public class ValuationTests
             (10, 2, '2025-03-06', '2025-03-01', null, 3.30), (10, 2, '2025-03-07', '2025-03-01', null, 3.40), (10, 2, '2025-03-11', '2025-03-01', null, 3.50),
             (10, 2, '2025-03-12', '2025-03-01', null, 3.60), (10, 2, '2025-03-13', '2025-03-01', null, 9.99),
             (10, 1, '2025-03-03', '2025-03-01', null, 3.40), (10, 1, '2025-03-03', '2025-04-01', null, 3.40),
-            (10, 1, '2025-03-11', '2025-03-01', null, 3.55), (10, 1, '2025-03-11', '2025-04-01', null, 3.70), (10, 1, '2025-03-14', '2025-04-01', null, 9.99),
+            (10, 1, '2025-03-11', '2025-03-01', null, 3.55), (10, 1, '2025-03-11', '2025-04-01', null, 3.70), (10, 1, '2025-03-11', '2025-08-01', null, 3.90), (10, 1, '2025-03-14', '2025-04-01', null, 9.99),
             (11, 1, '2025-03-07', '2025-04-01', null, 3.70), (11, 1, '2025-03-08', '2025-04-01', null, 3.72), (11, 1, '2025-03-10', '2025-04-01', null, 3.74),
             (11, 1, '2025-03-11', '2025-04-01', null, 3.80), (12, 1, '2025-03-11', '2025-04-01', null, 3.65),
             (12, 3, '2025-03-01', '2025-03-01', '2025-02-28', 3.25), (12, 3, '2025-04-01', '2025-04-01', '2025-03-31', 9.99)
@@ -170,6 +170,11 @@ public class ValuationTests
         Assert.Equal(80000, fut.PnL, 6);
         var swp = Row(rows, "SWP1", new(2025, 3, 1));
         Assert.Equal((310000d, 0.30, 0.325), (swp.PositionAmount, Math.Round(swp.ContractPrice, 9), Math.Round(swp.MarketPrice, 9)));
+        // A suffix average is converted once, whether or not a converted one was read before.
+        var pricer = new Pricer(AsOf, [Range(new(2025, 3, 1), new(2025, 4, 30))], 2, 1);
+        await pricer.Load();
+        Assert.Equal(0.374, pricer.GetPostedOrForwardPrice(14, new(2025, 3, 5)).Price!.Value, 9);
+        Assert.Equal(0.374, pricer.GetPostedAvgPrice(14, [new(2025, 3, 5)]).Price!.Value, 9);
     }
 
     [Fact]
@@ -236,6 +241,10 @@ public class ValuationTests
         Assert.Equal(3.25, pricer.GetPostedOrForwardPrice(12, new(2025, 3, 20)).Price);
         Assert.Equal(3.65, pricer.GetPostedOrForwardPrice(12, new(2025, 4, 20)).Price);
         Assert.Equal(3.25, pricer.GetMostRecentPostedPrice(12, new(2025, 4, 20)).Price);
+        // Positions more than three months after the as-of date still get the as-of curve.
+        var august = new Pricer(AsOf, [Range(new(2025, 8, 1), new(2025, 8, 31))], 1, 1);
+        await august.Load();
+        Assert.Equal(3.90, august.GetForwardPrice(10, new(2025, 8, 15)).Price);
     }
 
     [Fact]
@@ -247,6 +256,10 @@ public class ValuationTests
         Assert.Equal((3.225, true), (Math.Round(posted.Price!.Value, 9), posted.IsPosted));
         var forward = pricer.GetPostedOrForwardPrice(13, new(2025, 4, 10));
         Assert.Equal((3.675, false), (Math.Round(forward.Price!.Value, 9), forward.IsPosted));
+        // Neither the forward fallback nor an average over days changes a day's posted price.
+        Assert.True(pricer.IsMissingPrice(pricer.GetPostedPrice(13, new(2025, 4, 10)).Price));
+        Assert.Equal(3.20, pricer.GetPostedAvgPrice(13, [new(2025, 3, 4), new(2025, 3, 5)]).Price!.Value, 9);
+        Assert.Equal(3.175, pricer.GetPostedOrForwardPrice(13, new(2025, 3, 4)).Price!.Value, 9);
         // April contract of index 11 from 03-01 to its expiration 03-27: 3.70 (Fri), 3.72 (Sat),
         // 3.74 (holiday), 3.80 (Tue); the trade-day average keeps Friday and Tuesday.
         Assert.Equal(3.74, pricer.GetPostedOrForwardPrice(14, new(2025, 3, 5)).Price!.Value, 9);

@@ -293,9 +293,10 @@ namespace Fast.Logic.Valuation
                 {
                     // Min throws on an empty list, so at least one position range is required.
                     DateOnly minPositionDate = positionDateRanges.Min(x => x.FromDate);
-                    // The window starts three months before the earliest position. A curve last
-                    // posted before that date is not loaded.
-                    minPositionDate = minPositionDate.AddMonths(-3);
+                    // The window starts three months before the earliest position, or before the
+                    // as-of date when that is earlier, so positions far ahead still get the curve
+                    // of the as-of date. A curve last posted before that date is not loaded.
+                    minPositionDate = (minPositionDate < asOfDate ? minPositionDate : asOfDate).AddMonths(-3);
 
                     int forwardTypeId = Convert.ToInt32(IndexType.Forward);
 
@@ -362,7 +363,9 @@ namespace Fast.Logic.Valuation
                         })
                         .AsNoTracking();
 
-                    IEnumerable<PriceItem> newItems = prices.Concat(pricesFinal).AsEnumerable();
+                    // Read once: enumerating the query twice on one context fails while the
+                    // join below holds its first reader open.
+                    IEnumerable<PriceItem> newItems = prices.Concat(pricesFinal).ToList();
 
                     // When one index and date carry prices for several contract months, only the
                     // earliest contract month is kept. This makes the (index, date) key unique.
@@ -627,8 +630,8 @@ namespace Fast.Logic.Valuation
             /// <summary>
             /// A suffix is two letters for the averaging window (CM, PM, 2M, 3M, AG) followed by AD
             /// or TD. AD selects Average and TD selects TradeDays, which limits the average to
-            /// business days. Results are cached per index, suffix, product and month because each
-            /// one runs a database query.
+            /// business days. Results are cached per index, suffix, product, month and conversion
+            /// because each one runs a database query.
             /// </summary>
             private PriceDetail GetIndexWithSuffixPrice(int indexId, string suffix, DateOnly date, bool makeUnitConversion = true)
             {
@@ -639,7 +642,7 @@ namespace Fast.Logic.Valuation
                 };
                 date = Util.Date.FirstDayOfMonth(date);
                 int productId = Indexes[indexId].ProductId;
-                IndexWithSuffixKey key = new IndexWithSuffixKey(indexId, suffix, productId, date);
+                IndexWithSuffixKey key = new IndexWithSuffixKey(indexId, suffix, productId, date, makeUnitConversion);
                 if (IndexWithSuffixPriceDetails.ContainsKey(key))
                 {
                     priceDetail = IndexWithSuffixPriceDetails[key];
@@ -1365,6 +1368,8 @@ namespace Fast.Logic.Valuation
                 if (IsMissingPrice(priceResult.Price))
                 {
                     PricerResult forwardResult = GetForwardPrice(indexId, date);
+                    // A new result, so a hybrid's cached posted result keeps its missing price.
+                    priceResult = new PricerResult { IsMonthly = priceResult.IsMonthly, PriceParts = priceResult.PriceParts, FirstIndexDetail = priceResult.FirstIndexDetail, SecondIndexDetail = priceResult.SecondIndexDetail };
                     if (indexId != Indexes[indexId].MappedIndexId
                         && (IsHybrid(indexId) || IsHybrid(Indexes[indexId].MappedIndexId)))
                     {
@@ -1525,9 +1530,10 @@ namespace Fast.Logic.Valuation
                 PricerResult pricerResult;
                 if (IsHybrid(indexId))
                 {
-                    // The hybrid equation is cached and keyed by the first date only, so averages
-                    // over different date sets that start on the same day share one result.
-                    pricerResult = GetHybridIndexPrice(indexId, dates.FirstOrDefault(), Fast.Models.Enums.ValPriceType.PostedOrForwardPrice, (int IndexId, string Suffix) =>
+                    // The hybrid equation is cached under its own price type and keyed by the first
+                    // date only, so averages over different date sets that start on the same day
+                    // share one result.
+                    pricerResult = GetHybridIndexPrice(indexId, dates.FirstOrDefault(), Fast.Models.Enums.ValPriceType.PostedAvgPrice, (int IndexId, string Suffix) =>
                     {
                         if (!Indexes.ContainsKey(IndexId))
                         {
