@@ -178,9 +178,8 @@ public class Cme
 
         var expirationProductIds = expirationProductsBySymbol.Values.ToList();
 
-        // The keys are (ProductId, ContractMonth, BenchmarkId). The dictionary is not updated
-        // after an Add, so two records with the same symbol and month would both be added as new
-        // expirations.
+        // The keys are (ProductId, ContractMonth, BenchmarkId); an added expiration joins them, so
+        // a symbol and month seen twice is added once.
         var existingExpirationItems = await db.ProductExpirations
                 .Where(q => expirationProductIds.Contains(q.ProductId))
                 .Select(q => new { q.ProductId, q.ContractMonth, q.BenchmarkId, q.ExpirationDate })
@@ -191,7 +190,7 @@ public class Cme
         var strategy = db.Database.CreateExecutionStrategy();
         // The transaction runs inside the execution strategy so that, where retries are
         // configured, the whole unit is retried together.
-        await strategy.Execute(async () =>
+        await strategy.ExecuteAsync(async () =>
         {
             var transaction = await db.Database.BeginTransactionAsync();
             try
@@ -227,6 +226,7 @@ public class Cme
                                     ExpirationDate = DateOnly.FromDateTime(record.MatDt.GetValueOrDefault().ToDateTime(TimeOnly.MinValue))
                                 };
                                 db.ProductExpirations.Add(productExpiration);
+                                existingExpirationItems[key] = productExpiration.ExpirationDate;
                             }
                         }
 

@@ -13,8 +13,9 @@ namespace Fast.Web.Logic;
 /// </summary>
 public class CmeDataMineApiClient
 {
-    private const string BaseListUrl = "https://datamine.new.cmegroup.com/api/list_entitlements_files";
-    private const string BaseDownloadUrl = "https://datamine.new.cmegroup.com/cme/api/v2/download";
+    // The start sets these from the settings DataMine:ListUrl and DataMine:DownloadUrl.
+    public static string BaseListUrl { get; set; } = "https://datamine.new.cmegroup.com/api/list_entitlements_files";
+    public static string BaseDownloadUrl { get; set; } = "https://datamine.new.cmegroup.com/cme/api/v2/download";
     private const string Username = "YOUR_DATAMINE_USERNAME";
     private const string Password = "YOUR_DATAMINE_PASSWORD";
 
