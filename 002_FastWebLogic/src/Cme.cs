@@ -178,8 +178,9 @@ public class Cme
 
         var expirationProductIds = expirationProductsBySymbol.Values.ToList();
 
-        // The keys are (ProductId, ContractMonth, BenchmarkId); an added expiration joins them, so
-        // a symbol and month seen twice is added once.
+        // The keys are (ProductId, ContractMonth, BenchmarkId). The dictionary is not updated
+        // after an Add, so two records with the same symbol and month would both be added as new
+        // expirations.
         var existingExpirationItems = await db.ProductExpirations
                 .Where(q => expirationProductIds.Contains(q.ProductId))
                 .Select(q => new { q.ProductId, q.ContractMonth, q.BenchmarkId, q.ExpirationDate })
@@ -226,7 +227,6 @@ public class Cme
                                     ExpirationDate = DateOnly.FromDateTime(record.MatDt.GetValueOrDefault().ToDateTime(TimeOnly.MinValue))
                                 };
                                 db.ProductExpirations.Add(productExpiration);
-                                existingExpirationItems[key] = productExpiration.ExpirationDate;
                             }
                         }
 
