@@ -1,6 +1,7 @@
 using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
+using Fast.Web.Logic;
 using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
@@ -18,6 +19,8 @@ public class Program
         ProgramShared.IsAuthenticationEnabled = config.GetValue<bool>("IsAuthenticationEnabled");
         ProgramShared.UseLocalFiles = config.GetValue("UseLocalFiles", true);
         ProgramShared.FileServiceSettings = config.GetSection("FileService");
+        CmeDataMineApiClient.BaseListUrl = config["DataMine:ListUrl"] ?? CmeDataMineApiClient.BaseListUrl;
+        CmeDataMineApiClient.BaseDownloadUrl = config["DataMine:DownloadUrl"] ?? CmeDataMineApiClient.BaseDownloadUrl;
         var cacheRefreshInterval = TimeSpan.FromSeconds(config.GetValue("CacheRefreshSeconds", 300));
         ProgramShared.AuthCache = new AuthCache(cacheRefreshInterval);
         new ScreenCache(cacheRefreshInterval);
