@@ -8,11 +8,12 @@
 using System.Globalization;
 using System.Text;
 
-var builder = WebApplication.CreateBuilder(args);
+// The content root is the build output, so an appsettings.json in the working folder is not read.
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 builder.WebHost.UseUrls(builder.Configuration["Urls"] ?? "http://127.0.0.1:5103");
 var app = builder.Build();
 var config = app.Configuration;
-string dataFolder = Path.GetFullPath(config["DataFolder"] ?? Path.Combine(app.Environment.ContentRootPath, "data"));
+string dataFolder = Path.GetFullPath(config["DataFolder"] ?? "data");
 string expected = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(
     $"{config["User"] ?? "YOUR_DATAMINE_USERNAME"}:{config["Password"] ?? "YOUR_DATAMINE_PASSWORD"}"));
 
