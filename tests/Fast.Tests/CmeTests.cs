@@ -1,5 +1,7 @@
 using Fast.Database.Models;
 using Fast.Web.Logic;
+using Hangfire;
+using Hangfire.Storage;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -77,6 +79,9 @@ public class CmeTests
         Assert.Equal(new[] { "11 1 12-24 2025-02-01 3.6  48", "11 1 12-24 2025-03-01 3.2  48", "12 1 12-24 2025-02-01 70.1  48", "13 1 12-24 2025-03-01 73.5  48" }, Prices());
         Assert.Equal(new[] { "1 1 2025-02 01-29", "1 1 2025-03 02-26", "3 2 2025-02 01-21", "3 3 2025-03 01-31" }, Expirations());
         Assert.True(File.Exists(Path.Combine(env.ContentRootPath, "CmePrices", "newest.csv")));
+        // The start registers the same call as a recurring job.
+        using var connection = fixture.Factory.Services.GetRequiredService<JobStorage>().GetConnection();
+        Assert.Equal(typeof(Cme), connection.GetRecurringJobs().Single(x => x.Id == "Cme.DownloadPrices").Job.Type);
     }
 
     [Fact]

@@ -2,6 +2,9 @@ using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
 using Fast.Web.Logic;
+using Hangfire;
+using Hangfire.Dashboard;
+using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
@@ -39,6 +42,8 @@ public class Program
         services.AddAuthorization();
         if (!ProgramShared.IsAuthenticationEnabled)
             services.AddSingleton<IPolicyEvaluator, DisableAuthenticationPolicyEvaluator>();
+        services.AddHangfire(hangfire => hangfire.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(ProgramShared.ConnectionString)));
+        services.AddHangfireServer();
 
         var app = builder.Build();
         app.UseRouting();
@@ -46,6 +51,14 @@ public class Program
         app.UseMiddleware<SerilogMiddleware>();
         app.UseAuthorization();
         app.MapControllers();
+        // With authentication off the dashboard is open, as every other endpoint is then.
+        app.UseHangfireDashboard("/hangfire", new DashboardOptions
+        {
+            Authorization = [],
+            AsyncAuthorization = ProgramShared.IsAuthenticationEnabled ? [new DelegateHangfireAuthorizationFilter(app.Services)] : []
+        });
+        // Hangfire builds Cme with the program's IWebHostEnvironment and awaits DownloadPrices.
+        app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<Cme>("Cme.DownloadPrices", x => x.DownloadPrices(), Cron.Daily());
         app.Run();
     }
 }
