@@ -191,7 +191,7 @@ public class Cme
         var strategy = db.Database.CreateExecutionStrategy();
         // The transaction runs inside the execution strategy so that, where retries are
         // configured, the whole unit is retried together.
-        await strategy.Execute(async () =>
+        await strategy.ExecuteAsync(async () =>
         {
             var transaction = await db.Database.BeginTransactionAsync();
             try
