@@ -1,6 +1,7 @@
 using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
+using Fast.Web.Logic;
 using Hangfire;
 using Hangfire.Dashboard;
 using Hangfire.PostgreSql;
@@ -21,6 +22,8 @@ public class Program
         ProgramShared.IsAuthenticationEnabled = config.GetValue<bool>("IsAuthenticationEnabled");
         ProgramShared.UseLocalFiles = config.GetValue("UseLocalFiles", true);
         ProgramShared.FileServiceSettings = config.GetSection("FileService");
+        CmeDataMineApiClient.BaseListUrl = config["DataMine:ListUrl"] ?? CmeDataMineApiClient.BaseListUrl;
+        CmeDataMineApiClient.BaseDownloadUrl = config["DataMine:DownloadUrl"] ?? CmeDataMineApiClient.BaseDownloadUrl;
         var cacheRefreshInterval = TimeSpan.FromSeconds(config.GetValue("CacheRefreshSeconds", 300));
         ProgramShared.AuthCache = new AuthCache(cacheRefreshInterval);
         new ScreenCache(cacheRefreshInterval);
@@ -54,6 +57,8 @@ public class Program
             Authorization = [],
             AsyncAuthorization = ProgramShared.IsAuthenticationEnabled ? [new DelegateHangfireAuthorizationFilter(app.Services)] : []
         });
+        // Hangfire builds Cme with the program's IWebHostEnvironment and awaits DownloadPrices.
+        app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<Cme>("Cme.DownloadPrices", x => x.DownloadPrices(), Cron.Daily());
         app.Run();
     }
 }
