@@ -20,10 +20,15 @@ dotnet stubs/graph/bin/Debug/net10.0/Graph.dll --Root "$graph_root" --urls "http
 pids+=($!)
 export FileService__SharePoint__GraphBaseUrl="http://127.0.0.1:$graph_port/v1.0"
 export FileService__SharePoint__TokenUrl="http://127.0.0.1:$graph_port/{0}/oauth2/v2.0/token"
-# The DataMine stand-in on 127.0.0.1:5103, serving the files the tests write to tests/results/datamine.
-dotnet stubs/datamine/bin/Debug/net10.0/DataMine.dll --DataFolder "$PWD/tests/results/datamine" >tests/results/datamine.log 2>&1 &
+# The DataMine stand-in on 127.0.0.1:5103 (or the next free port), serving the files the tests
+# write to tests/results/datamine.
+datamine_port=$(( graph_port >= 5103 ? graph_port + 1 : 5103 ))
+while (exec 3<>/dev/tcp/127.0.0.1/$datamine_port) 2>/dev/null; do datamine_port=$((datamine_port + 1)); done
+dotnet stubs/datamine/bin/Debug/net10.0/DataMine.dll --DataFolder "$PWD/tests/results/datamine" --urls "http://127.0.0.1:$datamine_port" >tests/results/datamine.log 2>&1 &
 pids+=($!)
-for port in $graph_port 5103; do
+export DataMine__ListUrl="http://127.0.0.1:$datamine_port/api/list_entitlements_files"
+export DataMine__DownloadUrl="http://127.0.0.1:$datamine_port/cme/api/v2/download"
+for port in $graph_port $datamine_port; do
   for i in $(seq 1 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 done
 dotnet test tests/Fast.Tests/Fast.Tests.csproj --no-build -nologo --logger "trx;LogFileName=results.trx" --results-directory tests/results 2>&1 | tee tests/results.log
