@@ -4,7 +4,6 @@ using Fast.Database.Models;
 using Flee.PublicTypes;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
-using Util;
 
 namespace Fast.Logic
 {
@@ -258,7 +257,7 @@ namespace Fast.Logic
 
                 if (!string.IsNullOrWhiteSpace(formulaWithNames))
                 {
-                    Match match = BrakcetPatternMatcher().Match(formulaWithNames);
+                    Match match = BrakcetPatternMatcher().Match(subFormula);
                     while (match.Success)
                     {
                         if (hybridVariableTags.Contains(match.Value))
@@ -412,10 +411,10 @@ namespace Fast.Logic
 
                         if (mi.IndexTypeId == 2)
                         {
-                            string newMiText = string.IsNullOrWhiteSpace(postfix) ? "()" : $"(){bulletSymbol}{postfix}";
+                            string newMiText = string.IsNullOrWhiteSpace(postfix) ? $"({mi.HybridIndexDefinition})" : $"({mi.HybridIndexDefinition}){bulletSymbol}{postfix}";
 
                             formulaWithNames = formulaWithNames.Replace(formulateText, newMiText);
-                            ReplaceHybridsWithNormalIndexes(formulaWithNames);
+                            formulaWithNames = ReplaceHybridsWithNormalIndexes(formulaWithNames);
                         }
                     }
                     else
