@@ -14,10 +14,16 @@ while (exec 3<>/dev/tcp/127.0.0.1/$graph_port) 2>/dev/null; do graph_port=$((gra
 graph_root=$(mktemp -d)
 dotnet stubs/graph/bin/Debug/net10.0/Graph.dll --Root "$graph_root" --urls "http://127.0.0.1:$graph_port" >"$graph_root.log" 2>&1 &
 graph_pid=$!
-trap 'kill $graph_pid 2>/dev/null; rm -rf "$graph_root" "$graph_root.log"' EXIT
 for i in $(seq 1 100); do (exec 3<>/dev/tcp/127.0.0.1/$graph_port) 2>/dev/null && break; sleep 0.1; done
 export FileService__SharePoint__GraphBaseUrl="http://127.0.0.1:$graph_port/v1.0"
 export FileService__SharePoint__TokenUrl="http://127.0.0.1:$graph_port/{0}/oauth2/v2.0/token"
+# The DataMine stand-in on 127.0.0.1:5103, serving the files the tests write to tests/results/datamine.
+dotnet build stubs/datamine/DataMine.csproj -nologo -v q || exit 1
+mkdir -p tests/results/datamine
+dotnet stubs/datamine/bin/Debug/net10.0/DataMine.dll --DataFolder "$PWD/tests/results/datamine" >tests/results/datamine.log 2>&1 &
+datamine=$!
+trap 'kill $graph_pid $datamine 2>/dev/null; rm -rf "$graph_root" "$graph_root.log"' EXIT
+for i in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/5103) 2>/dev/null && break; sleep 0.2; done
 dotnet test tests/Fast.Tests/Fast.Tests.csproj --no-build -nologo --logger "trx;LogFileName=results.trx" --results-directory tests/results 2>&1 | tee tests/results.log
 status=${PIPESTATUS[0]}
 kill $gotenberg
