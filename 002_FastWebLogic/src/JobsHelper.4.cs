@@ -1,7 +1,7 @@
 using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
-using Fast.Web.Controllers;
+using Fast.Shared.Logic.FileService;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
@@ -15,7 +15,7 @@ namespace Fast.Web.Logic;
 
 public partial class JobsHelper
 {
-    private async Task UpdateSalesTaxExemptionCertificatesAsync()
+    public async Task UpdateSalesTaxExemptionCertificatesAsync()
     {
         await using MyDbContext context  = ProgramShared.CreateContext(false);
         string                  filename = "SalesTaxExemptionCertificates";
@@ -40,6 +40,47 @@ public partial class JobsHelper
         await CreateCatalogAsync(filename, rows);
     }
 
+    /// <summary>
+    /// Writes the rows to a new workbook, one row each with the file name column last, adds the
+    /// links, table, frozen header and column widths, and saves it as "&lt;folder&gt;.xlsx" unsharded
+    /// at the root of that document folder, where the relative links resolve.
+    /// </summary>
+    private async Task CreateCatalogAsync<T>(string documentFolderName, List<T> rows)
+    {
+        using var stream = new MemoryStream();
+        using (var doc = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook))
+        {
+            OpenXmlHelper.InitializeUniversalStylesheet(doc);
+            OpenXmlHelper.AddEmptySheet(doc, documentFolderName);
+            OpenXmlHelper.FillSheet(doc, documentFolderName, rows);
+            await UpdateInvoiceUrlsAsync(doc, documentFolderName, documentFolderName);
+            OpenXmlHelper.SaveAllChanges(doc);
+        }
+        await fileService.WriteAllBytesAsync(documentFolderName, documentFolderName + ".xlsx", stream.ToArray(), useSharding: false);
+    }
+
+    /// <summary>
+    /// The web URL of each file in the document folder and its shard folders, by file name; the
+    /// first one listed wins where a name repeats.
+    /// </summary>
+    private async Task<Dictionary<string, string>?> GetCatalogFileUrlsAsync(string documentFolderName)
+    {
+        var urls = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var file in await fileService.GetFilesWithInfoAsync(documentFolderName, recursive: true))
+            if (!string.IsNullOrEmpty(file.WebUrl))
+                urls.TryAdd(file.Name, file.WebUrl);
+        return urls;
+    }
+
+    private static WorksheetPart? GetWorksheetPartByName(SpreadsheetDocument doc, string sheetName)
+    {
+        var sheet = doc.WorkbookPart?.Workbook.Descendants<Sheet>().FirstOrDefault(s => s.Name == sheetName);
+        return sheet?.Id?.Value is string id ? (WorksheetPart)doc.WorkbookPart!.GetPartById(id) : null;
+    }
+
+    private static string GetCellValue(Cell? cell, WorkbookPart? workbookPart) =>
+        cell is null || workbookPart is null ? "" : OpenXmlHelper.GetCellValue(cell, workbookPart) ?? "";
+
     private async Task UpdateInvoiceUrlsAsync(SpreadsheetDocument doc, string sheetName, string documentFolderName)
     {
         var sheet = GetWorksheetPartByName(doc, sheetName);
@@ -59,7 +100,7 @@ public partial class JobsHelper
         // The last row is the row's RowIndex when set; otherwise it is taken from the highest row
         // in that row's cell references.
         var rowAmt = sheetData.Elements<Row>().Max(r => r.RowIndex?.Value is not null
-                                                       ? (int)r.RowIndex.Value.Value
+                                                       ? (int)r.RowIndex.Value
                                                        : (int)(r.Elements<Cell>().Max(c => c.CellReference?.Value is not null
                                                                                                ? OpenXmlHelper.GetRowAndColumn(c.CellReference).row
                                                                                                : 0u)));

@@ -1,6 +1,7 @@
-using Fast.Database.Discover;
 using Fast.Database.Models;
 using Fast.Shared;
+using Fast.Shared.Logic.FileService;
+using Microsoft.AspNetCore.Hosting;
 using Serilog;
 using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
@@ -10,6 +11,27 @@ namespace Fast.Web.Logic
 {
     public partial class JobsHelper
     {
+        public const string InvoicesGas = "InvoicesGas";
+        public const string InvoicesCrude = "InvoicesCrude";
+
+        private readonly IFileService fileService;
+        /// <summary>Each catalog's document folder and the local folder the file service keeps it in.</summary>
+        private readonly Dictionary<string, string> documentFolderNamesAndPaths;
+
+        /// <summary>
+        /// Hangfire builds it with the program's IWebHostEnvironment. The document folders are
+        /// mapped to the folders the file service stores them in: a "FileService:LocalFolderMappings"
+        /// setting, else the folder of that name under the content root.
+        /// </summary>
+        public JobsHelper(IWebHostEnvironment env)
+        {
+            var config = new FileServiceConfig(env.ContentRootPath);
+            foreach (var folder in new[] { "DealTickets", InvoicesGas, InvoicesCrude, "PaymentInstructions", "PipelineRates", "PipelineDiscounts", "SalesTaxExemptionCertificates" })
+                config.LocalFolderMappings.TryAdd(folder, Path.Combine(env.ContentRootPath, folder));
+            documentFolderNamesAndPaths = config.LocalFolderMappings;
+            fileService = new FileService(config);
+        }
+
         public async Task CreateDealTicketsCatalog()
         {
             // The context is not disposed here; each job creates its own.

@@ -59,6 +59,15 @@ public class Program
         });
         // Hangfire builds Cme with the program's IWebHostEnvironment and awaits DownloadPrices.
         app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<Cme>("Cme.DownloadPrices", x => x.DownloadPrices(), Cron.Daily());
+        // The document catalogs, daily; Hangfire builds JobsHelper with the program's IWebHostEnvironment.
+        var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CreateDealTicketsCatalog", x => x.CreateDealTicketsCatalog(), Cron.Daily());
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CreateGasInvoicesCatalog", x => x.CreateGasInvoicesCatalog(), Cron.Daily());
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CreateCrudeInvoicesCatalog", x => x.CreateCrudeInvoicesCatalog(), Cron.Daily());
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CatalogPaymentInstruction", x => x.CatalogPaymentInstruction(), Cron.Daily());
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.UpdatePipelineRates", x => x.UpdatePipelineRates(), Cron.Daily());
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.UpdatePipelineDiscounts", x => x.UpdatePipelineDiscounts(), Cron.Daily());
+        recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.UpdateSalesTaxExemptionCertificatesAsync", x => x.UpdateSalesTaxExemptionCertificatesAsync(), Cron.Daily());
         app.Run();
     }
 }
