@@ -106,4 +106,91 @@ public class CatalogJobTests : IDisposable
             Assert.EndsWith("/DealTickets/12000-12999/" + Uri.EscapeDataString("Confirm - GAS12345.docx"), link);
         Assert.Equal("GAS12345|45659|Acme|Us|Gas||b.docx|Missing - GAS12345.docx", rows[1]);
     }
+
+    [Theory, InlineData("JobsHelper.CreateGasInvoicesCatalog", "InvoicesGas"), InlineData("JobsHelper.CreateCrudeInvoicesCatalog", "InvoicesCrude")]
+    public async Task Invoices_EveryInvoiceRow_LinkedWhereStored(string jobId, string folder)
+    {
+        using (var db = fixture.Db())
+        {
+            Counterparty cp = new() { Name = "Acme" }, us = new() { Name = "Us" };
+            var month = new DateOnly(2025, 2, 1);
+            if (folder == "InvoicesGas")
+                db.InvoiceGas.AddRange(new InvoiceGa { InvoiceNum = "G1", Month = month, Counterparty = cp, InternalEntity = us, FileNameOriginal = "g1.pdf", FileNameOnDisk = "ab000000-0000-4000-8000-000000000001.pdf" },
+                    new InvoiceGa { InvoiceNum = "G2", Month = month, Counterparty = cp, InternalEntity = us });
+            else
+                db.InvoiceCrudes.AddRange(new InvoiceCrude { InvoiceNum = "G1", Month = month, Counterparty = cp, InternalEntity = us, FileNameOriginal = "g1.pdf", FileNameOnDisk = "ab000000-0000-4000-8000-000000000001.pdf" },
+                    new InvoiceCrude { InvoiceNum = "G2", Month = month, Counterparty = cp, InternalEntity = us });
+            db.SaveChanges();
+        }
+        await Store(folder, "ab000000-0000-4000-8000-000000000001.pdf");
+
+        await Run(jobId);
+
+        Assert.Equal(["G1|45689|Acme|Us|g1.pdf|ab000000-0000-4000-8000-000000000001.pdf -> ab/ab000000-0000-4000-8000-000000000001.pdf", "G2|45689|Acme|Us||"],
+            (await Catalog(folder)).Order());
+    }
+
+    [Fact]
+    public async Task PaymentInstructions_OneRowPerDocument_EvenWithoutItsInstruction()
+    {
+        using (var db = fixture.Db())
+        {
+            var pi = new PaymentInstruction { Counterparty = new Counterparty { Name = "Acme" }, AccountHolder = "Holder", EffectiveDate = new DateOnly(2025, 1, 2), BankName = "Bank",
+                BankCity = "Houston", BankState = new State { Name = "Texas" }, BankWireNum = "W1", BankAchNum = "A1", AccountNum = "N1", SwiftCode = "S1", FurtherCreditTo = "F", FurtherCreditAccountNum = "FN" };
+            db.PaymentInstructions.Add(pi);
+            db.SaveChanges();
+            db.PaymentInstructionDocs.AddRange(new PaymentInstructionDoc { PaymentInstructionId = pi.Id, FileNameOriginal = "wire.pdf", FileNameOnDisk = "wire.pdf" },
+                new PaymentInstructionDoc { PaymentInstructionId = 999, FileNameOriginal = "old.pdf", FileNameOnDisk = "old.pdf" });
+            db.SaveChanges();
+        }
+        await Store("PaymentInstructions", "wire.pdf");
+
+        await Run("JobsHelper.CatalogPaymentInstruction");
+
+        Assert.Equal(["||||||||||||old.pdf|old.pdf", "Acme|Holder|45659|Bank|Houston|Texas|W1|A1|N1|S1|F|FN|wire.pdf|wire.pdf -> wire.pdf"], (await Catalog("PaymentInstructions")).Order());
+    }
+
+    [Fact]
+    public async Task PipelineRatesAndDiscounts_OneRowPerDocument_EvenWithoutItsRate()
+    {
+        using (var db = fixture.Db())
+        {
+            var schedule = new RateSchedule { Name = "FT", Pipeline = new Pipeline { Name = "Pipe" }, ContractTypeNavigation = new ContractType { Name = "Firm" } };
+            var type = new PipelineTariffType { Name = "Commodity" };
+            var tariff = new PipelineTariff { RateSchedule = schedule, TariffType = type, EffectiveDate = new DateOnly(2025, 1, 2), TariffRate = 0.25, ApplicationRule = new ApplicationRule { Name = "Rule" } };
+            var discount = new PipelineRateDiscounted { RateSchedule = schedule, TariffType = type, EffectiveDate = new DateOnly(2025, 1, 2), EndDate = new DateOnly(2025, 1, 3), Rate = 0.5 };
+            db.AddRange(tariff, discount);
+            db.SaveChanges();
+            db.AddRange(new PipeRateDoc { PipelineTariffId = tariff.Id, FileNameOriginal = "r.pdf", FileNameOnDisk = "rate.pdf" }, new PipeRateDoc { PipelineTariffId = 999, FileNameOriginal = "x.pdf", FileNameOnDisk = "x.pdf" },
+                new PipeDiscountDoc { PipelineRateDiscountedId = discount.Id, FileNameOriginal = "d.pdf", FileNameOnDisk = "disc.pdf" }, new PipeDiscountDoc { PipelineRateDiscountedId = 999, FileNameOriginal = "y.pdf", FileNameOnDisk = "y.pdf" });
+            db.SaveChanges();
+        }
+        await Store("PipelineRates", "rate.pdf");
+        await Store("PipelineDiscounts", "disc.pdf");
+
+        await Run("JobsHelper.UpdatePipelineRates");
+        await Run("JobsHelper.UpdatePipelineDiscounts");
+
+        Assert.Equal(["|||||||x.pdf|x.pdf", "FT|Pipe|Firm|Commodity|45659|0.25|Rule|r.pdf|rate.pdf -> rate.pdf"], (await Catalog("PipelineRates")).Order());
+        Assert.Equal(["|||||||y.pdf|y.pdf", "FT|Pipe|Firm|Commodity|45659|45660|0.5|d.pdf|disc.pdf -> disc.pdf"], (await Catalog("PipelineDiscounts")).Order());
+    }
+
+    [Fact]
+    public async Task SalesTaxExemptionCertificates_OneRowPerDocument_EvenWithoutItsExemption()
+    {
+        using (var db = fixture.Db())
+        {
+            var exemption = new SalesTaxExemption { Company = new Counterparty { Name = "Acme" }, State = new State { Name = "Texas" }, EffectiveDate = new DateOnly(2025, 1, 2) };
+            db.Add(exemption);
+            db.SaveChanges();
+            db.AddRange(new SalesTaxExemptionDoc { SalesTaxExemptionId = exemption.Id, FileNameOriginal = "c.pdf", FileNameOnDisk = "cert.pdf" },
+                new SalesTaxExemptionDoc { SalesTaxExemptionId = 999, FileNameOriginal = "o.pdf", FileNameOnDisk = "orphan.pdf" });
+            db.SaveChanges();
+        }
+        await Store("SalesTaxExemptionCertificates", "orphan.pdf");
+
+        await Run("JobsHelper.UpdateSalesTaxExemptionCertificatesAsync");
+
+        Assert.Equal(["||||o.pdf|orphan.pdf -> orphan.pdf", "Acme|Texas|45659||c.pdf|cert.pdf"], (await Catalog("SalesTaxExemptionCertificates")).Order());
+    }
 }
