@@ -6,6 +6,7 @@ using Fast.Shared;
 using Fast.Shared.Logic.FileService;
 using Hangfire;
 using Hangfire.Storage;
+using Product = Fast.Database.Models.Product;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
