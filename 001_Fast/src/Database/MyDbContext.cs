@@ -1,4 +1,6 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
+using Fast.Logic.Valuation;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
 
@@ -23,6 +25,7 @@ public partial class MyDbContext : DbContext
     public virtual DbSet<Counterparty> Counterparties { get; set; }
     public virtual DbSet<CounterpartyProduct> CounterpartyProducts { get; set; }
     public virtual DbSet<CrudeActual> CrudeActuals { get; set; }
+    public virtual DbSet<CrudeNomination> CrudeNominations { get; set; }
     public virtual DbSet<DealConfirmation> DealConfirmations { get; set; }
     public virtual DbSet<DealPurposeType> DealPurposeTypes { get; set; }
     public virtual DbSet<DealStatus> DealStatuses { get; set; }
@@ -43,6 +46,7 @@ public partial class MyDbContext : DbContext
     public virtual DbSet<MeterPtrExcluded> MeterPtrExcludeds { get; set; }
     public virtual DbSet<MeterPtr> MeterPtrs { get; set; }
     public virtual DbSet<PaymentInstructionDoc> PaymentInstructionDocs { get; set; }
+    public virtual DbSet<PathValuationResult> PathValuationResultsCrude { get; set; }
     public virtual DbSet<PaymentInstruction> PaymentInstructions { get; set; }
     public virtual DbSet<PhysicalDealType> PhysicalDealTypes { get; set; }
     public virtual DbSet<PipeDiscountDoc> PipeDiscountDocs { get; set; }
@@ -86,7 +90,23 @@ public partial class MyDbContext : DbContext
         modelBuilder.HasPostgresExtension("citext");
         modelBuilder.Entity<VwValDeal>().ToView("vw_val_deal");
         modelBuilder.Entity<VwValDealVolume>().ToView("vw_val_deal_volume");
+        // Crude path rows, read only through FromSql (Queries.Valuation.Paths): no table, and only
+        // the columns the path functions return, in snake case; the rest is worked out in code.
+        var path = modelBuilder.Entity<PathValuationResult>().HasNoKey().ToView(null);
+        foreach (var property in typeof(PathValuationResult).GetProperties())
+        {
+            if (!pathColumns.Contains(property.Name))
+                path.Ignore(property.Name);
+            else
+                path.Property(property.Name).HasColumnName(Regex.Replace(property.Name, "(?<=[a-z0-9])(?=[A-Z])", "_").ToLowerInvariant());
+        }
     }
+
+    static readonly string[] pathColumns = ["Day", "SupplyNomId", "MarketNomId", "LastTransferDealId", "NonJurisdictional",
+        "IsAgency", "IsNetback", "HasTransfers", "TneMeterId", "ReceiptPortfolioId",
+        .. new[] { "Receipt", "Delivery" }.SelectMany(side => new[] { "DealId", "Deal", "ProductId", "InternalEntityId", "InternalEntity",
+            "CounterpartyId", "Counterparty", "CounterpartyShort", "DealPurpose", "TransferDealId", "PipeId", "Pipe", "PointId", "Point",
+            "MeterId", "Meter", "PipeContractId", "PipeContract", "NomVol" }.Select(x => side + x))];
 
     /// <summary>
     /// Creates the model's tables on a database that has none, then runs the SQL files of the Sql

@@ -883,8 +883,8 @@ namespace Fast.Logic.Valuation
         /// <summary>
         /// Rows are grouped by calendar month and by every receipt and delivery id. The earliest
         /// row stands for the group, and its Day is moved to the first of the month. Nom volumes
-        /// are summed, so two rows of 500 become one row of 1000. Other fields, including nom ids,
-        /// come from that one row only.
+        /// are summed, so two rows of 500 become one row of 1000, and so are each transport leg's
+        /// volume and amounts. Other fields, including nom ids, come from that one row only.
         /// </summary>
         private static List<PathValuationResult> GroupByMonth(IEnumerable<PathValuationResult> items)
         {
@@ -920,6 +920,12 @@ namespace Fast.Logic.Valuation
                 item.Day = Util.Date.FirstDayOfMonth(item.Day);
                 item.ReceiptNomVol = x.Sum(x => x.ReceiptNomVol);
                 item.DeliveryNomVol = x.Sum(x => x.DeliveryNomVol);
+                for (int i = 0; i < item.ReceiptTransports.Count; i++)
+                {
+                    var legs = x.Select(q => q.ReceiptTransports.ElementAtOrDefault(i)).OfType<TransportItem>().ToList();
+                    (decimal nomVol, decimal pipeAmount, decimal fuelAmount) = (legs.Sum(q => q.NomVol), legs.Sum(q => q.PipeAmount), legs.Sum(q => q.FuelAmount));
+                    (item.ReceiptTransports[i].NomVol, item.ReceiptTransports[i].PipeAmount, item.ReceiptTransports[i].FuelAmount) = (nomVol, pipeAmount, fuelAmount);
+                }
 
                 newItems.Add(item);
             }
