@@ -923,8 +923,8 @@ namespace Fast.Logic.Valuation
                 for (int i = 0; i < item.ReceiptTransports.Count; i++)
                 {
                     var legs = x.Select(q => q.ReceiptTransports.ElementAtOrDefault(i)).OfType<TransportItem>().ToList();
-                    (decimal nomVol, decimal pipeAmount, decimal fuelAmount) = (legs.Sum(q => q.NomVol), legs.Sum(q => q.PipeAmount), legs.Sum(q => q.FuelAmount));
-                    (item.ReceiptTransports[i].NomVol, item.ReceiptTransports[i].PipeAmount, item.ReceiptTransports[i].FuelAmount) = (nomVol, pipeAmount, fuelAmount);
+                    var leg = item.ReceiptTransports[i];
+                    (leg.NomVol, leg.PipeAmount, leg.FuelAmount) = (legs.Sum(q => q.NomVol), legs.Sum(q => q.PipeAmount), legs.Sum(q => q.FuelAmount));
                 }
 
                 newItems.Add(item);
