@@ -58,9 +58,9 @@ public class Program
             AsyncAuthorization = ProgramShared.IsAuthenticationEnabled ? [new DelegateHangfireAuthorizationFilter(app.Services)] : []
         });
         // Hangfire builds Cme with the program's IWebHostEnvironment and awaits DownloadPrices.
-        app.Services.GetRequiredService<IRecurringJobManager>().AddOrUpdate<Cme>("Cme.DownloadPrices", x => x.DownloadPrices(), Cron.Daily());
-        // The document catalogs, daily; Hangfire builds JobsHelper with the program's IWebHostEnvironment.
         var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+        recurringJobs.AddOrUpdate<Cme>("Cme.DownloadPrices", x => x.DownloadPrices(), Cron.Daily());
+        // The document catalogs, daily; Hangfire builds JobsHelper with the program's IWebHostEnvironment.
         recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CreateDealTicketsCatalog", x => x.CreateDealTicketsCatalog(), Cron.Daily());
         recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CreateGasInvoicesCatalog", x => x.CreateGasInvoicesCatalog(), Cron.Daily());
         recurringJobs.AddOrUpdate<JobsHelper>("JobsHelper.CreateCrudeInvoicesCatalog", x => x.CreateCrudeInvoicesCatalog(), Cron.Daily());
