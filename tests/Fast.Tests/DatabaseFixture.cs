@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
+using System.Reflection;
 using Fast.Database.Models;
+using Fast.Logic;
 using Fast.Shared;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -63,6 +65,9 @@ public class DatabaseFixture : IDisposable
         using var reader = new StreamReader(typeof(MyDbContext).Assembly.GetManifestResourceStream(
             typeof(MyDbContext).Assembly.GetManifestResourceNames().Single(x => x.EndsWith("900_seed.sql")))!);
         db.Database.ExecuteSqlRaw(reader.ReadToEnd());
+        // The screen and lockout caches load afresh on next use, as on a first call (concurrent callers wait for it).
+        foreach (var cache in new[] { typeof(ScreenCache), typeof(LockoutCache) })
+            cache.GetField("LastCacheRefresh", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
     }
 
     public void Dispose()

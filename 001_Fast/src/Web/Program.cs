@@ -62,9 +62,10 @@ public class Program
     private static void AddAuthentication(IServiceCollection services, IConfiguration azureAd, LockoutCache lockoutCache)
     {
         var authority = azureAd["Authority"];
+        var isEnabled = ProgramShared.IsAuthenticationEnabled;
         var builder = services.AddAuthentication(o =>
         {
-            if (!ProgramShared.IsAuthenticationEnabled)
+            if (!isEnabled)
                 return;
             o.DefaultScheme = "CookiesOrBearer";
             o.DefaultChallengeScheme = OpenIdConnectDefaults.AuthenticationScheme;
