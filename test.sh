@@ -7,7 +7,7 @@ dotnet build tests/Fast.Tests/Fast.Tests.csproj -nologo -v q || exit 1
 dotnet build stubs/signin/SignIn.csproj -nologo -v q >/dev/null || exit 1
 signin=http://127.0.0.1:5104/.well-known/openid-configuration
 if ! curl -sf $signin >/dev/null; then
-  (cd stubs/signin && exec dotnet bin/Debug/net10.0/SignIn.dll) >/dev/null 2>&1 &
+  (cd stubs/signin && exec dotnet bin/Debug/net10.0/SignIn.dll --urls http://127.0.0.1:5104) >/dev/null 2>&1 &
   trap "kill $!" EXIT
   for i in $(seq 1 40); do curl -sf $signin >/dev/null && break; sleep 0.5; done
 fi

@@ -46,7 +46,7 @@ public class AuthControllerTests
         }
         var response = await client.GetAsync("api/Auth/Logout");
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        Assert.Equal("https://login.microsoftonline.com/tenant-1/oauth2/v2.0/logout?post_logout_redirect_uri=%2F", response.Headers.Location!.OriginalString);
+        Assert.Equal(DatabaseFixture.Settings("AzureAd:Instance") + "tenant-1/oauth2/v2.0/logout?post_logout_redirect_uri=%2F", response.Headers.Location!.OriginalString);
         Assert.Contains(response.Headers.GetValues("Set-Cookie"), x => x.StartsWith("FastAppBffCookie="));
     }
 }

@@ -12,6 +12,8 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore; // Added for AsNoTracking() and ToList()
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Fast.Shared.Controllers
 {
@@ -103,7 +105,9 @@ namespace Fast.Shared.Controllers
       // "AzureAd-TenantId" wins over "Graph-TenantID"; if neither exists the tenant segment is
       // empty and the URL holds a double slash.
       string tenantId = GetAppSettingByName("AzureAd-TenantId") ?? GetAppSettingByName("Graph-TenantID") ?? "";
-      string loginProviderLogoutUrl = $"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/logout";
+      // The sign-in hosts come from the settings ("AzureAd:Instance", "AzureAd:MsaLogoutUrl") when set there.
+      var azureAd = HttpContext.RequestServices.GetRequiredService<IConfiguration>().GetSection("AzureAd");
+      string loginProviderLogoutUrl = $"{azureAd["Instance"] ?? "https://login.microsoftonline.com/"}{tenantId}/oauth2/v2.0/logout";
       string logoutUrl = loginProviderLogoutUrl
           + "?post_logout_redirect_uri=" + System.Uri.EscapeDataString(postLogoutRedirectUri);
 
@@ -119,7 +123,7 @@ namespace Fast.Shared.Controllers
       {
         // The tenant logout URL is escaped and nested as the "ru" parameter, so it runs once the
         // first logout redirect completes.
-        string msaLogoutUrl = $"https://login.live.com/logout.srf?id=12&ru="
+        string msaLogoutUrl = $"{azureAd["MsaLogoutUrl"] ?? "https://login.live.com/logout.srf"}?id=12&ru="
           + System.Uri.EscapeDataString(logoutUrl);
 
         return this.Redirect(msaLogoutUrl);
@@ -137,13 +141,14 @@ namespace Fast.Shared.Controllers
 
     private void DeleteCookies()
     {
-      // The domain must match the one the cookies were issued with, or the browser keeps them.
+      // The domain must match the one the cookies were issued with, or the browser keeps them; they are
+      // Secure only over https (as issued), since a browser ignores a Secure deletion from a plain http page.
       var rootDomain = ProgramShared.GetRootDomain(HttpContext.Request.Host);
 
       var cookieOptions = new CookieOptions
       {
         HttpOnly = true,
-        Secure = true,
+        Secure = Request.IsHttps,
         SameSite = SameSiteMode.Lax,
         Domain = rootDomain
       };
