@@ -16,12 +16,11 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Fast.Tests;
 
 /// <summary>
-/// Endpoints for these tests only: a [Permission] action, a shared-secret action, and the Hangfire
-/// dashboard check run on the request.
+/// Endpoints for these tests only: a [Permission] action and a shared-secret action.
 /// </summary>
 [ApiController]
 [Route("api/[controller]/[action]")]
-public class AuthTestController(IServiceProvider services) : ControllerBase
+public class AuthTestController : ControllerBase
 {
     [Permission("Deals", PermissionType.View)]
     public int ViewDeals() => Util.GetAppUserId(User);
@@ -29,8 +28,6 @@ public class AuthTestController(IServiceProvider services) : ControllerBase
     [Authorize(AuthenticationSchemes = "SharedSecret")]
     public string Secret() => User.Identity!.Name!;
 
-    [AllowAnonymous]
-    public Task<bool> Dashboard() => new DelegateHangfireAuthorizationFilter(services).AuthorizeAsync(null!);
 }
 
 /// <summary>
@@ -214,15 +211,15 @@ public class AuthEnabledTests : IDisposable
     }
 
     [Fact]
-    public async Task HangfireDashboardCheck_AdmitsACookieOrBearerUser_AndRefusesAnAnonymousOne()
+    public async Task HangfireDashboard_AdmitsACookieOrBearerUser_AndRefusesAnAnonymousOne()
     {
         AddUser("alice@example.com");
         await SignIn(client, "alice@example.com");
-        Assert.Equal("true", await client.GetStringAsync("api/AuthTest/Dashboard"));
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("hangfire")).StatusCode);
 
         var bearer = NewClient();
         bearer.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await AccessToken("alice@example.com"));
-        Assert.Equal("true", await bearer.GetStringAsync("api/AuthTest/Dashboard"));
-        Assert.Equal("false", await NewClient().GetStringAsync("api/AuthTest/Dashboard"));
+        Assert.Equal(HttpStatusCode.OK, (await bearer.GetAsync("hangfire")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await NewClient().GetAsync("hangfire")).StatusCode);
     }
 }

@@ -2,6 +2,9 @@ using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
 using System.Security.Claims;
+using Hangfire;
+using Hangfire.Dashboard;
+using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
@@ -38,12 +41,16 @@ public class Program
         services.AddDbContext<MyDbContext>(ProgramShared.ConfigureContext);
         services.AddHttpContextAccessor();
         services.AddScoped<UserSynchronizationService>();
-        AddAuthentication(services, config.GetSection("AzureAd"), lockoutCache);
+        services.AddAuthentication();
+        if (ProgramShared.IsAuthenticationEnabled)
+            AddAuthentication(services, config.GetSection("AzureAd"), lockoutCache);
         services.AddAuthorization();
         services.AddSingleton<IAuthorizationPolicyProvider, AuthorizationPolicyProvider>();
         services.AddScoped<IAuthorizationHandler, PermissionHandler>();
         if (!ProgramShared.IsAuthenticationEnabled)
             services.AddSingleton<IPolicyEvaluator, DisableAuthenticationPolicyEvaluator>();
+        services.AddHangfire(hangfire => hangfire.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(ProgramShared.ConnectionString)));
+        services.AddHangfireServer();
 
         var app = builder.Build();
         app.UseRouting();
@@ -51,22 +58,24 @@ public class Program
         app.UseMiddleware<SerilogMiddleware>();
         app.UseAuthorization();
         app.MapControllers();
+        // With authentication off the dashboard is open, as every other endpoint is then.
+        app.UseHangfireDashboard("/hangfire", new DashboardOptions
+        {
+            Authorization = [],
+            AsyncAuthorization = ProgramShared.IsAuthenticationEnabled ? [new DelegateHangfireAuthorizationFilter(app.Services)] : []
+        });
         app.Run();
     }
 
     /// <summary>
     /// The schemes the callers name: "Cookies" (FastAppBffCookie), "OpenIdConnect" (Entra ID, or the sign-in
-    /// stand-in the settings point at), "Bearer" and "SharedSecret". They are registered either way, so the
-    /// Hangfire dashboard check can ask for them; only with authentication on do requests default to them.
+    /// stand-in the settings point at), "Bearer" and "SharedSecret"; none with authentication off.
     /// </summary>
     private static void AddAuthentication(IServiceCollection services, IConfiguration azureAd, LockoutCache lockoutCache)
     {
         var authority = azureAd["Authority"];
-        var isEnabled = ProgramShared.IsAuthenticationEnabled;
         var builder = services.AddAuthentication(o =>
         {
-            if (!isEnabled)
-                return;
             o.DefaultScheme = "CookiesOrBearer";
             o.DefaultChallengeScheme = OpenIdConnectDefaults.AuthenticationScheme;
         });
