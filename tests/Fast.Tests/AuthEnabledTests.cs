@@ -25,6 +25,9 @@ public class AuthTestController : ControllerBase
     [Permission("Deals", PermissionType.View)]
     public int ViewDeals() => Util.GetAppUserId(User);
 
+    [Permission("Nothing such", PermissionType.View)]
+    public int Unknown() => 0;
+
     [Authorize(AuthenticationSchemes = "SharedSecret")]
     public string Secret() => User.Identity!.Name!;
 
@@ -185,6 +188,18 @@ public class AuthEnabledTests : IDisposable
         Assert.Equal(alice.ToString(), await bearer.GetStringAsync("api/AuthTest/ViewDeals"));
         bearer.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await AccessToken("bob@example.com"));
         Assert.Equal(HttpStatusCode.Forbidden, (await bearer.GetAsync("api/AuthTest/ViewDeals")).StatusCode);
+    }
+
+    [Fact]
+    public async Task PermissionEndpoint_RefusesAUserInNoGroup_AndFailsOnAnUnknownAction()
+    {
+        AddGroups();
+        AddUser("dave@example.com");
+        await SignIn(client, "dave@example.com");
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("api/AuthTest/ViewDeals")).StatusCode);
+        var unknown = await client.GetAsync("api/AuthTest/Unknown");
+        Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
+        Assert.Contains("[Nothing such] was not found", await unknown.Content.ReadAsStringAsync());
     }
 
     [Theory]
