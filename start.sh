@@ -14,7 +14,7 @@ if grep -q '"UseLocalFiles": *false' appsettings.json; then
 fi
 # The DataMine stand-in on 127.0.0.1:5103, serving the settlement files in stubs/datamine/data.
 dotnet build stubs/datamine/DataMine.csproj -nologo -v q || exit 1
-dotnet stubs/datamine/bin/Debug/net10.0/DataMine.dll --DataFolder "$PWD/stubs/datamine/data" &
+dotnet stubs/datamine/bin/Debug/net10.0/DataMine.dll --DataFolder "$PWD/stubs/datamine/data" --urls http://127.0.0.1:5103 &
 pids+=($!)
 # With authentication on (appsettings.json or the IsAuthenticationEnabled variable), the sign-in
 # stand-in (stubs/signin) answers on 127.0.0.1:5104 in place of Entra ID.
