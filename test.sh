@@ -10,6 +10,11 @@ mkdir -p tests/results/datamine
 pids=()
 graph_root=$(mktemp -d)
 trap 'kill ${pids[@]} 2>/dev/null; rm -rf "$graph_root" "$graph_root.log"' EXIT
+# The sign-in stand-in (stubs/signin) on 127.0.0.1:5104 for the tests with authentication on, unless one runs there.
+if ! (exec 3<>/dev/tcp/127.0.0.1/5104) 2>/dev/null; then
+  (cd stubs/signin && exec dotnet bin/Debug/net10.0/SignIn.dll --urls http://127.0.0.1:5104) >tests/results/signin.log 2>&1 &
+  pids+=($!)
+fi
 # The Gotenberg stand-in (PDF conversion and merging) runs for the tests only.
 python3 stubs/gotenberg/server.py 5102 >tests/gotenberg.log 2>&1 &
 pids+=($!)
@@ -24,11 +29,6 @@ export FileService__SharePoint__TokenUrl="http://127.0.0.1:$graph_port/{0}/oauth
 # The DataMine stand-in on 127.0.0.1:5103, serving the files the tests write to tests/results/datamine.
 dotnet stubs/datamine/bin/Debug/net10.0/DataMine.dll --DataFolder "$PWD/tests/results/datamine" >tests/results/datamine.log 2>&1 &
 pids+=($!)
-# The sign-in stand-in (stubs/signin) on 127.0.0.1:5104 for the tests with authentication on, unless one runs there.
-if ! (exec 3<>/dev/tcp/127.0.0.1/5104) 2>/dev/null; then
-  (cd stubs/signin && exec dotnet bin/Debug/net10.0/SignIn.dll --urls http://127.0.0.1:5104) >tests/results/signin.log 2>&1 &
-  pids+=($!)
-fi
 for port in $graph_port 5103 5104; do
   for i in $(seq 1 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 done
