@@ -5,10 +5,17 @@ cd "$(dirname "$0")"
 dotnet build tests/Fast.Tests/Fast.Tests.csproj -nologo -v q || exit 1
 dotnet build stubs/graph/Graph.csproj -nologo -v q || exit 1
 dotnet build stubs/datamine/DataMine.csproj -nologo -v q || exit 1
+dotnet build stubs/signin/SignIn.csproj -nologo -v q || exit 1
 mkdir -p tests/results/datamine
 pids=()
 graph_root=$(mktemp -d)
 trap 'kill ${pids[@]} 2>/dev/null; rm -rf "$graph_root" "$graph_root.log"' EXIT
+# The sign-in stand-in (stubs/signin) on 127.0.0.1:5104 for the tests with authentication on, unless one runs there.
+if ! (exec 3<>/dev/tcp/127.0.0.1/5104) 2>/dev/null; then
+  (cd stubs/signin && exec dotnet bin/Debug/net10.0/SignIn.dll --urls http://127.0.0.1:5104) >tests/results/signin.log 2>&1 &
+  pids+=($!)
+  for i in $(seq 1 100); do (exec 3<>/dev/tcp/127.0.0.1/5104) 2>/dev/null && break; sleep 0.1; done
+fi
 # The Gotenberg stand-in (PDF conversion and merging) runs for the tests only.
 python3 stubs/gotenberg/server.py 5102 >tests/gotenberg.log 2>&1 &
 pids+=($!)
