@@ -1,6 +1,7 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Fast.Database.Models;
+using Product = Fast.Database.Models.Product;
 using Fast.Logic;
 using Fast.Shared;
 using Fast.Shared.Logic.FileService;

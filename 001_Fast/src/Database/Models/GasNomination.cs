@@ -6,6 +6,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Fast.Database.Models;
 
+/// <summary>
+/// One nominated leg for one day, from a supply nomination to a market nomination. A leg that
+/// starts or ends at a transfer deal names it in ReceiptTransferDealId or DeliveryTransferDealId
+/// (the transfer is also the leg's receipt or delivery deal, so legs chain by ticket number).
+/// </summary>
 [Table("gas_nomination")]
 public class GasNomination
 {
@@ -15,6 +20,19 @@ public class GasNomination
 
     [Column("day")]
     public DateOnly Day { get; set; }
+
+    /// <summary>
+    /// The supply nomination (gas_supply) the receipt side comes from; with MarketNomId the key of
+    /// the saved actuals.
+    /// </summary>
+    [Column("supply_nom_id")]
+    public int SupplyNomId { get; set; }
+
+    /// <summary>
+    /// The market nomination the delivery side goes to.
+    /// </summary>
+    [Column("market_nom_id")]
+    public int MarketNomId { get; set; }
 
     [Column("receipt_deal_id")]
     public int? ReceiptDealId { get; set; }
