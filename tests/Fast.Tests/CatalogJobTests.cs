@@ -1,12 +1,12 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Fast.Database.Models;
+using Product = Fast.Database.Models.Product;
 using Fast.Logic;
 using Fast.Shared;
 using Fast.Shared.Logic.FileService;
 using Hangfire;
 using Hangfire.Storage;
-using Product = Fast.Database.Models.Product;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
