@@ -187,6 +187,37 @@ public class ValuationTests
     }
 
     [Fact]
+    public async Task GetValuationValues_ADealStartingMidMonthKeepsThatMonth()
+    {
+        using (var db = fixture.Db())
+        {
+            db.Database.ExecuteSqlRaw("""
+                insert into market_price (index_id, market_type_id, price_date, contract_month, publish_date, price, data_inputer_id, data_input_time) values
+                    (12, 3, '2025-06-01', '2025-06-01', '2025-05-31', 3.20, 48, now()), (12, 1, '2025-06-17', '2025-07-01', null, 3.40, 48, now()),
+                    (10, 1, '2025-06-17', '2025-07-01', null, 3.50, 48, now());
+                insert into deal (id, ticket_num, transaction_type_id, trading_date, start_date, end_date, buy_button, product_id, counterparty_id, broker_id,
+                    price_index_id, fixed_price, unit_fixed_price_id, volume, volume_type_id, settle_type_id) values
+                    (20, 'MID1', 6, '2025-06-02', '2025-06-16', '2025-07-31', 1, 1, 1, 0, 12, 3.00, 1, 100, 1, 2),
+                    (21, 'MID2', 6, '2025-06-02', '2025-07-16', '2025-08-31', 1, 1, 1, 0, 10, 3.00, 1, 100, 1, 2);
+                """);
+        }
+        var rows = await new Valuater().GetValuationValues(new ValParams
+        {
+            AsOfDate = new(2025, 6, 18),
+            PositionDateRanges = [Range(new(2025, 6, 1), new(2025, 8, 31))],
+            CurrencyId = 1,
+        });
+
+        // Monthly index: June from the 16th, 15 days at 3.20; July whole at 3.40.
+        Assert.Equal([(new DateOnly(2025, 6, 16), new DateOnly(2025, 6, 30), 1500d, 300d), (new(2025, 7, 1), new(2025, 7, 31), 3100d, 1240d)],
+            rows.Where(x => x.TicketNum == "MID1").OrderBy(x => x.PositionStartDate).Select(x => (x.PositionStartDate, x.PositionEndDate, x.PositionAmount, Math.Round(x.PnL, 6))));
+        // Daily index, forward months only: July from the 16th.
+        var july = rows.Where(x => x.TicketNum == "MID2").MinBy(x => x.PositionStartDate)!;
+        Assert.Equal((new DateOnly(2025, 7, 16), new DateOnly(2025, 7, 31), 1600d), (july.PositionStartDate, july.PositionEndDate, july.PositionAmount));
+        Assert.Equal(800, july.PnL, 6);
+    }
+
+    [Fact]
     public async Task GroupedResults_AverageByPositionAndSumPerDealAndMonth()
     {
         var valuater = new Valuater();

@@ -678,10 +678,8 @@ namespace Fast.Logic.Valuation
             DateOnly s1 = Util.Date.FirstDayOfMonth(valParams.AsOfDate).AddMonths(1);
             foreach (DateOnly t in allPositionMonths)
             {
-                // t is the first of a month, so a deal starting mid-month (t1 after t) fails t1 <=
-                // t and gets no row for that month; only months whose first day falls inside the
-                // deal are kept.
-                if (t1 <= t && t <= t2 && t >= s1)
+                // A month is kept when any of its days falls inside the deal.
+                if (t1 <= Util.Date.LastDayOfMonth(t) && t <= t2 && t >= s1)
                 {
                     // Clip the row to the deal: start is the later of deal start and month start,
                     // end is the earlier of deal end and month end.
@@ -804,7 +802,7 @@ namespace Fast.Logic.Valuation
             DateOnly t2 = (DateOnly)Deal.EndDate;
             foreach (DateOnly t in allPositionMonths)
             {
-                if (t1 <= t && t <= t2)
+                if (t1 <= Util.Date.LastDayOfMonth(t) && t <= t2)
                 {
                     var s2 = t1 >= t ? t1 : t; //Start Date
 

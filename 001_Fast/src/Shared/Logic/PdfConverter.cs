@@ -286,7 +286,7 @@ namespace Fast.Shared.Logic
 
             // The file was just confirmed to exist, so optional: false only throws if it vanished
             // in between.
-            var builder = new ConfigurationBuilder().AddJsonFile(configPath, optional: false, reloadOnChange: true);
+            var builder = new ConfigurationBuilder().AddJsonFile(configPath, optional: false, reloadOnChange: false);
             var config = builder.Build();
 
             var options = new GotenbergClientOptions();
