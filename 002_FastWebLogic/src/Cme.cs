@@ -34,7 +34,7 @@ public class Cme
         fileService = new FileService(config);
         apiClient = new CmeDataMineApiClient(env, fileService);
 
-        MyDbContext context = ProgramShared.CreateContext();
+        using MyDbContext context = ProgramShared.CreateContext();
         systemUserId = context.AppUsers.Where(x => x.UserName == "System").First().Id;
         cmeFileCount = int.Parse(context.AppSettings.Where(x => x.Name == "CmeFileCount").First().Value);
         // Holidays with a null date are skipped, so the set only holds real dates for the lookup
@@ -153,7 +153,7 @@ public class Cme
     /// </summary>
     private async Task ProcessFile(DateOnly priceDate, List<DataMineSettlementRecord> records)
     {
-        var db = ProgramShared.CreateContext();
+        using var db = ProgramShared.CreateContext();
 
         var relevantIndexes = db.MarketIndexAliases
             .Where(q => q.IndexAliasTypeId == (int)MarketIndexAliasTypeId.Cmeoptsprdt)
