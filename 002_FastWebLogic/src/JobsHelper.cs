@@ -34,8 +34,8 @@ namespace Fast.Web.Logic
 
         public async Task CreateDealTicketsCatalog()
         {
-            // The context is not disposed here; each job creates its own.
-            var x = ProgramShared.CreateContext();
+            // Each job creates and disposes its own context.
+            using var x = ProgramShared.CreateContext();
 
             // Inner join keeps only confirmations whose ticket number matches a deal; a
             // confirmation with no deal is left out, and a deal with several confirmations appears
@@ -64,7 +64,7 @@ namespace Fast.Web.Logic
 
         public async Task CreateGasInvoicesCatalog()
         {
-            var x = ProgramShared.CreateContext();
+            using var x = ProgramShared.CreateContext();
             // Unlike deal tickets, invoices are not filtered on file name, so rows without a
             // stored file still appear.
             var list = x.InvoiceGas.Select(q => new
@@ -81,7 +81,7 @@ namespace Fast.Web.Logic
 
         public async Task CreateCrudeInvoicesCatalog()
         {
-            var x = ProgramShared.CreateContext();
+            using var x = ProgramShared.CreateContext();
             var list = x.InvoiceCrudes.Select(q => new
             {
                 InvoiceNum = q.InvoiceNum,
