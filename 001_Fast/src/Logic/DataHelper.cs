@@ -652,20 +652,22 @@ public static class DataHelper
                             productCategory == ProductCategory.All;
 
         // Pre-fetch product IDs to avoid N+1 queries
-        var crudeProductIdsTask = createContext().Products
+        using var crudeDb = createContext();
+        var crudeProductIdsTask = crudeDb.Products
             .Where(x => x.CategoryId == (short)ProductCategory.CrudeOil)
             .Select(x => x.Id)
             .ToListAsync();
 
         // This uses a separate context for the same reason as the crude lookup: it runs alongside
         // the other two queries.
-        var gasProductIdsTask = createContext().Products
+        using var gasDb = createContext();
+        var gasProductIdsTask = gasDb.Products
             .Where(x => x.CategoryId == (short)ProductCategory.NaturalGasAndLng)
             .Select(x => x.Id)
             .ToListAsync();
 
         // Execute base query with all needed includes
-        var db = createContext();
+        using var db = createContext();
         // The latest rows are chosen as of asOfDate (today when it is null).
         var recentMetersTask = RecentMeterProductsQueryable(db, asOfDate)
             .Include(x => x.Meter)

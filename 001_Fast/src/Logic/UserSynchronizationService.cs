@@ -86,7 +86,7 @@ public class UserSynchronizationService
 
         // Being static, this method cannot use the injected context and opens its own.
         // AsNoTracking returns a detached entity.
-        var db = ProgramShared.CreateContext(false);
+        using var db = ProgramShared.CreateContext(false);
         return await db.AppUsers
             .AsNoTracking()
             .FirstOrDefaultAsync(u => normalizedEmails.Contains(u.NormalizedEmail ?? string.Empty));

@@ -71,7 +71,7 @@ public class CommonController : ControllerBase
 			IsAuthenticationEnabled = ProgramShared.IsAuthenticationEnabled,
 		};
 
-		var db = ProgramShared.CreateContext();
+		using var db = ProgramShared.CreateContext();
 		var appSettings = db.AppSettings.AsNoTracking().ToList();
 
 		return Ok(s);
