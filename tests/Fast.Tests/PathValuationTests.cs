@@ -155,11 +155,19 @@ public class PathValuationTests
     [Fact]
     public async Task RateRules_SeasonDiscountWindowsAndDemandCharge()
     {
+        using (var db = fixture.Db())
+            db.Database.ExecuteSqlRaw("""
+                insert into pipeline_tariff (id, rate_schedule_id, tariff_type_id, effective_date) values (5, 1, 1, '2026-01-01');
+                insert into pipeline_tariff_data (id, tariff_id, season_start_month, season_start_day, season_end_month, season_end_day, zone_from_id, zone_to_id, rate) values
+                    (7, 5, 4, 1, 10, 31, 1, 2, 0.11), (8, 5, 11, 1, 3, 31, 1, 2, 0.21);
+                """);
         var rates = await RateCalculator.GetInstanceAsync(Product.NaturalGas);
         double? Commodity(int contract, DateOnly day, int from, int to) => rates.GetRate(contract, day, from, to, TariffType.CommodityCharge);
 
         // Summer runs Apr 1 to the end of October; the winter rows on either side of the year.
         Assert.Equal([0.20, 0.10, 0.10, 0.20, 0.20], new DateOnly[] { new(2025, 3, 31), new(2025, 4, 1), new(2025, 10, 31), new(2025, 11, 1), new(2025, 1, 15) }.Select(d => Commodity(1, d, 1, 2)));
+        // From 2026 one winter row runs Nov 1 over the year end to the end of March.
+        Assert.Equal([0.21, 0.21, 0.11, 0.11, 0.21, 0.21], new DateOnly[] { new(2026, 1, 15), new(2026, 3, 31), new(2026, 4, 1), new(2026, 10, 31), new(2026, 11, 1), new(2026, 12, 31) }.Select(d => Commodity(1, d, 1, 2)));
         // The tariff of the newest effective date on or before the day; nothing outside the contract.
         Assert.Equal(0.0012, rates.GetRate(1, new(2024, 6, 10), 1, 2, TariffType.AnnualChargeAdjustment));
         Assert.Null(Commodity(2, new(2026, 1, 10), 3, 4));

@@ -341,8 +341,9 @@ public class RateCalculator
                                 // Seasons are rebuilt in the gas day's year. A season runs from
                                 // its start month and day to the last day of its end month. For
                                 // example, an April 15 to October season covers April 15 through
-                                // October 31. The first row that matches the zone pair and covers
-                                // the day wins.
+                                // October 31. A season whose end month comes before its start month
+                                // runs over the year end, as November to March. The first row that
+                                // matches the zone pair and covers the day wins.
                                 var seasons = pTariffDatas.Select(ptd => new
                                 {
                                     ptd,
@@ -361,8 +362,9 @@ public class RateCalculator
                                 .Where(
                                 w => w.wp.wp.ptd.ZoneFromId == ZoneFromID
                                 && w.wp.wp.ptd.ZoneToId == ZoneToID
-                                && w.wp.wp.SeasonStart <= GasDay
-                                && w.SeasonEnd >= GasDay
+                                && (w.wp.wp.SeasonStart <= w.SeasonEnd
+                                    ? w.wp.wp.SeasonStart <= GasDay && w.SeasonEnd >= GasDay
+                                    : w.wp.wp.SeasonStart <= GasDay || w.SeasonEnd >= GasDay)
                                 )
                                 .Select(w => w.wp.wp.ptd);
                                 if (seasons.Any())
