@@ -211,8 +211,8 @@ namespace Fast.Logic
             {
                 // If the header row exists, check for missing columns and add only them
                 var existingHeaders = new HashSet<string>(existingHeaderRow.Elements<Cell>().Select(cell => GetCellValue(cell, doc.WorkbookPart) ?? ""), StringComparer.OrdinalIgnoreCase);
-                // Find the last column index - more efficient calculation
-                int lastColIndex = existingHeaderRow.Elements<Cell>().Count() + 1;
+                // The column right of the rightmost header cell, so gaps in the header are skipped
+                int lastColIndex = existingHeaderRow.Elements<Cell>().Select(c => GetColumnIndex(c.CellReference?.Value ?? "")).DefaultIfEmpty(0).Max() + 1;
                 var missingColumns = properties.Where(prop => {
                     var dva = prop.GetCustomAttribute<DisplayAttribute>();
                     var displayName = !string.IsNullOrWhiteSpace(dva?.Name) ? dva.Name! : Util.String.GetColDisplayName(prop);
@@ -392,8 +392,8 @@ namespace Fast.Logic
                 var existingHeaderNames = new HashSet<string>(
                     existingHeaderRow.Elements<Cell>().Select(cell => GetCellValue(cell, doc.WorkbookPart) ?? ""),
                     StringComparer.OrdinalIgnoreCase);
-                // Find the last column index - more efficient calculation
-                int lastColIndex = existingHeaderRow.Elements<Cell>().Count() + 1;
+                // The column right of the rightmost header cell, so gaps in the header are skipped
+                int lastColIndex = existingHeaderRow.Elements<Cell>().Select(c => GetColumnIndex(c.CellReference?.Value ?? "")).DefaultIfEmpty(0).Max() + 1;
                 var missingColumns = dataColumns
                     .Where(col => !existingHeaderNames.Contains(col.ColumnName))
                     .Select(col => col.ColumnName)
