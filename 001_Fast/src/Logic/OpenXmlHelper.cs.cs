@@ -193,13 +193,14 @@ namespace Fast.Logic
             // begins further right or lower.
             var reference = $"A1:{lastColName}{maxRow}";
 
-            // Table ids are numbered across the whole workbook. Example: two tables already
-            // present on any sheets gives id 3. The sum counts existing parts, so gaps left by
-            // removed tables are not reused.
-            uint tableId = (uint)(doc.WorkbookPart!.WorksheetParts.Sum(w => w.TableDefinitionParts.Count()) + 1);
-            // Table names allow only letters, digits and underscores here. Example: "Sales 2x"
-            // becomes "Sales_2x", and with id 3 the table is "Sales_2x_Table3".
-            var sanitizedSheet = System.Text.RegularExpressions.Regex.Replace(sheetName, "[^A-Za-z0-9_]", "_");
+            // Table ids are unique across the whole workbook. Example: tables with ids 1 and 4
+            // already present on any sheets give id 5. Gaps left by removed tables are not reused.
+            uint tableId = doc.WorkbookPart!.WorksheetParts.SelectMany(w => w.TableDefinitionParts)
+                .Select(t => t.Table?.Id?.Value ?? 0u).DefaultIfEmpty(0u).Max() + 1;
+            // Table names allow only letters, digits and underscores here, and must not start with
+            // a digit. Example: "Sales 2x" becomes "Sales_2x", and with id 3 the table is
+            // "Sales_2x_Table3"; "2024" becomes "_2024".
+            var sanitizedSheet = System.Text.RegularExpressions.Regex.Replace(sheetName, "^(?=[0-9])|[^A-Za-z0-9_]", "_");
             string tableName = $"{sanitizedSheet}_Table{tableId}";
 
             // Build header names from first row
