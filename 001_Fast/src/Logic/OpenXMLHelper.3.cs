@@ -134,8 +134,9 @@ namespace Fast.Logic
             if (workbookProperties == null)
             {
                 workbookProperties = new WorkbookProperties();
-                // WorkbookProperties must appear before sheets in the spreadsheet
-                workbook.InsertAt(workbookProperties, 0);
+                // Set through the property, so it takes its schema place after fileVersion and
+                // fileSharing and before sheets.
+                workbook.WorkbookProperties = workbookProperties;
             }
 
             workbookProperties.RefreshAllConnections = new DocumentFormat.OpenXml.BooleanValue(true);
@@ -170,6 +171,7 @@ namespace Fast.Logic
 
                 // The header is taken to be the row of the table's current top-left cell.
                 uint headerRowIndex = GetRowIndex(existingStartRef);
+                int startColIndex = GetColumnIndex(existingStartRef);
                 var headerRow = sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex == headerRowIndex);
                 if (headerRow == null)
                     continue;
@@ -189,7 +191,7 @@ namespace Fast.Logic
 
                 var headerCells = existingCells
                     .Select(c => new { Cell = c, Index = GetColumnIndex(c.CellReference?.Value ?? "") })
-                    .Where(x => x.Index > 0)
+                    .Where(x => x.Index > 0 && x.Index >= startColIndex)
                     .OrderBy(x => x.Index)
                     .ToList();
 
