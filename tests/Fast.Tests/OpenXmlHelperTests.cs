@@ -182,3 +182,98 @@ public class OpenXmlHelperTests
         Assert.True(children.IndexOf("definedNames") < children.IndexOf("calcPr"), string.Join(",", children));
     }
 }
+
+public class OpenXmlHelperTemplateTests
+{
+    private static readonly List<OpenXmlHelperTests.ReportRow> Items =
+        [new() { Name = "A", Qty = 1, Price = 2 }, new() { Name = "B", Qty = 3, Price = 4 }, new() { Name = "C", Qty = 5, Price = 6 }];
+
+    /// <summary>A one-sheet workbook "Deal Data" whose row 1 holds the given header cells.</summary>
+    private static SpreadsheetDocument Template(MemoryStream stream, params (string Col, string Text)[] headers)
+    {
+        var doc = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook);
+        doc.AddWorkbookPart().Workbook = new Workbook(new FileVersion { ApplicationName = "xl" }, new Sheets());
+        OpenXmlHelper.InitializeBasicStylesheet(doc);
+        var ws = OpenXmlHelper.GetOrCreateWorksheetPart(doc, "Deal Data");
+        doc.WorkbookPart!.Workbook.Append(new CalculationProperties { CalculationId = 191029 });
+        var header = new Row { RowIndex = 1 };
+        foreach (var (col, text) in headers)
+            header.Append(new Cell { CellReference = col + "1", DataType = CellValues.String, CellValue = new CellValue(text) });
+        ws.Worksheet.GetFirstChild<SheetData>()!.Append(header);
+        return doc;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FillSheet_HeaderWithGap_AddsMissingColumnRightOfLastHeaderCell(bool fromDataTable)
+    {
+        using var stream = new MemoryStream();
+        using var doc = Template(stream, ("A", "Name"), ("C", "Price"));
+        if (fromDataTable)
+        {
+            var data = new System.Data.DataTable();
+            data.Columns.Add("Name");
+            data.Columns.Add("Qty", typeof(int));
+            data.Columns.Add("Price", typeof(decimal));
+            data.Rows.Add("A", 1, 2m);
+            OpenXmlHelper.FillSheet(doc, "Deal Data", data);
+        }
+        else
+            OpenXmlHelper.FillSheet(doc, "Deal Data", Items.Take(1));
+
+        var rows = doc.WorkbookPart!.WorksheetParts.Single().Worksheet.GetFirstChild<SheetData>()!.Elements<Row>().ToList();
+        Assert.Equal(["A1", "C1", "D1"], rows[0].Elements<Cell>().Select(c => c.CellReference!.Value));
+        Assert.Equal(["Name", "Price", "Qty"], rows[0].Elements<Cell>().Select(c => OpenXmlHelper.GetCellValue(c, doc.WorkbookPart)));
+        Assert.Equal(["A2", "C2", "D2"], rows[1].Elements<Cell>().Select(c => c.CellReference!.Value));
+        Assert.Equal(["A", "2", "1"], rows[1].Elements<Cell>().Select(c => OpenXmlHelper.GetCellValue(c, doc.WorkbookPart)));
+    }
+
+    [Fact]
+    public void ReportFilling_TableRightOfColumnA_KeepsItsColumnsAndWorkbookStaysValid()
+    {
+        using var stream = new MemoryStream();
+        using (var doc = Template(stream, ("A", "Note"), ("B", "Name"), ("C", "Price")))
+        {
+            OpenXmlHelper.AddTableToRange(doc.WorkbookPart!.WorksheetParts.Single(), 1, "B1:C2", ["Name", "Price"], "Deals");
+            var formulas = OpenXmlHelper.FillSheetForReport(doc, "Deal Data", Items);
+            OpenXmlHelper.PostProcessingForReport(doc, "Deal Data", formulas, Items.Count);
+            OpenXmlHelper.SaveAllChanges(doc);
+        }
+
+        stream.Position = 0;
+        using var result = SpreadsheetDocument.Open(stream, false);
+        var wb = result.WorkbookPart!;
+        // "Note" in A1 stays outside the table.
+        var table = wb.WorksheetParts.Single().TableDefinitionParts.Single().Table;
+        Assert.Equal("B1:D4", table.Reference!.Value);
+        Assert.Equal(["Name", "Price", "Qty"], table.TableColumns!.Elements<TableColumn>().Select(x => x.Name!.Value));
+        Assert.Equal(3u, table.TableColumns.Count!.Value);
+        // workbookPr follows fileVersion, and definedNames precede calcPr.
+        Assert.Equal(["fileVersion", "workbookPr", "sheets", "definedNames", "calcPr"], wb.Workbook.ChildElements.Select(x => x.LocalName));
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(wb).Select(e => e.Description));
+    }
+
+    [Fact]
+    public void AddTableToSheet_GivesUniqueIdAndNameStartingWithLetter()
+    {
+        using var stream = new MemoryStream();
+        using var doc = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook);
+        doc.AddWorkbookPart().Workbook = new Workbook(new Sheets());
+        // A workbook whose only table has id 2, as left after table 1 was deleted.
+        var old = OpenXmlHelper.GetOrCreateWorksheetPart(doc, "Old");
+        old.Worksheet.GetFirstChild<SheetData>()!.Append(new Row(new Cell { CellReference = "A1", DataType = CellValues.String, CellValue = new CellValue("X") }) { RowIndex = 1 });
+        OpenXmlHelper.AddTableToRange(old, 2, "A1:A1", ["X"]);
+        var ws = OpenXmlHelper.GetOrCreateWorksheetPart(doc, "2024 Deals");
+        ws.Worksheet.GetFirstChild<SheetData>()!.Append(
+            new Row(new Cell { CellReference = "A1", DataType = CellValues.String, CellValue = new CellValue("Name") }) { RowIndex = 1 },
+            new Row(new Cell { CellReference = "A2", DataType = CellValues.String, CellValue = new CellValue("x") }) { RowIndex = 2 });
+
+        OpenXmlHelper.AddTableToSheet(doc, "2024 Deals");
+
+        var table = ws.TableDefinitionParts.Single().Table;
+        Assert.Equal(3u, table.Id!.Value);
+        Assert.Equal("_2024_Deals_Table3", table.Name!.Value);
+        Assert.Equal("A1:A2", table.Reference!.Value);
+    }
+}
