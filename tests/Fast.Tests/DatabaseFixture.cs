@@ -26,6 +26,7 @@ public class DatabaseFixture : IDisposable
         Environment.SetEnvironmentVariable("ConnectionStrings__Default", ConnectionString);
         Environment.SetEnvironmentVariable("CacheRefreshSeconds", "0");
         ProgramShared.ConnectionString = ConnectionString;
+        ProgramShared.EncryptionKey = Settings("EncryptionKey");
         ProgramShared.AuthCache = new AuthCache(TimeSpan.Zero);
         using (var db = ProgramShared.CreateContext())
             db.EnsureSchema();

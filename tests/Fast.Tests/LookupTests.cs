@@ -207,6 +207,8 @@ public class LookupTests
         Assert.NotEqual("account 12345", secret);
         Assert.Equal("account 12345", Encryption.Decrypt(secret));
         Assert.Equal("x", Encryption.Decrypt(Encryption.Encrypt("x", "short"), "short"));
+        Assert.Equal("café Zürich", Encryption.Decrypt(Encryption.Encrypt("café Zürich")));
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => Encryption.Decrypt(secret, "another key"));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Security.Cryptography;
+using Fast.Shared;
 
 namespace Fast.Logic
 {
@@ -7,13 +8,14 @@ namespace Fast.Logic
     {
         #region Constants 
 
-        private const string commonKey = "CHANGE_ME_ENCRYPTION_KEY";
+        // The "EncryptionKey" setting, which the start reads.
+        private static string commonKey => ProgramShared.EncryptionKey;
 
         #endregion
 
-        public static string Encrypt(string vstrTextToBeEncrypted, string key = commonKey)
+        public static string Encrypt(string vstrTextToBeEncrypted, string? key = null)
         {
-            string vstrEncryptionKey = key;
+            string vstrEncryptionKey = key ?? commonKey;
             byte[] bytValue;
             byte[] bytKey;
             byte[] bytEncrypted = [];
@@ -23,7 +25,7 @@ namespace Fast.Logic
             MemoryStream objMemoryStream = new MemoryStream();
 
             vstrTextToBeEncrypted = StripNullCharacters(vstrTextToBeEncrypted);
-            bytValue = Encoding.ASCII.GetBytes(vstrTextToBeEncrypted.ToCharArray());
+            bytValue = Encoding.UTF8.GetBytes(vstrTextToBeEncrypted.ToCharArray());
 
             intLength = vstrEncryptionKey.Length;
 
@@ -40,7 +42,7 @@ namespace Fast.Logic
 
             bytKey = Encoding.ASCII.GetBytes(vstrEncryptionKey.ToCharArray());
 
-            Aes objCryptoProvider = Aes.Create();
+            using Aes objCryptoProvider = Aes.Create();
 
             try
             {
@@ -59,11 +61,11 @@ namespace Fast.Logic
             return Convert.ToBase64String(bytEncrypted);
         }
 
-        public static string Decrypt(string vstrStringToBeDecrypted, string key = commonKey)
+        public static string Decrypt(string vstrStringToBeDecrypted, string? key = null)
         {
-            string vstrDecryptionKey = key;
+            string vstrDecryptionKey = key ?? commonKey;
             byte[] InitVector = { 0x79, 0xF1, 0x0a, 0x01, 0x84, 0x4a, 0x0b, 0x27, 0xFF, 0x5b, 0x2d, 0x4e, 0x0e, 0xD3, 0x16, 0x3e };
-            Aes objCryptoProvider = Aes.Create();
+            using Aes objCryptoProvider = Aes.Create();
             byte[] bytDataToBeDecrypted = Convert.FromBase64String(vstrStringToBeDecrypted);
             int intLength = vstrDecryptionKey.Length;
             int intRemaining;
@@ -84,18 +86,14 @@ namespace Fast.Logic
 
             MemoryStream objMemoryStream = new MemoryStream(bytDataToBeDecrypted);
 
-            try
+            // The buffer is longer than the text, so the read stops at the end of the stream; a wrong
+            // key or damaged data throws a CryptographicException.
+            using (CryptoStream objCryptoStream = new CryptoStream(objMemoryStream, objCryptoProvider.CreateDecryptor(bytKey, InitVector), CryptoStreamMode.Read))
             {
-                CryptoStream objCryptoStream = new CryptoStream(objMemoryStream, objCryptoProvider.CreateDecryptor(bytKey, InitVector), CryptoStreamMode.Read);
-
-                objCryptoStream.ReadExactly(bytTextDecrypted);
-
-                objMemoryStream.Close();
-                objCryptoStream.Close();
+                objCryptoStream.ReadAtLeast(bytTextDecrypted, bytTextDecrypted.Length, false);
             }
-            catch { }
 
-            return StripNullCharacters(Encoding.ASCII.GetString(bytTextDecrypted));
+            return StripNullCharacters(Encoding.UTF8.GetString(bytTextDecrypted));
         }
 
         /// <summary>

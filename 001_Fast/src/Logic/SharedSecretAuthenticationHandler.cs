@@ -8,8 +8,8 @@ namespace Fast.Logic;
 
 public class SharedSecretAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
 {
-    // This is your pre-shared secret. In a real application, store this securely (e.g., Azure Key Vault, configuration).
-    private const string SharedSecretKey = "YOUR_SHARED_SECRET"; 
+    // The pre-shared secret, from the "SharedSecret" setting.
+    private string? SharedSecretKey => Context.RequestServices.GetRequiredService<IConfiguration>()["SharedSecret"];
 
     public SharedSecretAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options,
                                              ILoggerFactory logger,

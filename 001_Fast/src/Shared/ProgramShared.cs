@@ -14,6 +14,8 @@ public static class ProgramShared
     public static string ConnectionString { get; set; } = "";
     public static bool IsAuthenticationEnabled { get; set; }
     public static bool UseLocalFiles { get; set; } = true;
+    /// <summary>The "EncryptionKey" setting, Encryption's default key.</summary>
+    public static string EncryptionKey { get; set; } = "";
     /// <summary>The "FileService" settings section that every new FileServiceConfig reads.</summary>
     public static IConfiguration? FileServiceSettings { get; set; }
     public static AuthCache AuthCache { get; set; } = new AuthCache(TimeSpan.FromMinutes(5));

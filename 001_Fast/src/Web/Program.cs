@@ -26,6 +26,7 @@ public class Program
         ProgramShared.ConnectionString = config.GetConnectionString("Default") ?? "";
         ProgramShared.IsAuthenticationEnabled = config.GetValue<bool>("IsAuthenticationEnabled");
         ProgramShared.UseLocalFiles = config.GetValue("UseLocalFiles", true);
+        ProgramShared.EncryptionKey = config["EncryptionKey"] ?? "";
         ProgramShared.FileServiceSettings = config.GetSection("FileService");
         CmeDataMineApiClient.BaseListUrl = config["DataMine:ListUrl"] ?? CmeDataMineApiClient.BaseListUrl;
         CmeDataMineApiClient.BaseDownloadUrl = config["DataMine:DownloadUrl"] ?? CmeDataMineApiClient.BaseDownloadUrl;
