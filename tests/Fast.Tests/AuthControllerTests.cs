@@ -36,17 +36,20 @@ public class AuthControllerTests
         Assert.True(json.GetProperty("isAuthenticated").GetBoolean());
     }
 
-    [Fact]
-    public async Task Logout_RedirectsToTheTenantLogoutUrl()
+    [Theory]
+    [InlineData("", "%2F")]
+    [InlineData("/x", "%2Fx")]
+    [InlineData("http://elsewhere/", "%2F")]
+    public async Task Logout_RedirectsToTheTenantLogoutUrl(string redirectUri, string expected)
     {
         using (var db = fixture.Db())
         {
             db.AppSettings.Add(new AppSetting { Name = "AzureAd-TenantId", Value = "tenant-1" });
             db.SaveChanges();
         }
-        var response = await client.GetAsync("api/Auth/Logout");
+        var response = await client.GetAsync("api/Auth/Logout?redirectUri=" + Uri.EscapeDataString(redirectUri));
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        Assert.Equal(DatabaseFixture.Settings("AzureAd:Instance") + "tenant-1/oauth2/v2.0/logout?post_logout_redirect_uri=%2F", response.Headers.Location!.OriginalString);
+        Assert.Equal(DatabaseFixture.Settings("AzureAd:Instance") + "tenant-1/oauth2/v2.0/logout?post_logout_redirect_uri=" + expected, response.Headers.Location!.OriginalString);
         Assert.Contains(response.Headers.GetValues("Set-Cookie"), x => x.StartsWith("FastAppBffCookie="));
     }
 }

@@ -94,8 +94,8 @@ namespace Fast.Shared.Controllers
       AppUser? appUser = await UserSynchronizationService.FindAppUserByEntraEmailsAsync(User);
       ProgramShared.WriteMessage("User '" + (appUser?.Email ?? "") + "' cookies cleared and initiating OIDC signout.");
 
-      // 2. Determine post-logout redirect (defaults to home)
-      string postLogoutRedirectUri = string.IsNullOrEmpty(redirectUri) ? "/" : redirectUri;
+      // 2. Determine post-logout redirect (defaults to home; as in Login, only a local URL is kept)
+      string postLogoutRedirectUri = string.IsNullOrEmpty(redirectUri) || !Url.IsLocalUrl(redirectUri) ? "/" : redirectUri;
 
       // 3. Construct the Microsoft Entra ID Logout URL
       // Use the ID Token to help Microsoft identify the session ID (sid) for precise termination
