@@ -70,6 +70,8 @@ public class PermissionRulesTests
             var screens = await ScreenCache.GetScreens(user);
             Assert.Equal(["Deals", "Prices", "Trading", "Users"], screens.Select(x => x.Name).Order());
             Assert.Equal(["Deals", "Trading"], screens.Where(x => x.UserHasPermission).Select(x => x.Name).Order());
+            // The action name as stored, with its capitals, finds the group's entry.
+            Assert.Equal([48], await new AuthorizationHelper(true).GetAllUserInfoIdsForPermissionAsync("Deals View", PermissionType.View));
         }
         finally
         {

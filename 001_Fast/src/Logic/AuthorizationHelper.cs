@@ -83,12 +83,11 @@ namespace Fast.Logic
             {
                 var groupPermissionsByActionName = (await GetPermissionsByGroupIdThenByActionName())[secGroup.Id];
                 var isAllowed = false;
-                // This passes the action name on exactly as given. Permission keys are lowercase,
-                // so a mixed-case name will not match a specific action entry here.
-                var isDenied = GetIsGroupDenied(groupPermissionsByActionName, permission, securityActionName);
+                // Lowercased, as in IsAuthorizedAsync, because the permission keys are lowercase.
+                var isDenied = GetIsGroupDenied(groupPermissionsByActionName, permission, securityActionName.ToLower());
                 if (!isDenied)
                 {
-                    isAllowed = GetIsGroupAllowed(groupPermissionsByActionName, permission, securityActionName);
+                    isAllowed = GetIsGroupAllowed(groupPermissionsByActionName, permission, securityActionName.ToLower());
                 }
                 if (isAllowed)
                 {
