@@ -439,6 +439,10 @@ namespace Fast.Logic
 
                 r = expression.Evaluate();
             }
+            else
+            {
+                throw new("The formula is empty.");
+            }
 
             return r;
         }
