@@ -263,8 +263,8 @@ public class CommonController : ControllerBase
 		var screens = await ScreenCache.GetScreens(User);
 		var screens1 = screens.Select(s => new { s, fullMatch = s.Path != null && s.Path == windowUrl }).ToList();
 		var screens2 = screens1.Select(t => new { t, containsMatch = t.s.Path != null && t.s.Path.Contains(windowUrl) }).ToList();
-		var screens3 = screens2.Select(t => new { t, hashWithParamsMatch = t.t.s.Path != null && t.t.s.Path.Contains(hashWithParams) }).ToList();
-		var screens4 = screens3.Select(t => new { t, hashOnlyMatch = t.t.t.s.Path != null && t.t.t.s.Path.Contains(hashOnly) }).ToList();
+		var screens3 = screens2.Select(t => new { t, hashWithParamsMatch = t.t.s.Path != null && hashWithParams != "" && t.t.s.Path.Contains(hashWithParams) }).ToList();
+		var screens4 = screens3.Select(t => new { t, hashOnlyMatch = t.t.t.s.Path != null && hashOnly != "" && t.t.t.s.Path.Contains(hashOnly) }).ToList();
 		// Keeps visible screens that match in any of four ways, then ranks them: an exact path
 		// match first, then a path containing the whole URL, then one containing the fragment with
 		// its query, then one containing the fragment alone. Only the first is used.
