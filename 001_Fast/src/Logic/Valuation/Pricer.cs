@@ -471,13 +471,13 @@ namespace Fast.Logic.Valuation
 
             /// <summary>
             /// Conversion happens only when both the source unit and the target unit are known;
-            /// otherwise the value is returned as is. A null price with known units is converted as
-            /// 0.
+            /// otherwise the value is returned as is, as is the missing value. Any other null price
+            /// with known units is converted as 0.
             /// </summary>
             private double? ConvertPrice(int? FromUnitPriceId, double? PriceToConvert)
             {
                 Nullable<double> price = PriceToConvert;
-                if (FromUnitPriceId.HasValue && UnitPriceId.HasValue)
+                if (FromUnitPriceId.HasValue && UnitPriceId.HasValue && !IsMissingPrice(PriceToConvert))
                 {
                     return UnitConverter.GetPrice(FromUnitPriceId.Value, UnitPriceId.Value, price.GetValueOrDefault());
                 }
@@ -922,8 +922,9 @@ namespace Fast.Logic.Valuation
 
             /// <summary>
             /// Substitutes a price for each bracketed index, evaluates the equation with Flee, and
-            /// caches the result by the original equation, date and price type. If any index is
-            /// missing, the price is the missing value and the equation is not evaluated.
+            /// caches the result by the original equation, date and price type; an average is not
+            /// cached, since its key would hold only its first date. If any index is missing, the
+            /// price is the missing value and the equation is not evaluated.
             /// </summary>
             private PricerResult GetHybridEquationPrice(string equation, DateOnly date,
                 Fast.Models.Enums.ValPriceType valPriceType, Func<int, string, PriceDetail> getPriceForIndex)
@@ -932,7 +933,8 @@ namespace Fast.Logic.Valuation
                 // The key is built before the business-day tokens are replaced, so the cache is
                 // keyed on the unexpanded equation text.
                 ValPriceEquationKey key = new ValPriceEquationKey(equation, date, valPriceType);
-                if (PriceEquationResults.TryGetValue(key, out pricerResult))
+                bool isCached = valPriceType != Fast.Models.Enums.ValPriceType.PostedAvgPrice;
+                if (isCached && PriceEquationResults.TryGetValue(key, out pricerResult))
                 {
                     return pricerResult;
                 }
@@ -1033,7 +1035,10 @@ namespace Fast.Logic.Valuation
                     pricerResult.Price = missingValue;
                 }
                 // TryAdd keeps the first result if another thread cached the same key first.
-                PriceEquationResults.TryAdd(key, pricerResult);
+                if (isCached)
+                {
+                    PriceEquationResults.TryAdd(key, pricerResult);
+                }
                 return pricerResult;
             }
 
@@ -1096,7 +1101,7 @@ namespace Fast.Logic.Valuation
             /// Averages unconverted prices over the dates, because the caller converts the average
             /// once. With skipMissingValues, missing days are left out: prices 10, missing and 14
             /// average to 12. Without it, the first missing day makes the result the missing value,
-            /// divided by a count of 1. If every day is skipped, 0 divided by 0 gives NaN.
+            /// divided by a count of 1. If every day is skipped, the result is the missing value.
             /// </summary>
             private double? GetAvgOfNonConvertedPrices(int indexId, string suffix, IEnumerable<DateOnly> dates, bool skipMissingValues)
             {
@@ -1121,8 +1126,8 @@ namespace Fast.Logic.Valuation
                         continue;
                     }
                 }
-                double num = 0.0;
-                if (d.HasValue)
+                double? num = missingValue;
+                if (d.HasValue && count > 0)
                 {
                     num = d.GetValueOrDefault() / Convert.ToDouble(count);
                 }
@@ -1530,9 +1535,8 @@ namespace Fast.Logic.Valuation
                 PricerResult pricerResult;
                 if (IsHybrid(indexId))
                 {
-                    // The hybrid equation is cached under its own price type and keyed by the first
-                    // date only, so averages over different date sets that start on the same day
-                    // share one result.
+                    // The hybrid equation of an average is not cached: its key would hold the first
+                    // date only, and averages over other date sets would share one result.
                     pricerResult = GetHybridIndexPrice(indexId, dates.FirstOrDefault(), Fast.Models.Enums.ValPriceType.PostedAvgPrice, (int IndexId, string Suffix) =>
                     {
                         if (!Indexes.ContainsKey(IndexId))
@@ -1559,7 +1563,7 @@ namespace Fast.Logic.Valuation
                         }
                         else
                         {
-                            PriceDetail priceDetail = new PriceDetail();
+                            PriceDetail priceDetail = new PriceDetail { PriceConverted = missingValue, PriceOriginal = missingValue };
                             var avgOfNonConvertedPrices = GetAvgOfNonConvertedPrices(IndexId, Suffix, dates, skipMissingValues);
                             if (!IsMissingPrice(avgOfNonConvertedPrices))
                             {
