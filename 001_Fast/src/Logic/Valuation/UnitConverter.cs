@@ -188,7 +188,8 @@ namespace Fast.Logic.Valuation
                     Factor = 1 / (double)uvc.ConversionFactor
                 });
 
-                IEnumerable<MeasureConversionItem> list = ToToFrom.Concat(FromToTo);
+                // A stored pair wins over a reverse made from the other direction (or from itself).
+                IEnumerable<MeasureConversionItem> list = ToToFrom.Concat(FromToTo).Distinct(new VolumeConversionItemComparer());
 
                 // Use the custom comparer to create the Dictionary
                 measureConversions = list.ToDictionary(x => x, x => x.Factor, new VolumeConversionItemComparer());
