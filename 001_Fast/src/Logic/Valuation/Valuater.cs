@@ -594,10 +594,8 @@ namespace Fast.Logic.Valuation
             var varEnd = (DateOnly)VolumeBaseOnly.EndDate;
             if (VolumeIsMonthly)
             {
-                // The test passes only when the volume row starts on or after the requested date;
-                // the second half repeats the test on date rather than varStart, so varEnd only
-                // bounds date.
-                if (varStart >= date && date <= varEnd)
+                // The requested date must fall within the volume row.
+                if (varStart <= date && date <= varEnd)
                 {
                     if (perDayVolume)
                     {
@@ -853,9 +851,9 @@ namespace Fast.Logic.Valuation
                 query = GetQueryWithFilters(query.Cast<ValItem>()).Cast<VwValDeal>();
 
                 DealResults = query.ToList();
-                // Deals are keyed by Id; a null Id throws, and duplicate Ids (such as several
-                // parents with Id 0) make ToDictionary throw.
-                Deals = DealResults.Select(q => q).ToDictionary(x => x.Id.Value);
+                // Deals are keyed by Id; a null Id throws. Multi-trigger parents (Id 0) are left
+                // out, as several may share that Id.
+                Deals = DealResults.Where(q => q.Id != 0).ToDictionary(x => x.Id.Value);
                 // Runs after DealResults is set, since it reads the parent deals from it.
                 SetMultiTriggerVolumesByMonth();
             }
