@@ -122,7 +122,7 @@ namespace Fast.Logic.Valuation
                 if (addNewWaspNum == true && wasUpdated == false)
                 {
 
-                    var monthYear = startDate.Value.ToString("MMMyy");
+                    var monthYear = startDate.Value.ToString("MMMyy", System.Globalization.CultureInfo.InvariantCulture);
                     var hasWaspsFromMonth = result.Where(x => x.Contains("-" + monthYear + "-")).ToList();
                     hasWaspsFromMonth = GetSortedWaspNums(hasWaspsFromMonth);
 
@@ -172,7 +172,7 @@ namespace Fast.Logic.Valuation
 
         private string GetNewWaspNum(int counterpartyId, DateOnly startDate)
         {
-            var monthYear = startDate.ToString("MMMyy");
+            var monthYear = startDate.ToString("MMMyy", System.Globalization.CultureInfo.InvariantCulture);
             var counterparty = db.Counterparties.Where(q => q.Id == counterpartyId).Select(q => q.ShortName ?? q.Name).FirstOrDefault();
             counterparty ??= "";
             // The counterparty part is capped at five characters, so the month always sits in the

@@ -159,9 +159,8 @@ public class WASPPricer
             double weightedHedgeFee = Math.Abs((relevantDeals.Sum(x => x.HedgeFee * x.Contracts * x.BuyButton)) / totalContracts);
             // Commission is charged only on sell legs (BuyButton -1), per contract, doubled, and
             // spread over the volume each contract represents. When ProductId is null,
-            // volumePerContract stays 0 and this division yields infinity or NaN rather than
-            // throwing, because the operands are doubles.
-            double weightedCommission = (relevantDeals.Sum(x => (x.BuyButton == -1 ? x.Commission : 0) * x.Contracts) / totalContracts) * 2 / volumePerContract;
+            // volumePerContract stays 0 and no commission is taken.
+            double weightedCommission = volumePerContract == 0 ? 0 : (relevantDeals.Sum(x => (x.BuyButton == -1 ? x.Commission : 0) * x.Contracts) / totalContracts) * 2 / volumePerContract;
 
             luPrice = weightedPrice - weightedHedgeFee - weightedCommission;
         }
