@@ -587,14 +587,13 @@ public partial class ValuationResult
                 IsPosted = true;
                 break;
             case (int)TransactionTypes.BasisBuySwap:
-                // A missing swap price becomes -99999, and that marker is still passed through
-                // unit conversion.
+                // A missing swap price becomes -99999, and that marker is not converted.
                 ContractPrice = Convert.ToDouble(Deal.Basis ?? -99999);
-                ContractPrice = ConvertPrice(Deal.UnitBasisPriceId, ContractPrice);
+                ContractPrice = Deal.Basis == null ? ContractPrice : ConvertPrice(Deal.UnitBasisPriceId, ContractPrice);
                 break;
             case (int)TransactionTypes.FixedPriceSwap:
                 ContractPrice = Convert.ToDouble(Deal.FixedPrice ?? -99999);
-                ContractPrice = ConvertPrice(Deal.UnitFixedPriceId, ContractPrice);
+                ContractPrice = Deal.FixedPrice == null ? ContractPrice : ConvertPrice(Deal.UnitFixedPriceId, ContractPrice);
                 break;
             case (int)TransactionTypes.Basis:
                 // A missing premium or discount counts as zero rather than as a missing price.
