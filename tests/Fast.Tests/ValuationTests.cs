@@ -175,6 +175,8 @@ public class ValuationTests
         await pricer.Load();
         Assert.Equal(0.374, pricer.GetPostedOrForwardPrice(14, new(2025, 3, 5)).Price!.Value, 9);
         Assert.Equal(0.374, pricer.GetPostedAvgPrice(14, [new(2025, 3, 5)]).Price!.Value, 9);
+        // A missing suffix average stays missing rather than being converted.
+        Assert.Equal(-99999, pricer.GetPostedOrForwardPrice(14, new(2025, 4, 5)).Price);
     }
 
     [Fact]
@@ -218,6 +220,24 @@ public class ValuationTests
     }
 
     [Fact]
+    public async Task GetValuationValues_ATotalVariableVolumeCoversEveryDayOfItsRow()
+    {
+        using (var db = fixture.Db())
+        {
+            db.Database.ExecuteSqlRaw("""
+                insert into deal (id, ticket_num, transaction_type_id, trading_date, start_date, end_date, buy_button, product_id, counterparty_id, broker_id,
+                    price_index_id, fixed_price, unit_fixed_price_id, volume, volume_type_id, settle_type_id, is_variable_volume) values
+                    (22, 'VAR3', 6, '2025-02-20', '2025-03-01', '2025-03-31', 1, 1, 1, 0, 10, 3.00, 1, 500, 2, 2, true);
+                insert into deal_volume (deal_id, start_date, end_date, physical_volume) values (22, '2025-03-01', '2025-03-31', 31000);
+                """);
+        }
+        var rows = await new Valuater().GetValuationValues(Params());
+
+        // Daily rows up to the as-of date, each with a 31st of the month's total, not the deal's 500.
+        Assert.Equal(Enumerable.Repeat(1000d, 12), rows.Where(x => x.TicketNum == "VAR3").Select(x => x.Volume));
+    }
+
+    [Fact]
     public async Task GroupedResults_AverageByPositionAndSumPerDealAndMonth()
     {
         var valuater = new Valuater();
@@ -249,6 +269,10 @@ public class ValuationTests
     [Fact]
     public void UnitConverter_ConvertsBothWaysAndThrowsWithoutAFactor()
     {
+        // Both directions of a pair, and a unit to itself, are stored too.
+        using (var db = fixture.Db())
+            db.Database.ExecuteSqlRaw("insert into unit_of_measure_conversion (id, from_unit_of_measure_id, to_unit_of_measure_id, conversion_factor) values (2, 2, 1, 0.1), (3, 1, 1, 1)");
+        typeof(UnitConverter).GetField("LastDataRefresh", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
         var converter = new UnitConverter();
 
         Assert.Equal((50d, 5d), (converter.GetVolume(1, 2, 5), converter.GetVolume(2, 1, 50)));
@@ -290,6 +314,7 @@ public class ValuationTests
         // Neither the forward fallback nor an average over days changes a day's posted price.
         Assert.True(pricer.IsMissingPrice(pricer.GetPostedPrice(13, new(2025, 4, 10)).Price));
         Assert.Equal(3.20, pricer.GetPostedAvgPrice(13, [new(2025, 3, 4), new(2025, 3, 5)]).Price!.Value, 9);
+        Assert.Equal(3.175, pricer.GetPostedAvgPrice(13, [new(2025, 3, 4)]).Price!.Value, 9);
         Assert.Equal(3.175, pricer.GetPostedOrForwardPrice(13, new(2025, 3, 4)).Price!.Value, 9);
         // April contract of index 11 from 03-01 to its expiration 03-27: 3.70 (Fri), 3.72 (Sat),
         // 3.74 (holiday), 3.80 (Tue); the trade-day average keeps Friday and Tuesday.
@@ -310,6 +335,9 @@ public class ValuationTests
         Assert.True(pricer.IsMissingPrice(pricer.GetPostedPrice(10, new(2025, 3, 1)).Price));
         Assert.Equal(-99999, pricer.GetPostedAvgPrice(10, [new(2025, 3, 1), new(2025, 3, 3)]).Price);
         Assert.Equal(3.00, pricer.GetPostedAvgPrice(10, [new(2025, 3, 1), new(2025, 3, 3)], skipMissingValues: true).Price);
+        var none = pricer.GetPostedAvgPrice(16, [new(2025, 3, 5)], skipMissingValues: true);
+        Assert.Equal((-99999, false), (none.Price, none.IsPosted));
+        Assert.Equal(-99999, pricer.GetPostedAvgPrice(17, [new(2025, 3, 5)]).Price);
     }
 
     [Fact]
@@ -333,6 +361,24 @@ public class ValuationTests
         Assert.Equal((15, Math.Round((30 + 16.5) / 15 - 0.2 / 15, 10), 0d), (buy.Volume, buy.Price, buy.HedgeFee));
         var sell = pricer.GetWaspVolPrice("ACME-Apr25-1", 1, "FUT1", 10, 3.00, 0.02, 1, -1, new(2025, 6, 1));
         Assert.Equal((5, Math.Round((30 - 16.5) / 5 - 0.1 / 5 - 0.0008, 10), 0.02), (sell.Volume, sell.Price, sell.HedgeFee));
+        // Without a product there is no volume per contract to spread a commission over.
+        Assert.Equal(buy.Price, pricer.GetWaspVolPrice("ACME-Apr25-1", null, "FUT1", 10, 3.00, 0.01, 1, 1, new(2025, 5, 1)).Price);
+    }
+
+    [Fact]
+    public void GetWaspNums_UnderAnotherCulture_NamesMonthsInEnglish()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("fr-FR");
+        try
+        {
+            using var db = fixture.Db();
+            Assert.Equal(["ACME-Apr25-1", "ACME-Apr25-2"], new WASPHelper(db, AsOf).GetWaspNums(1, 1, new(2025, 4, 1), 3, true));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 
     private class TupleComparer(int digits) : IEqualityComparer<(int, double, double)>
