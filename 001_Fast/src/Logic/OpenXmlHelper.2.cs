@@ -105,6 +105,9 @@ namespace Fast.Logic
         {
             // Add the number format to styles (custom formats start at numFmtId 164)
             var stylesPart = GetOrCreateStylesPart(doc);
+            // A styles part that was just added has no stylesheet yet.
+            if (stylesPart.Stylesheet == null)
+                InitializeBasicStylesheet(doc);
 
             // Custom number formats start at numFmtId 164; ids below that are built-in formats, so
             // a new format takes one past the highest existing custom id, or 164 when none exist
