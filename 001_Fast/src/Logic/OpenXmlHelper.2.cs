@@ -309,12 +309,14 @@ namespace Fast.Logic
             {
                 // Dates are stored as OLE Automation serial numbers with no DataType, so they show
                 // as dates only when the cell also has a date number format.
+                cell.DataType = null;
                 cell.CellValue = new CellValue(dt.ToOADate().ToString(CultureInfo.InvariantCulture));
             }
             else if (value is DateOnly dateonly)
             {
                 // A DateOnly becomes midnight of that day, so its serial number has no fraction.
                 var dateTimeValue = dateonly.ToDateTime(TimeOnly.MinValue);
+                cell.DataType = null;
                 cell.CellValue = new CellValue(dateTimeValue.ToOADate().ToString(CultureInfo.InvariantCulture));
             }
             else if (value is int || value is long || value is decimal || value is double)
