@@ -28,6 +28,9 @@ namespace Fast.Logic
             /// </summary>
             private readonly List<SharedStringItem> _newItems = new List<SharedStringItem>();
 
+            /// <summary>Number of items in the table when it was loaded.</summary>
+            private readonly int _loadedCount;
+
 
             /// <summary>
             /// Maps each existing text to its first position, so duplicate texts in the table
@@ -36,6 +39,7 @@ namespace Fast.Logic
             public SharedStringCache(SharedStringTable sst)
             {
                 _sharedStringTable = sst;
+                _loadedCount = sst.Elements<SharedStringItem>().Count();
                 _stringCache = sst.Elements<SharedStringItem>()
                     .Select((item, index) => new { Text = item.InnerText, Index = index })
                     .Where(x => x.Text != null)
@@ -47,9 +51,8 @@ namespace Fast.Logic
             {
                 if (_stringCache.TryGetValue(text, out int index)) return index;
 
-                // The new index is the cache count, which matches the table position only if the
-                // loaded table held no duplicate or null-text items.
-                int newIndex = _stringCache.Count;
+                // The new item is appended after the loaded items and the earlier new ones.
+                int newIndex = _loadedCount + _newItems.Count;
                 _stringCache.Add(text, newIndex);
 
                 _newItems.Add(new SharedStringItem(new Text(text)));
@@ -67,9 +70,8 @@ namespace Fast.Logic
                     _sharedStringTable.Append(_newItems);
                 }
 
-                // Count and UniqueCount are both set to the number of distinct texts known to the
-                // cache.
-                var count = (uint)_stringCache.Count;
+                // Count and UniqueCount are both set to the number of items in the table.
+                var count = (uint)(_loadedCount + _newItems.Count);
                 _sharedStringTable.Count = count;
                 _sharedStringTable.UniqueCount = count;
             }
