@@ -156,9 +156,9 @@ public partial class OpenXmlHelper
 
     private static string GetFormattedCellText(Cell cell, SharedStringTablePart? sstPart, Stylesheet? stylesheet)
     {
-        if (cell == null || cell.CellValue == null) return string.Empty;
+        if (cell == null || (cell.CellValue == null && cell.InlineString == null)) return string.Empty;
 
-        string rawValue = cell.CellValue.InnerText;
+        string rawValue = cell.CellValue?.InnerText ?? string.Empty;
 
         if (cell.DataType?.Value == CellValues.SharedString)
         {
