@@ -307,10 +307,10 @@ public partial class OpenXmlHelper
         // This runs after "mmmm" is converted, so the four-letter form is not re-matched.
         // Reversing the order would turn "mmmm" into "MMMm".
         format = format.Replace("mmm", "MMM");
-        // The word boundary keeps "mm" inside longer runs unchanged. Minutes in "hh:mm" also
-        // become "MM", which .NET reads as month.
-        format = System.Text.RegularExpressions.Regex.Replace(format, @"\bmm\b", "MM");
-        format = System.Text.RegularExpressions.Regex.Replace(format, @"\bm\b", "M");
+        // The word boundary keeps "mm" inside longer runs unchanged. An "m" or "mm" after an
+        // hour or before seconds means minutes, as in "hh:mm", and stays lower case.
+        format = System.Text.RegularExpressions.Regex.Replace(format, @"(?<!h\W*)\bmm\b(?!\W*s)", "MM");
+        format = System.Text.RegularExpressions.Regex.Replace(format, @"(?<!h\W*)\bm\b(?!\W*s)", "M");
         // Replace d/dd
         format = format.Replace("dd", "dd");
         format = System.Text.RegularExpressions.Regex.Replace(format, @"\bd\b", "d");
