@@ -393,13 +393,12 @@ public partial class OpenXmlHelper
     public static void MergeCells(WorksheetPart wsPart, string startCellRef, string endCellRef)
     {
         // MergeCells must come after SheetData in the worksheet schema. It is placed after the
-        // first CustomSheetView if one exists, otherwise directly after SheetData.
+        // last of SheetData and the elements that follow it up to CustomSheetViews.
         MergeCells mergeCells = wsPart.Worksheet.Elements<MergeCells>().Any()
             ? wsPart.Worksheet.Elements<MergeCells>().First()
             : wsPart.Worksheet.InsertAfter(new MergeCells(),
-                wsPart.Worksheet.Elements<CustomSheetView>().Any()
-                    ? wsPart.Worksheet.Elements<CustomSheetView>().First()
-                    : (OpenXmlElement)wsPart.Worksheet.Elements<SheetData>().First());
+                wsPart.Worksheet.ChildElements.Last(e => e is SheetData or SheetCalculationProperties or SheetProtection
+                    or ProtectedRanges or Scenarios or AutoFilter or SortState or DataConsolidate or CustomSheetViews));
 
         // Ranges are not checked for overlap with existing merges. Overlapping merges make the
         // file invalid for Excel.
