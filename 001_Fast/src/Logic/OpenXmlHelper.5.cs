@@ -195,7 +195,7 @@ public partial class OpenXmlHelper
         // unanchored numbers by the row offset.
         string adjustedFormula = Regex.Replace(
             masterFormula,
-            @"(?<!\$)([A-Z]{1,3})(?=\d)",
+            @"(?<!\$)([A-Z]{1,3})(?=\d+(?![\w(]))",
             match =>
             {
                 string colRef = match.Value;
