@@ -354,8 +354,9 @@ public partial class OpenXmlHelper
     {
         string result = formula;
         // Lookbehind and RightToLeft select only the unanchored row digits that follow column
-        // letters, so with rowIncrement 3, "A2+$B$2+C$2" becomes "A5+$B$2+C$2".
-        var cellRefRegex = new System.Text.RegularExpressions.Regex(@"(?<=\$?[A-Z]+)(?<!\$)[0-9]+", System.Text.RegularExpressions.RegexOptions.RightToLeft);
+        // letters, so with rowIncrement 3, "A2+$B$2+C$2" becomes "A5+$B$2+C$2". Digits followed
+        // by a letter, "_" or "(" end a function name, as in LOG10(A2), and stay.
+        var cellRefRegex = new System.Text.RegularExpressions.Regex(@"(?<=\$?[A-Z]+)(?<!\$)[0-9]+(?![\w(])", System.Text.RegularExpressions.RegexOptions.RightToLeft);
         var matchesRight = cellRefRegex.Matches(result);
         foreach (System.Text.RegularExpressions.Match m in matchesRight)
         {
