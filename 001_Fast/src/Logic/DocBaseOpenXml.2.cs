@@ -95,8 +95,9 @@ namespace Fast.Logic
 
         /// <summary>
         /// Word often splits «Key» across runs. Each run that opens a tag without closing it takes
-        /// in the text of the following runs up to the first one holding », and those runs are then
-        /// removed. Only the first Text element of each run is read or extended.
+        /// in the text of the following runs up to the first one closing it without opening another,
+        /// and those runs are then removed. Only the first Text element of each run is read or
+        /// extended.
         /// </summary>
         protected static void CombineRunTags(List<Run> runs)
         {
@@ -113,7 +114,7 @@ namespace Fast.Logic
 
                 // Comparing the last « with the last » means "«A» x «B" counts as opening a tag
                 // while "«A»" does not.
-                if (idxOpeningBracket > idxClosingBracket)
+                if (idxOpeningBracket > idxClosingBracket && currentTagRun is null)
                 {
                     currentTagRun = r;
                 }
@@ -128,7 +129,7 @@ namespace Fast.Logic
                     var currentTagTextElem = GetFirstTextElement(currentTagRun);
                     currentTagTextElem.Text += textValue;
                     runsToRemove.Add(r);
-                    currentTagRun = null;
+                    if (idxClosingBracket > idxOpeningBracket) { currentTagRun = null; }
                 }
             }
             // Removed after the loop so the list being walked keeps its elements.
