@@ -181,4 +181,53 @@ public class OpenXmlHelperTests
         var children = wb.Workbook.ChildElements.Select(x => x.LocalName).ToList();
         Assert.True(children.IndexOf("definedNames") < children.IndexOf("calcPr"), string.Join(",", children));
     }
+
+    [Fact]
+    public void FillSheet_WorkbookWithoutStylesAndWithRepeatedSharedStrings()
+    {
+        using var stream = new MemoryStream();
+        using var doc = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook);
+        doc.AddWorkbookPart().Workbook = new Workbook(new Sheets());
+        doc.WorkbookPart!.AddNewPart<SharedStringTablePart>().SharedStringTable =
+            new SharedStringTable(new SharedStringItem(new Text("x")), new SharedStringItem(new Text("x")), new SharedStringItem(new Text("")));
+
+        OpenXmlHelper.FillSheet(doc, "Data", Rows());
+
+        var row2 = doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>().ElementAt(1).Elements<Cell>().ToList();
+        Assert.Equal("Acme Gas", OpenXmlHelper.GetCellValue(row2[0], doc.WorkbookPart));
+        Assert.Equal("m/d/yyyy", FormatCode(doc, row2[3]));
+    }
+
+    [Fact]
+    public void SheetEdits_DateOverTextCell_InlineStringWidth_MergeOrder()
+    {
+        using var stream = new MemoryStream();
+        using var doc = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook);
+        var ws = OpenXmlHelper.AddEmptySheet(doc, "S");
+        var part = ws.WorksheetPart!;
+
+        OpenXmlHelper.InsertCell(1, 1, part, "text");
+        Assert.Null(OpenXmlHelper.InsertCell(1, 1, part, new DateTime(2026, 1, 15)).DataType);
+        OpenXmlHelper.InsertCell(2, 1, part, "text");
+        Assert.Null(OpenXmlHelper.InsertCell(2, 1, part, new DateOnly(2026, 1, 15)).DataType);
+
+        ws.GetFirstChild<SheetData>()!.Append(new Row(new Cell { CellReference = "C2", DataType = CellValues.InlineString,
+            InlineString = new InlineString(new Text("A rather long inline text")) }) { RowIndex = 2 });
+        OpenXmlHelper.AutoFitColumns(ws, doc.WorkbookPart);
+        Assert.True(ws.GetFirstChild<Columns>()!.Elements<Column>().Single(c => c.Min! == 3).Width!.Value > 15);
+
+        ws.Append(new SheetProtection(), new AutoFilter(), new CustomSheetViews(new CustomSheetView()), new PageMargins());
+        OpenXmlHelper.MergeCells(part, "A1", "B1");
+        Assert.Equal(["cols", "sheetData", "sheetProtection", "autoFilter", "customSheetViews", "mergeCells", "pageMargins"],
+            ws.ChildElements.Select(e => e.LocalName));
+    }
+
+    [Fact]
+    public void ApplyTemplateFormulas_FunctionNamesEndingInDigitsStay()
+    {
+        var sheetData = new SheetData(new Row { RowIndex = 2 }, new Row { RowIndex = 3 });
+        OpenXmlHelper.ApplyTemplateFormulas(sheetData,
+            [new OpenXmlHelper.TemplateFormulaInfo { ColumnIndex = 3, RowIndex = 2, FormulaText = "LOG10(A2)+HEX2DEC(B2)+ATAN2(A2,B2)" }], 2);
+        Assert.Equal("LOG10(A3)+HEX2DEC(B3)+ATAN2(A3,B3)", sheetData.Descendants<Cell>().Last().CellFormula!.Text);
+    }
 }
