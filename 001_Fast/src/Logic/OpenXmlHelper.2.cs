@@ -105,6 +105,9 @@ namespace Fast.Logic
         {
             // Add the number format to styles (custom formats start at numFmtId 164)
             var stylesPart = GetOrCreateStylesPart(doc);
+            // A styles part that was just added has no stylesheet yet.
+            if (stylesPart.Stylesheet == null)
+                InitializeBasicStylesheet(doc);
 
             // Custom number formats start at numFmtId 164; ids below that are built-in formats, so
             // a new format takes one past the highest existing custom id, or 164 when none exist
@@ -306,12 +309,14 @@ namespace Fast.Logic
             {
                 // Dates are stored as OLE Automation serial numbers with no DataType, so they show
                 // as dates only when the cell also has a date number format.
+                cell.DataType = null;
                 cell.CellValue = new CellValue(dt.ToOADate().ToString(CultureInfo.InvariantCulture));
             }
             else if (value is DateOnly dateonly)
             {
                 // A DateOnly becomes midnight of that day, so its serial number has no fraction.
                 var dateTimeValue = dateonly.ToDateTime(TimeOnly.MinValue);
+                cell.DataType = null;
                 cell.CellValue = new CellValue(dateTimeValue.ToOADate().ToString(CultureInfo.InvariantCulture));
             }
             else if (value is int || value is long || value is decimal || value is double)

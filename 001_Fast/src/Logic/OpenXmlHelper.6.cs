@@ -156,9 +156,9 @@ public partial class OpenXmlHelper
 
     private static string GetFormattedCellText(Cell cell, SharedStringTablePart? sstPart, Stylesheet? stylesheet)
     {
-        if (cell == null || cell.CellValue == null) return string.Empty;
+        if (cell == null || (cell.CellValue == null && cell.InlineString == null)) return string.Empty;
 
-        string rawValue = cell.CellValue.InnerText;
+        string rawValue = cell.CellValue?.InnerText ?? string.Empty;
 
         if (cell.DataType?.Value == CellValues.SharedString)
         {
@@ -307,10 +307,10 @@ public partial class OpenXmlHelper
         // This runs after "mmmm" is converted, so the four-letter form is not re-matched.
         // Reversing the order would turn "mmmm" into "MMMm".
         format = format.Replace("mmm", "MMM");
-        // The word boundary keeps "mm" inside longer runs unchanged. Minutes in "hh:mm" also
-        // become "MM", which .NET reads as month.
-        format = System.Text.RegularExpressions.Regex.Replace(format, @"\bmm\b", "MM");
-        format = System.Text.RegularExpressions.Regex.Replace(format, @"\bm\b", "M");
+        // The word boundary keeps "mm" inside longer runs unchanged. An "m" or "mm" after an
+        // hour or before seconds means minutes, as in "hh:mm", and stays lower case.
+        format = System.Text.RegularExpressions.Regex.Replace(format, @"(?<!h\W*)\bmm\b(?!\W*s)", "MM");
+        format = System.Text.RegularExpressions.Regex.Replace(format, @"(?<!h\W*)\bm\b(?!\W*s)", "M");
         // Replace d/dd
         format = format.Replace("dd", "dd");
         format = System.Text.RegularExpressions.Regex.Replace(format, @"\bd\b", "d");
@@ -393,13 +393,12 @@ public partial class OpenXmlHelper
     public static void MergeCells(WorksheetPart wsPart, string startCellRef, string endCellRef)
     {
         // MergeCells must come after SheetData in the worksheet schema. It is placed after the
-        // first CustomSheetView if one exists, otherwise directly after SheetData.
+        // last of SheetData and the elements that follow it up to CustomSheetViews.
         MergeCells mergeCells = wsPart.Worksheet.Elements<MergeCells>().Any()
             ? wsPart.Worksheet.Elements<MergeCells>().First()
             : wsPart.Worksheet.InsertAfter(new MergeCells(),
-                wsPart.Worksheet.Elements<CustomSheetView>().Any()
-                    ? wsPart.Worksheet.Elements<CustomSheetView>().First()
-                    : (OpenXmlElement)wsPart.Worksheet.Elements<SheetData>().First());
+                wsPart.Worksheet.ChildElements.Last(e => e is SheetData or SheetCalculationProperties or SheetProtection
+                    or ProtectedRanges or Scenarios or AutoFilter or SortState or DataConsolidate or CustomSheetViews));
 
         // Ranges are not checked for overlap with existing merges. Overlapping merges make the
         // file invalid for Excel.
