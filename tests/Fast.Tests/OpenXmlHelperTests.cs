@@ -304,6 +304,18 @@ public class OpenXmlHelperTemplateTests
     }
 
     [Fact]
+    public void SetFullCalculationOnLoad_WorkbookWithoutCalcPr_PutsItInSchemaOrder()
+    {
+        using var stream = new MemoryStream();
+        using var doc = Template(stream, ("A", "Name"));
+        var wb = doc.WorkbookPart!.Workbook;
+        wb.RemoveAllChildren<CalculationProperties>();
+        wb.Append(new FileRecoveryProperties());
+        OpenXmlHelper.SetFullCalculationOnLoad(doc);
+        Assert.Equal(["fileVersion", "sheets", "calcPr", "fileRecoveryPr"], wb.ChildElements.Select(x => x.LocalName));
+    }
+
+    [Fact]
     public void AddTableToSheet_GivesUniqueIdAndNameStartingWithLetter()
     {
         using var stream = new MemoryStream();

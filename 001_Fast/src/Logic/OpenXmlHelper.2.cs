@@ -35,7 +35,8 @@ namespace Fast.Logic
             if (calcProps == null)
             {
                 calcProps = new CalculationProperties();
-                workbook.Append(calcProps);
+                // Set through the property, so it takes its schema place before later elements.
+                workbook.CalculationProperties = calcProps;
             }
             calcProps.FullCalculationOnLoad = true;
         }
