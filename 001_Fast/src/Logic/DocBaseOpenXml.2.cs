@@ -129,7 +129,10 @@ namespace Fast.Logic
                     var currentTagTextElem = GetFirstTextElement(currentTagRun);
                     currentTagTextElem.Text += textValue;
                     runsToRemove.Add(r);
-                    if (idxClosingBracket > idxOpeningBracket) { currentTagRun = null; }
+                    if (idxClosingBracket > idxOpeningBracket)
+                    {
+                        currentTagRun = null;
+                    }
                 }
             }
             // Removed after the loop so the list being walked keeps its elements.
