@@ -127,8 +127,7 @@ public class LocalFileService: IFileService
             if (!File.Exists(filePath))
                 throw new FileServiceFileNotFoundException(folderName, fileName, FileServiceBackend.Local);
             
-            byte[] result = await File.ReadAllBytesAsync(filePath);
-            return result;
+            return await File.ReadAllBytesAsync(filePath);
         }
         catch (FileServiceException)
         {
@@ -417,8 +416,7 @@ public class LocalFileService: IFileService
             if (!File.Exists(filePath))
                 throw new FileServiceFileNotFoundException(folderName, fileName, FileServiceBackend.Local);
             
-            Stream stream = await Task.FromResult((Stream)File.OpenRead(filePath));
-            return stream;
+            return await Task.FromResult(File.OpenRead(filePath));
         }
         catch (FileServiceException)
         {
@@ -717,12 +715,11 @@ public class LocalFileService: IFileService
             if (!Directory.Exists(dirPath))
                 return Array.Empty<string>();
 
-            string[] dirs = await Task.FromResult(Directory.GetDirectories(dirPath)
+            return await Task.FromResult(Directory.GetDirectories(dirPath)
                 .Select(Path.GetFileName)
                 .Where(d => d != null)
                 .Select(d => d!)
                 .ToArray());
-            return dirs;
         }
         catch (Exception ex)
         {
@@ -835,7 +832,7 @@ public class LocalFileService: IFileService
                 
             var fileInfo = new FileInfo(filePath);
             
-            var info = await Task.FromResult(new FileItemInfo
+            return await Task.FromResult(new FileItemInfo
             {
                 Name = fileInfo.Name,
                 FullPath = fileInfo.FullName,
@@ -843,7 +840,6 @@ public class LocalFileService: IFileService
                 CreatedDate = fileInfo.CreationTimeUtc,
                 LastModifiedDate = fileInfo.LastWriteTimeUtc
             });
-            return info;
         }
         catch (Exception ex)
         {
