@@ -1,7 +1,5 @@
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Fast.Logic.Valuation;
-using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
 
 namespace Fast.Database.Models;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations.Schema;
-using Fast.Logic.Valuation;
 using Microsoft.EntityFrameworkCore;
 
 namespace Fast.Database.Models;

@@ -1,6 +1,3 @@
-using Fast.Logic;
-using System.Collections.Concurrent;
-
 namespace Fast.Shared.Logic.FileService
 {
     /// <summary>
