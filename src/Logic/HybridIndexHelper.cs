@@ -1,9 +1,8 @@
 using System.Text.RegularExpressions;
-using DocumentFormat.OpenXml.Office2010.Excel;
 using Fast.Database.Models;
 using Flee.PublicTypes;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
+using Fast.Logic.Valuation;
 
 namespace Fast.Logic
 {
@@ -20,7 +19,7 @@ namespace Fast.Logic
 
 
         [GeneratedRegex(@"\[[^\[]*\]")]
-        private static partial Regex BrakcetPatternMatcher();
+        private static partial Regex BracketPatternMatcher();
 
         public HybridIndexHelper(MyDbContext context)
         {
@@ -36,11 +35,11 @@ namespace Fast.Logic
 
             foreach (MarketIndex mi in allIndexesByName.Values)
             {
-                if (mi.IndexTypeId == 2)
+                if (mi.IndexTypeId == (int)PriceIndexTypes.Hybrid)
                 {
                     if (!string.IsNullOrWhiteSpace(mi.HybridIndexDefinition))
                     {
-                        Match match = BrakcetPatternMatcher().Match(mi.HybridIndexDefinition);
+                        Match match = BracketPatternMatcher().Match(mi.HybridIndexDefinition);
                         while (match.Success)
                         {
                             if (hybridVariableTags.Contains(match.Value))
@@ -89,7 +88,7 @@ namespace Fast.Logic
 
             if (!string.IsNullOrWhiteSpace(formulaWithIds))
             {
-                Match match = BrakcetPatternMatcher().Match(formulaWithIds);
+                Match match = BracketPatternMatcher().Match(formulaWithIds);
                 while (match.Success)
                 {
                     if (hybridVariableTags.Contains(match.Value))
@@ -139,7 +138,7 @@ namespace Fast.Logic
 
             if (!string.IsNullOrWhiteSpace(formulaWithIds))
             {
-                Match match = BrakcetPatternMatcher().Match(formulaWithIds);
+                Match match = BracketPatternMatcher().Match(formulaWithIds);
                 while (match.Success)
                 {
                     if (hybridVariableTags.Contains(match.Value))
@@ -193,7 +192,7 @@ namespace Fast.Logic
 
             if (!string.IsNullOrWhiteSpace(formulaWithNames))
             {
-                Match match = BrakcetPatternMatcher().Match(formulaWithNames);
+                Match match = BracketPatternMatcher().Match(formulaWithNames);
                 while (match.Success)
                 {
                     if (hybridVariableTags.Contains(match.Value))
@@ -257,7 +256,7 @@ namespace Fast.Logic
 
                 if (!string.IsNullOrWhiteSpace(formulaWithNames))
                 {
-                    Match match = BrakcetPatternMatcher().Match(subFormula);
+                    Match match = BracketPatternMatcher().Match(subFormula);
                     while (match.Success)
                     {
                         if (hybridVariableTags.Contains(match.Value))
@@ -381,7 +380,7 @@ namespace Fast.Logic
         {
             if (!string.IsNullOrWhiteSpace(formulaWithNames))
             {
-                Match match = BrakcetPatternMatcher().Match(formulaWithNames);
+                Match match = BracketPatternMatcher().Match(formulaWithNames);
                 while (match.Success)
                 {
                     if (hybridVariableTags.Contains(match.Value))
@@ -409,7 +408,7 @@ namespace Fast.Logic
                     {
                         MarketIndex mi = allIndexesByName[miName];
 
-                        if (mi.IndexTypeId == 2)
+                        if (mi.IndexTypeId == (int)PriceIndexTypes.Hybrid)
                         {
                             string newMiText = string.IsNullOrWhiteSpace(postfix) ? $"({mi.HybridIndexDefinition})" : $"({mi.HybridIndexDefinition}){bulletSymbol}{postfix}";
 
