@@ -63,7 +63,7 @@ public class CommonController : ControllerBase
 	[Route("[action]")]
 	public IActionResult GetServerSettings()
 	{
-		var s = new ServerSettings()
+		var serverSettings = new ServerSettings()
 		{
 			AppName = "T-REX",
 			ModuleName = "trex.jobs",
@@ -74,7 +74,7 @@ public class CommonController : ControllerBase
 		using var db = ProgramShared.CreateContext();
 		var appSettings = db.AppSettings.AsNoTracking().ToList();
 
-		return Ok(s);
+		return Ok(serverSettings);
 	}
 
 	[Route("[action]")]
@@ -261,17 +261,17 @@ public class CommonController : ControllerBase
 		var hashOnly = uri.Fragment.Contains('?') ? uri.Fragment.Substring(0, uri.Fragment.IndexOf("?")) : uri.Fragment;
 
 		var screens = await ScreenCache.GetScreens(User);
-		var screens1 = screens.Select(s => new { s, fullMatch = s.Path != null && s.Path == windowUrl }).ToList();
-		var screens2 = screens1.Select(t => new { t, containsMatch = t.s.Path != null && t.s.Path.Contains(windowUrl) }).ToList();
-		var screens3 = screens2.Select(t => new { t, hashWithParamsMatch = t.t.s.Path != null && hashWithParams != "" && t.t.s.Path.Contains(hashWithParams) }).ToList();
-		var screens4 = screens3.Select(t => new { t, hashOnlyMatch = t.t.t.s.Path != null && hashOnly != "" && t.t.t.s.Path.Contains(hashOnly) }).ToList();
+		var screensWithFullMatch = screens.Select(s => new { s, fullMatch = s.Path != null && s.Path == windowUrl }).ToList();
+		var screensWithContainsMatch = screensWithFullMatch.Select(t => new { t, containsMatch = t.s.Path != null && t.s.Path.Contains(windowUrl) }).ToList();
+		var screensWithHashWithParamsMatch = screensWithContainsMatch.Select(t => new { t, hashWithParamsMatch = t.t.s.Path != null && hashWithParams != "" && t.t.s.Path.Contains(hashWithParams) }).ToList();
+		var screensWithHashOnlyMatch = screensWithHashWithParamsMatch.Select(t => new { t, hashOnlyMatch = t.t.t.s.Path != null && hashOnly != "" && t.t.t.s.Path.Contains(hashOnly) }).ToList();
 		// Keeps visible screens that match in any of four ways, then ranks them: an exact path
 		// match first, then a path containing the whole URL, then one containing the fragment with
 		// its query, then one containing the fragment alone. Only the first is used.
-		var screens5 = screens4.Where(t => t.t.t.t.s.IsVisible && (t.t.t.t.fullMatch || t.t.t.containsMatch || t.t.hashWithParamsMatch || t.hashOnlyMatch))
+		var rankedMatches = screensWithHashOnlyMatch.Where(t => t.t.t.t.s.IsVisible && (t.t.t.t.fullMatch || t.t.t.containsMatch || t.t.hashWithParamsMatch || t.hashOnlyMatch))
 			.OrderBy(t => t.t.t.t.s.Path).OrderByDescending(t => t.t.t.t.fullMatch).ThenByDescending(t => t.t.t.containsMatch).ThenByDescending(t => t.t.hashWithParamsMatch).ThenByDescending(t => t.hashOnlyMatch);
 
-		var screenItem = screens5.Select(t => new ScreenItem()
+		var screenItem = rankedMatches.Select(t => new ScreenItem()
 		{
 			Id = t.t.t.t.s.Id,
 			Name = t.t.t.t.s.Name ?? "",
