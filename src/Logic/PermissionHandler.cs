@@ -37,18 +37,18 @@ namespace Fast.Logic
             bool isAllowed = false;
             if (context?.User?.Claims?.Any() == true)
             {
-                var AppUserId = Util.GetAppUserId(context.User);
+                var appUserId = Util.GetAppUserId(context.User);
 
                 string actionName = requirement.SecurityActionName;
                 // An action name that does not exist throws instead of quietly refusing, so a
                 // misspelt attribute shows up at once.
-                bool isActionNameDefined = (await Fast.Shared.ProgramShared.AuthCache.GetSecurityActionNames()).Contains(actionName);
+                bool isActionNameDefined = (await ProgramShared.AuthCache.GetSecurityActionNames()).Contains(actionName);
                 if (!isActionNameDefined)
                 {
                     throw new Exception("The security action [" + requirement.SecurityActionName + "] was not found.");
                 }
                 // The indexer throws if the user id has no entry in the cache.
-                var securityGroups = ((await Fast.Shared.ProgramShared.AuthCache.GetSecurityGroupsByAppUserId())[AppUserId]).ToList();
+                var securityGroups = ((await ProgramShared.AuthCache.GetSecurityGroupsByAppUserId())[appUserId]).ToList();
 
                 var helper = new AuthorizationHelper(ProgramShared.IsAuthenticationEnabled);
                 // The loop stops at the first group that allows access; groups are taken in the
