@@ -8,7 +8,7 @@ namespace Fast.Shared
     /// Bridges Hangfire's dashboard authorization to the web project's filter, building that filter
     /// per request so it can use request-scoped services.
     /// </summary>
-    public class DelegateHangfireAuthorizationFilter : Hangfire.Dashboard.IDashboardAsyncAuthorizationFilter
+    public class DelegateHangfireAuthorizationFilter : IDashboardAsyncAuthorizationFilter
     {
         private readonly IServiceProvider _applicationServices;
         public DelegateHangfireAuthorizationFilter(IServiceProvider applicationServices)
