@@ -1,7 +1,6 @@
 using Fast.Database.Models;
 using Fast.Models;
 using Microsoft.EntityFrameworkCore;
-using Fast.Models.Enums;
 using Fast.Shared;
 using ProductCategory = Fast.Models.Enums.ProductCategory;
 

@@ -1,11 +1,6 @@
 using System.Linq;
-using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
-using Fast.Database.Models;
-using Fast.Shared;
-using Microsoft.AspNetCore.Authentication;
 using Fast.Models;
-using Fast.Logic;
 
 namespace Fast.Logic
 {

@@ -1,8 +1,4 @@
 using Fast.Database.Models;
-using Fast.Models;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.EntityFrameworkCore;
-using System.Security.Claims;
 
 namespace Fast.Logic
 {

@@ -4,7 +4,6 @@ using Fast.Shared;
 using System.Security.Claims;
 using Fast.Web.Logic;
 using Hangfire;
-using Hangfire.Dashboard;
 using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
