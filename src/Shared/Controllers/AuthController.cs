@@ -84,17 +84,17 @@ namespace Fast.Shared.Controllers
     [AllowAnonymous]
     public async Task<IActionResult> Logout(string redirectUri = null)
     {
-      // 1. Clear FAST Cookies
+      // Clear FAST Cookies
       this.DeleteCookies();
       // Runs before the redirect is built, so the user is looked up while the request still
       // carries its claims; the deleted cookies only affect the response.
       AppUser? appUser = await UserSynchronizationService.FindAppUserByEntraEmailsAsync(User);
       ProgramShared.WriteMessage("User '" + (appUser?.Email ?? "") + "' cookies cleared and initiating OIDC signout.");
 
-      // 2. Determine post-logout redirect (defaults to home; as in Login, only a local URL is kept)
+      // Determine post-logout redirect (defaults to home; as in Login, only a local URL is kept)
       string postLogoutRedirectUri = string.IsNullOrEmpty(redirectUri) || !Url.IsLocalUrl(redirectUri) ? "/" : redirectUri;
 
-      // 3. Construct the Microsoft Entra ID Logout URL
+      // Construct the Microsoft Entra ID Logout URL
       // Use the ID Token to help Microsoft identify the session ID (sid) for precise termination
       string? idToken = this.User.FindFirst("id_token")?.Value;
       using var _dbContext = ProgramShared.CreateContext(false);
@@ -126,7 +126,7 @@ namespace Fast.Shared.Controllers
         return this.Redirect(msaLogoutUrl);
       }
 
-      // 5. Redirect user to Microsoft login signout
+      // Redirect user to Microsoft login signout
       return Redirect(logoutUrl);
 
       // Reads from the list loaded above, so each lookup makes no database call.
@@ -150,7 +150,7 @@ namespace Fast.Shared.Controllers
         Domain = rootDomain
       };
 
-      // 5. Explicitly Delete Chunks
+      // Explicitly Delete Chunks
       string[] chunkNames = { "FastAppBffCookie", "FastAppBffCookieC1", "FastAppBffCookieC2", "FastAppBffCookieC3" };
       // Only the base cookie and chunks C1 to C3 are removed; any further chunk stays in the
       // browser.
