@@ -17,7 +17,7 @@ namespace Fast.Logic
             RefreshInterval = refreshInterval;
         }
 
-        public async Task<bool> IsUserLockedOut(int UserId)
+        public async Task<bool> IsUserLockedOut(int userId)
         {
             if (DateTime.UtcNow - LastCacheRefresh > RefreshInterval)
             {
@@ -31,7 +31,7 @@ namespace Fast.Logic
 
             bool r = true;
 
-            r = UserLockoutCache.GetValueOrDefault(UserId, true);
+            r = UserLockoutCache.GetValueOrDefault(userId, true);
 
             return r;
         }
