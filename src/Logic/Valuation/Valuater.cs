@@ -449,26 +449,26 @@ namespace Fast.Logic.Valuation
                 // by index type; every other type yields no rows.
                 switch (deal.TransactionTypeId)
                 {
-                    case 1:
-                    case 9:
-                    case 11: CreateDailyPositions(deal); break;
-                    case 3: CreateMonthlyPositions(deal); break;
-                    case 5:
-                        if (deal.PriceIndexType == 0)
+                    case (int)TransactionTypes.Physical:
+                    case (int)TransactionTypes.Freight:
+                    case (int)TransactionTypes.CrudeFixedPrice: CreateDailyPositions(deal); break;
+                    case (int)TransactionTypes.FuturesEFP: CreateMonthlyPositions(deal); break;
+                    case (int)TransactionTypes.BasisBuySwap:
+                        if (deal.PriceIndexType == (int)PriceIndexTypes.Fixed)
                             CreatePositions(deal);
                         else
                             CreateMonthlyPositions(deal);
                         break;
-                    case 6:
-                        if (deal.PriceIndexType == 0)
+                    case (int)TransactionTypes.FixedPriceSwap:
+                        if (deal.PriceIndexType == (int)PriceIndexTypes.Fixed)
                             CreatePositions(deal);
                         else
                             CreateMonthlyPositions(deal);
                         break;
-                    case 7:
+                    case (int)TransactionTypes.Basis:
                         // Type 7 has two indexes; if either has index type 0 the deal takes the
                         // split daily/forward path.
-                        if (deal.PriceIndexType == 0 || deal.PriceIndexType2 == 0)
+                        if (deal.PriceIndexType == (int)PriceIndexTypes.Fixed || deal.PriceIndexType2 == (int)PriceIndexTypes.Fixed)
                             CreatePositions(deal);
                         else
                             CreateMonthlyPositions(deal);
@@ -526,7 +526,7 @@ namespace Fast.Logic.Valuation
         /// </summary>
         public static int GetVolumePerContract(int productId)
         {
-            return productId == 1 ? 10000 : 1000;
+            return productId == (int)Product.NaturalGas ? 10000 : 1000;
         }
 
         /// <summary>
@@ -628,15 +628,15 @@ namespace Fast.Logic.Valuation
                 if (t1 <= t && t <= t2 && t <= valParams.AsOfDate)
                 {
                     // A day counts as a business day only when it is not Saturday, not Sunday
-                    // (DayOfWeek 0) and not a weekday holiday; weekend holidays are never loaded,
-                    // so the weekday test already covers them.
-                    bool t4 = t.DayOfWeek != DayOfWeek.Saturday & (int)t.DayOfWeek != 0 & !WeekdayHolidays.Contains(t);
+                    // and not a weekday holiday; weekend holidays are never loaded, so the
+                    // weekday test already covers them.
+                    bool t4 = t.DayOfWeek != DayOfWeek.Saturday & t.DayOfWeek != DayOfWeek.Sunday & !WeekdayHolidays.Contains(t);
                     // Settle type 2 keeps every calendar day; settle type 1 keeps only business
                     // days; any other settle type produces no daily rows at all, because the inner
                     // test fails whenever SettleTypeId is not 1.
-                    if (Deal.SettleTypeId != 2)
+                    if (Deal.SettleTypeId != (int)SettleTypes.Calendar)
                     {
-                        if (!(Deal.SettleTypeId == 1 & t4))
+                        if (!(Deal.SettleTypeId == (int)SettleTypes.Business & t4))
                         {
                             continue;
                         }
@@ -825,7 +825,7 @@ namespace Fast.Logic.Valuation
                     {
                         v.Volume = (double)variableVolume;
                     }
-                    else if (Deal.TransactionTypeId == 3)
+                    else if (Deal.TransactionTypeId == (int)TransactionTypes.FuturesEFP)
                     {
                         // Futures volume is contracts times the per-contract size, unspread: 5
                         // contracts of product 1 give 50000, of any other product 5000. The

@@ -559,10 +559,9 @@ public partial class ValuationResult
                     IsMonthlyIndexDeal = false;
                 }
 
-                // Type id 9 is compared as a literal number here. The tax credit is subtracted for
-                // a buyer (BuyButton 1) and added for a seller (-1), and is skipped when the price
-                // is the missing marker.
-                var bTaxCreditTransaction = TransactionTypeId == 9;
+                // The tax credit is subtracted for a buyer (BuyButton 1) and added for a seller
+                // (-1), and is skipped when the price is the missing marker.
+                var bTaxCreditTransaction = TransactionTypeId == (int)TransactionTypes.Freight;
                 if (bTaxCreditTransaction)
                 {
                     if (Deal.TaxCredit != null && ContractPrice != -99999)
@@ -764,7 +763,7 @@ public partial class ValuationResult
     /// </summary>
     private double GetCrudeBasePrice()
     {
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         if (isCrudeFixedPricedTransaction == false)
         {
             return 0;
@@ -785,12 +784,12 @@ public partial class ValuationResult
     private double GetCrudeRollPrice()
     {
         double CrudeRollPrice = 0;
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         // An index id missing from the pricer's index table throws here, and a null table gives an
         // empty definition.
         var hybridDefinition = Deal.PriceIndexId == null ? "" : pricer.Indexes?[Deal.PriceIndexId.Value].HybridIndexDefinition ?? "";
-        // Type code 2 is compared as a literal number; only hybrid definitions are searched.
-        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == 2) && !string.IsNullOrWhiteSpace(hybridDefinition);
+        // Only hybrid definitions are searched.
+        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == (int)PriceIndexTypes.Hybrid) && !string.IsNullOrWhiteSpace(hybridDefinition);
         if (isCrudeFixedPricedTransaction == false || isHybridIndex == false)
         {
             return 0;
@@ -830,9 +829,9 @@ public partial class ValuationResult
     private double GetCrudeArgusAdj1()
     {
         double CrudeArgusAdj1 = 0;
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         var hybridDefinition = Deal.PriceIndexId == null ? "" : pricer.Indexes?[Deal.PriceIndexId.Value].HybridIndexDefinition ?? "";
-        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == 2) && !string.IsNullOrWhiteSpace(hybridDefinition);
+        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == (int)PriceIndexTypes.Hybrid) && !string.IsNullOrWhiteSpace(hybridDefinition);
         if (isCrudeFixedPricedTransaction == false || isHybridIndex == false)
         {
             return 0;
@@ -865,9 +864,9 @@ public partial class ValuationResult
     private double GetCrudeArgusAdj2()
     {
         double CrudeArgusAdj2 = 0;
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         var hybridDefinition = Deal.PriceIndexId == null ? "" : pricer.Indexes?[Deal.PriceIndexId.Value].HybridIndexDefinition ?? "";
-        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == 2) && !string.IsNullOrWhiteSpace(hybridDefinition);
+        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == (int)PriceIndexTypes.Hybrid) && !string.IsNullOrWhiteSpace(hybridDefinition);
         if (isCrudeFixedPricedTransaction == false || isHybridIndex == false)
         {
             return 0;
@@ -900,8 +899,8 @@ public partial class ValuationResult
 
     private string GetBaseOrSwingText()
     {
-        var isPhysicalTransaction = TransactionTypeId == 1; // Physical;
-        var isCrudeFixedPriceTransaction = TransactionTypeId == 11; // CrudeFixedPrice;
+        var isPhysicalTransaction = TransactionTypeId == (int)TransactionTypes.Physical;
+        var isCrudeFixedPriceTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         if (isPhysicalTransaction == false && isCrudeFixedPriceTransaction == false)
         {
             return string.Empty;
