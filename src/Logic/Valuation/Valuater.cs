@@ -60,10 +60,9 @@ namespace Fast.Logic.Valuation
                 throw new Exception("Valuation Error: failed getting new result");
             }
 
-            var r = new ValuationResult(Pricer.FuturesDefaultIndexes, WeekdayHolidays, ExpiredContractMonths,
+            return new ValuationResult(Pricer.FuturesDefaultIndexes, WeekdayHolidays, ExpiredContractMonths,
                 Pricer.UnitConverter, IsForMeterDetail, ToUnitOfMeasureId, Pricer.UnitPriceId,
                 Pricer, valParams);
-            return r;
         }
 
         public async Task<List<ValuationResult>> GetValuationValues(string TicketNum)
@@ -73,8 +72,7 @@ namespace Fast.Logic.Valuation
             using (var db = ProgramShared.CreateContext(false))
                 newValParams.PositionDateRanges = db.VwValDeals.Where(x => x.TicketNum == TicketNum && x.StartDate != null && x.EndDate != null).AsEnumerable()
                     .Select(x => new DateRange(Fast.Models.Enums.DateStyle.Unknown, x.StartDate!.Value, x.EndDate!.Value)).ToList();
-            var results = await GetValuationValues(newValParams);
-            return results;
+            return await GetValuationValues(newValParams);
         }
 
         public static List<ValuationResultGrouped> GetValuationValuesGrouped(List<ValuationResult> Vals)
@@ -91,14 +89,12 @@ namespace Fast.Logic.Valuation
                 benchmarkIds = new List<int>() { 1, 2 };
                 // Keyed by product and contract month; two rows with the same key make
                 // ToDictionary throw.
-                var rows = db.ProductExpirations.Where(q => q.ExpirationDate <= LastExpirationDate && q.ExpirationDate != null
+                return db.ProductExpirations.Where(q => q.ExpirationDate <= LastExpirationDate && q.ExpirationDate != null
                     && benchmarkIds.Contains(q.BenchmarkId)
                     )
                     .Select(q => new { q.ProductId, q.ContractMonth, q.ExpirationDate })
                     .ToDictionary(n => new IntegerDatePair(n.ProductId, n.ContractMonth)
                     , n => n.ExpirationDate.Value);
-
-                return rows;
             }
         }
         public async Task<List<ValuationResultGrouped>> GetValuationValuesGrouped(ValParams valParams)
@@ -125,7 +121,7 @@ namespace Fast.Logic.Valuation
 
             // Each Select step wraps the previous one as a, so the chain depth selects the field:
             // a.a.a.a.a.a.SumPositionAmount reaches back six levels to the sum of positions.
-            var Vals = valuationResults.GroupBy(v => new
+            return valuationResults.GroupBy(v => new
             {
                 DealId = v.DealId,
                 MasterDealId = v.MasterDealId,
@@ -236,8 +232,6 @@ namespace Fast.Logic.Valuation
                     AvgPremDisc = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Average(v => v.PremOrDisc),
                 })
                .ToList();
-
-            return Vals;
         }
 
 
@@ -257,7 +251,7 @@ namespace Fast.Logic.Valuation
 
             // Same grouping as GroupResults with year and month added, so each deal yields one row
             // per calendar month of its positions.
-            var Vals = valuationResults.GroupBy(v => new
+            return valuationResults.GroupBy(v => new
             {
                 DealId = v.DealId,
                 MasterDealId = v.MasterDealId,
@@ -371,8 +365,6 @@ namespace Fast.Logic.Valuation
                     AvgPremDisc = a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.a.g.Average(v => v.PremOrDisc),
                 })
                .ToList();
-
-            return Vals;
         }
 
         public async Task<List<ValuationResult>> GetValuationValues(ValParams valParams)
@@ -516,8 +508,7 @@ namespace Fast.Logic.Valuation
         {
             using (var db = ProgramShared.CreateContext())
             {
-                var holidays = db.Holidays.Where(x => x.IsWeekend == false).Select(x => x.HolidayDate.Value).ToHashSet();
-                return holidays;
+                return db.Holidays.Where(x => x.IsWeekend == false).Select(x => x.HolidayDate.Value).ToHashSet();
             }
         }
 
@@ -603,7 +594,7 @@ namespace Fast.Logic.Valuation
                         // Inclusive day count: a row from the 1st to the 30th gives 30 days, so a
                         // total of 300000 becomes 10000 per day.
                         double totalDays = (varEnd.ToDateTime(TimeOnly.MinValue) - varStart.ToDateTime(TimeOnly.MinValue)).TotalDays + 1;
-                        return v == null ? null : (Double)((Double)v / totalDays);
+                        return v == null ? null : (Double)v / totalDays;
                     }
                     else
                     {
@@ -758,14 +749,14 @@ namespace Fast.Logic.Valuation
                             case (int)PhysicalVolumeType.Total:
                                 // Total volume is spread evenly over the calendar days of the
                                 // month: 310000 in a 31-day month gives 10000 per day.
-                                v.Volume = Convert.ToDouble(def) / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
-                                v.FinancialVolume = Convert.ToDouble(def2) / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
+                                v.Volume = def / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
+                                v.FinancialVolume = def2 / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
                                 break;
                             case (int)PhysicalVolumeType.MonthlyRateSpread:
                                 // MonthlyRateSpread divides over the whole deal span, inclusive: a
                                 // deal from the 1st to the 10th spreads 100000 as 10000 per day.
-                                v.Volume = Convert.ToDouble(def) / Convert.ToDouble((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
-                                v.FinancialVolume = Convert.ToDouble(def2) / Convert.ToDouble((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
+                                v.Volume = def / ((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
+                                v.FinancialVolume = def2 / ((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
                                 break;
                         }
                     }
@@ -778,10 +769,10 @@ namespace Fast.Logic.Valuation
                                 v.Volume = def;
                                 break;
                             case (int)PhysicalVolumeType.Total:
-                                v.Volume = Convert.ToDouble(def) / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
+                                v.Volume = def / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
                                 break;
                             case (int)PhysicalVolumeType.MonthlyRateSpread:
-                                v.Volume = Convert.ToDouble(def) / Convert.ToDouble((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
+                                v.Volume = def / ((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
                                 break;
                         }
                     }
@@ -846,7 +837,6 @@ namespace Fast.Logic.Valuation
         {
             using (var db = ProgramShared.CreateContext())
             {
-                var vp = valParams;
                 IQueryable<VwValDeal> query = db.VwValDeals.AsNoTracking();
                 query = GetQueryWithFilters(query.Cast<ValItem>()).Cast<VwValDeal>();
 
@@ -862,7 +852,6 @@ namespace Fast.Logic.Valuation
         {
             using (var db = ProgramShared.CreateContext())
             {
-                var vp = valParams;
                 IQueryable<VwValDealVolume> query = db.VwValDealVolumes.Select(q => q);
                 query = GetQueryWithFilters(query.Cast<ValItem>()).Cast<VwValDealVolume>();
 

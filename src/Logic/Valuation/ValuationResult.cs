@@ -280,20 +280,17 @@ public partial class ValuationResult
 
     private double GetNotionalAmount()
     {
-        var NotionalAmount = Convert.ToDouble(PositionAmount) * InvoicePrice;
-        return NotionalAmount;
+        return PositionAmount * InvoicePrice;
     }
 
     private double GetMarketAmount()
     {
-        var MarketAmount = Convert.ToDouble(PositionAmount) * MarketPrice;
-        return MarketAmount;
+        return PositionAmount * MarketPrice;
     }
 
     private double GetContractValue()
     {
-        var ContractValue = Convert.ToDouble(PositionAmount) * ContractPrice;
-        return ContractValue;
+        return PositionAmount * ContractPrice;
     }
 
     private double GetPositionAmount()
@@ -317,14 +314,10 @@ public partial class ValuationResult
         switch (TransactionTypeId)
         {
             case (int)TransactionTypes.Physical:
-                var quantity = volume * BuyButton;
-
-                PositionAmount = quantity;
+                PositionAmount = volume * BuyButton;
                 break;
             case (int)TransactionTypes.FuturesEFP:
-                var futuresPos = volume * BuyButton;
-
-                PositionAmount = futuresPos;
+                PositionAmount = volume * BuyButton;
                 // Unit conversion is done only when both the deal unit and the target unit are
                 // set; otherwise the amount stays in the deal's own unit.
                 if (Deal.UnitOfCommodityMeasureId != null && toUnitOfMeasureId != null)
@@ -360,9 +353,7 @@ public partial class ValuationResult
                     break;
                 }
             case (int)TransactionTypes.CrudeFixedPrice:
-                var posAmt = volume * BuyButton;
-
-                PositionAmount = posAmt;
+                PositionAmount = volume * BuyButton;
                 break;
         }
 
@@ -470,7 +461,6 @@ public partial class ValuationResult
     /// </summary>
     private double GetFinalPhysicalContractPrice(double ContractPrice)
     {
-        double FinalContractPrice;
         var CPP = valParams;
 
         var exeutionMargin = Util.Nz(Deal.CostExecutionMargin);
@@ -497,8 +487,7 @@ public partial class ValuationResult
         // independent parameters. When both apply to the same deal, they cancel out.
         var Price = ContractPrice + (CPP.IncludeBasisInContractPrice ? BasisPrice : 0);
 
-        FinalContractPrice = Price - costExec - costSales - costNymex - basis;
-        return FinalContractPrice;
+        return Price - costExec - costSales - costNymex - basis;
     }
 
     /// <summary>
@@ -752,8 +741,7 @@ public partial class ValuationResult
             Pricer.ThrowFuturesDefaultException(productId);
         }
 
-        var priceIndexId = futuresDefaultIndexes[productId];
-        return priceIndexId;
+        return futuresDefaultIndexes[productId];
     }
 
     /// <summary>
@@ -769,9 +757,7 @@ public partial class ValuationResult
             return 0;
         }
 
-        var crudeBasePrice = invoicePrice.Value - PremOrDisc - crudeRollPrice.Value - crudeArgusAdj1.Value - crudeArgusAdj2.Value;
-
-        return crudeBasePrice;
+        return invoicePrice.Value - PremOrDisc - crudeRollPrice.Value - crudeArgusAdj1.Value - crudeArgusAdj2.Value;
     }
 
     /// <summary>
@@ -1001,7 +987,6 @@ public partial class ValuationResult
     /// </summary>
     private bool GetIsSettled()
     {
-        var AsOfDate = valParams.AsOfDate;
         switch (TransactionTypeId)
         {
             case (int)TransactionTypes.Physical:
@@ -1037,8 +1022,7 @@ public partial class ValuationResult
                 var startOfPeriodDate = Util.Date.FirstDayOfMonth(PositionStartDate);
                 var productId = Deal.ProductId!.Value;
                 var key = new IntegerDatePair(productId, startOfPeriodDate);
-                var isSettled = expiredContractMonths.ContainsKey(key);
-                return isSettled;
+                return expiredContractMonths.ContainsKey(key);
             default:
                 return IsPosted;
         }
