@@ -564,25 +564,25 @@ namespace Fast.Logic.Valuation
             // Total-type volumes are stored once per month under the first day, so lookups for any
             // day of the month must use that key.
             bool VolumeIsMonthly = Deals[dealId].VolumeTypeId == (int)PhysicalVolumeType.Total;
-            DateOnly date2;
+            DateOnly volumeDate;
             if (VolumeIsMonthly)
             {
-                date2 = Util.Date.FirstDayOfMonth(date);
+                volumeDate = Util.Date.FirstDayOfMonth(date);
             }
             else
             {
-                date2 = date;
+                volumeDate = date;
             }
 
-            var pair = new DealIdDatePair(dealId, date2);
+            var pair = new DealIdDatePair(dealId, volumeDate);
             if (!VariableDealVolumes.ContainsKey(pair))
             {
                 return null;
             }
 
-            var VolumeBaseOnly = VariableDealVolumes[pair];
-            var varStart = (DateOnly)VolumeBaseOnly.StartDate;
-            var varEnd = (DateOnly)VolumeBaseOnly.EndDate;
+            var volumeRow = VariableDealVolumes[pair];
+            var varStart = (DateOnly)volumeRow.StartDate;
+            var varEnd = (DateOnly)volumeRow.EndDate;
             if (VolumeIsMonthly)
             {
                 // The requested date must fall within the volume row.
@@ -590,15 +590,15 @@ namespace Fast.Logic.Valuation
                 {
                     if (perDayVolume)
                     {
-                        Double? v = VolumeBaseOnly.PhysicalVolume;
+                        Double? physicalVolume = volumeRow.PhysicalVolume;
                         // Inclusive day count: a row from the 1st to the 30th gives 30 days, so a
                         // total of 300000 becomes 10000 per day.
                         double totalDays = (varEnd.ToDateTime(TimeOnly.MinValue) - varStart.ToDateTime(TimeOnly.MinValue)).TotalDays + 1;
-                        return v == null ? null : (Double)v / totalDays;
+                        return physicalVolume == null ? null : (Double)physicalVolume / totalDays;
                     }
                     else
                     {
-                        return VolumeBaseOnly.PhysicalVolume;
+                        return volumeRow.PhysicalVolume;
                     }
                 }
 
@@ -606,28 +606,28 @@ namespace Fast.Logic.Valuation
             }
 
             // Non-monthly volumes are returned as stored, whatever perDayVolume asks for.
-            return VolumeBaseOnly.PhysicalVolume;
+            return volumeRow.PhysicalVolume;
         }
 
         // For Future then Index Bal Month and For Future and Index Plus Percent - resulting in price calculated from index avg of month
         private void CreatePositions(VwValDeal Deal)
         {
-            DateOnly t1 = (DateOnly)Deal.StartDate;
-            DateOnly t2 = (DateOnly)Deal.EndDate;
+            DateOnly dealStart = (DateOnly)Deal.StartDate;
+            DateOnly dealEnd = (DateOnly)Deal.EndDate;
             foreach (DateOnly t in allPositionDays)
             {
-                if (t1 <= t && t <= t2 && t <= valParams.AsOfDate)
+                if (dealStart <= t && t <= dealEnd && t <= valParams.AsOfDate)
                 {
                     // A day counts as a business day only when it is not Saturday, not Sunday
                     // and not a weekday holiday; weekend holidays are never loaded, so the
                     // weekday test already covers them.
-                    bool t4 = t.DayOfWeek != DayOfWeek.Saturday & t.DayOfWeek != DayOfWeek.Sunday & !WeekdayHolidays.Contains(t);
+                    bool isBusinessDay = t.DayOfWeek != DayOfWeek.Saturday & t.DayOfWeek != DayOfWeek.Sunday & !WeekdayHolidays.Contains(t);
                     // Settle type 2 keeps every calendar day; settle type 1 keeps only business
                     // days; any other settle type produces no daily rows at all, because the inner
                     // test fails whenever SettleTypeId is not 1.
                     if (Deal.SettleTypeId != (int)SettleTypes.Calendar)
                     {
-                        if (!(Deal.SettleTypeId == (int)SettleTypes.Business & t4))
+                        if (!(Deal.SettleTypeId == (int)SettleTypes.Business & isBusinessDay))
                         {
                             continue;
                         }
@@ -662,18 +662,19 @@ namespace Fast.Logic.Valuation
             }
 
             // Forward months start at the first month wholly after the as-of date: with AsOfDate
-            // 2024-03-31, s1 is 2024-04-01; with 2024-03-15, s1 is also 2024-04-01, so the rest of
-            // March gets no monthly row and days after the as-of date get no daily row.
-            DateOnly s1 = Util.Date.FirstDayOfMonth(valParams.AsOfDate).AddMonths(1);
+            // 2024-03-31, firstForwardMonth is 2024-04-01; with 2024-03-15, firstForwardMonth is
+            // also 2024-04-01, so the rest of March gets no monthly row and days after the as-of
+            // date get no daily row.
+            DateOnly firstForwardMonth = Util.Date.FirstDayOfMonth(valParams.AsOfDate).AddMonths(1);
             foreach (DateOnly t in allPositionMonths)
             {
                 // A month is kept when any of its days falls inside the deal.
-                if (t1 <= Util.Date.LastDayOfMonth(t) && t <= t2 && t >= s1)
+                if (dealStart <= Util.Date.LastDayOfMonth(t) && t <= dealEnd && t >= firstForwardMonth)
                 {
                     // Clip the row to the deal: start is the later of deal start and month start,
                     // end is the earlier of deal end and month end.
-                    var s2 = t1 >= t ? t1 : t;
-                    var s3 = t2 <= Util.Date.LastDayOfMonth(t) ? t2 : Util.Date.LastDayOfMonth(t);
+                    var positionStart = dealStart >= t ? dealStart : t;
+                    var positionEnd = dealEnd <= Util.Date.LastDayOfMonth(t) ? dealEnd : Util.Date.LastDayOfMonth(t);
 
                     var v = GetNewResult();
                     v.DealId = Deal.Id;
@@ -681,15 +682,15 @@ namespace Fast.Logic.Valuation
                     v.MultiTriggerId = null;
                     v.TicketNum = Deal.TicketNum ?? "";
                     v.MasterTicketNum = Deal.MasterTicketNum ?? "";
-                    v.PositionStartDate = s2;
-                    v.PositionEndDate = s3;
+                    v.PositionStartDate = positionStart;
+                    v.PositionEndDate = positionEnd;
                     v.BuyButton = Convert.ToInt32(Deal.BuyButton);
                     v.Deal = Deal;
                     v.TransactionTypeId = Convert.ToInt32(Deal.TransactionTypeId);
                     v.DealPurposeId = Deal.DealPurposeId;
                     v.BasisPrice = Deal.Basis ?? 0;
                     v.PremOrDisc = Deal.PremiumOrDiscount ?? 0;
-                    var variableVolume = GetVariableVolume((int)Deal.Id, s2, false);
+                    var variableVolume = GetVariableVolume((int)Deal.Id, positionStart, false);
                     if (variableVolume != null)
                     {
                         v.Volume = (double)variableVolume;
@@ -708,8 +709,8 @@ namespace Fast.Logic.Valuation
         private void CreateDailyPositions(VwValDeal Deal)
         {
             var pair = new DealIdDatePair { DealId = (int)Deal.Id };
-            DateOnly t1 = (DateOnly)Deal.StartDate;
-            DateOnly t2 = (DateOnly)Deal.EndDate;
+            DateOnly dealStart = (DateOnly)Deal.StartDate;
+            DateOnly dealEnd = (DateOnly)Deal.EndDate;
             foreach (DateOnly t in allPositionDays)
             {
                 // Total-type deals key variable volumes by the first of the month.
@@ -717,7 +718,7 @@ namespace Fast.Logic.Valuation
                 // A variable-volume deal with no volume row for this day (or month, for Total
                 // type) is skipped entirely rather than falling back to the deal's fixed volume.
                 var missingVolume = (bool)Deal.IsVariableVolume && !VariableDealVolumes.ContainsKey(pair);
-                if (t1 <= t && t <= t2 && !missingVolume)
+                if (dealStart <= t && t <= dealEnd && !missingVolume)
                 {
                     var v = GetNewResult();
                     v.DealId = Deal.Id;
@@ -736,43 +737,43 @@ namespace Fast.Logic.Valuation
                     pair.Date = Deal.VolumeTypeId == (int)PhysicalVolumeType.Total ? Util.Date.FirstDayOfMonth(t) : t;
                     if ((bool)Deal.IsVariableVolume && VariableDealVolumes.ContainsKey(pair))
                     {
-                        double def = VariableDealVolumes[pair].PhysicalVolume ?? 0;
-                        double def2 = VariableDealVolumes[pair].FinancialVolume ?? 0;
+                        double physicalVolume = VariableDealVolumes[pair].PhysicalVolume ?? 0;
+                        double financialVolume = VariableDealVolumes[pair].FinancialVolume ?? 0;
                         // Volume types other than the three handled leave Volume and
                         // FinancialVolume at their defaults.
                         switch (Deal.VolumeTypeId)
                         {
                             case (int)PhysicalVolumeType.AsEntered:
-                                v.Volume = def;
-                                v.FinancialVolume = def2;
+                                v.Volume = physicalVolume;
+                                v.FinancialVolume = financialVolume;
                                 break;
                             case (int)PhysicalVolumeType.Total:
                                 // Total volume is spread evenly over the calendar days of the
                                 // month: 310000 in a 31-day month gives 10000 per day.
-                                v.Volume = def / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
-                                v.FinancialVolume = def2 / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
+                                v.Volume = physicalVolume / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
+                                v.FinancialVolume = financialVolume / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
                                 break;
                             case (int)PhysicalVolumeType.MonthlyRateSpread:
                                 // MonthlyRateSpread divides over the whole deal span, inclusive: a
                                 // deal from the 1st to the 10th spreads 100000 as 10000 per day.
-                                v.Volume = def / ((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
-                                v.FinancialVolume = def2 / ((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
+                                v.Volume = physicalVolume / ((dealEnd.ToDateTime(TimeOnly.MinValue) - dealStart.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
+                                v.FinancialVolume = financialVolume / ((dealEnd.ToDateTime(TimeOnly.MinValue) - dealStart.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
                                 break;
                         }
                     }
                     else
                     {
-                        Double def = Deal.Volume ?? 0;
+                        Double dealVolume = Deal.Volume ?? 0;
                         switch (Deal.VolumeTypeId)
                         {
                             case (int)PhysicalVolumeType.AsEntered:
-                                v.Volume = def;
+                                v.Volume = dealVolume;
                                 break;
                             case (int)PhysicalVolumeType.Total:
-                                v.Volume = def / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
+                                v.Volume = dealVolume / Convert.ToDouble(DateTime.DaysInMonth(t.Year, t.Month));
                                 break;
                             case (int)PhysicalVolumeType.MonthlyRateSpread:
-                                v.Volume = def / ((t2.ToDateTime(TimeOnly.MinValue) - t1.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
+                                v.Volume = dealVolume / ((dealEnd.ToDateTime(TimeOnly.MinValue) - dealStart.ToDateTime(TimeOnly.MinValue)).TotalDays + 1);
                                 break;
                         }
                     }
@@ -787,15 +788,15 @@ namespace Fast.Logic.Valuation
         // Price Monthly calculations
         private void CreateMonthlyPositions(VwValDeal Deal)
         {
-            DateOnly t1 = (DateOnly)Deal.StartDate;
-            DateOnly t2 = (DateOnly)Deal.EndDate;
+            DateOnly dealStart = (DateOnly)Deal.StartDate;
+            DateOnly dealEnd = (DateOnly)Deal.EndDate;
             foreach (DateOnly t in allPositionMonths)
             {
-                if (t1 <= Util.Date.LastDayOfMonth(t) && t <= t2)
+                if (dealStart <= Util.Date.LastDayOfMonth(t) && t <= dealEnd)
                 {
-                    var s2 = t1 >= t ? t1 : t; //Start Date
+                    var positionStart = dealStart >= t ? dealStart : t; //Start Date
 
-                    var s3 = t2 <= Util.Date.LastDayOfMonth(t) ? t2 : Util.Date.LastDayOfMonth(t); //End Date
+                    var positionEnd = dealEnd <= Util.Date.LastDayOfMonth(t) ? dealEnd : Util.Date.LastDayOfMonth(t); //End Date
 
                     var v = GetNewResult();
                     v.DealId = Deal.Id;
@@ -803,15 +804,15 @@ namespace Fast.Logic.Valuation
                     v.MultiTriggerId = null;
                     v.TicketNum = Deal.TicketNum ?? "";
                     v.MasterTicketNum = Deal.MasterTicketNum ?? "";
-                    v.PositionStartDate = s2;
-                    v.PositionEndDate = s3;
+                    v.PositionStartDate = positionStart;
+                    v.PositionEndDate = positionEnd;
                     v.BuyButton = Convert.ToInt32(Deal.BuyButton);
                     v.Deal = Deal;
                     v.TransactionTypeId = Convert.ToInt32(Deal.TransactionTypeId);
                     v.DealPurposeId = Deal.DealPurposeId;
                     v.BasisPrice = Deal.Basis ?? 0;
                     v.PremOrDisc = Deal.PremiumOrDiscount ?? 0;
-                    var variableVolume = GetVariableVolume((int)Deal.Id, s2, false);
+                    var variableVolume = GetVariableVolume((int)Deal.Id, positionStart, false);
                     if (variableVolume != null)
                     {
                         v.Volume = (double)variableVolume;
@@ -821,7 +822,7 @@ namespace Fast.Logic.Valuation
                         // Futures volume is contracts times the per-contract size, unspread: 5
                         // contracts of product 1 give 50000, of any other product 5000. The
                         // contract month used is the deal start, not the row's month.
-                        v.Volume = ConvertContracts(Deal.NumOfContracts ?? 0, (int)Deal.ProductId, t1, true, 0);
+                        v.Volume = ConvertContracts(Deal.NumOfContracts ?? 0, (int)Deal.ProductId, dealStart, true, 0);
                     }
                     else
                     {

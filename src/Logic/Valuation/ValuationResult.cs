@@ -461,31 +461,29 @@ public partial class ValuationResult
     /// </summary>
     private double GetFinalPhysicalContractPrice(double ContractPrice)
     {
-        var CPP = valParams;
-
-        var exeutionMargin = Util.Nz(Deal.CostExecutionMargin);
+        var executionMargin = Util.Nz(Deal.CostExecutionMargin);
         var salesMargin = Util.Nz(Deal.CostSalesMargin);
         var nymexMargin = Util.Nz(Deal.CostNymexExecution);
 
         var costExec = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.ExecutionMarginBuySell, exeutionMargin);
+            valParams.ExecutionMarginBuySell, executionMargin);
 
         var costSales = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.MarginBuySell, salesMargin);
+            valParams.MarginBuySell, salesMargin);
 
         var costNymex = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.NymexExecutionBuySell, nymexMargin);
+            valParams.NymexExecutionBuySell, nymexMargin);
 
         var basis = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.BasisBuySell, BasisPrice);
+            valParams.BasisBuySell, BasisPrice);
 
         // Basis can be added into the price and also deducted as a cost, depending on two
         // independent parameters. When both apply to the same deal, they cancel out.
-        var Price = ContractPrice + (CPP.IncludeBasisInContractPrice ? BasisPrice : 0);
+        var Price = ContractPrice + (valParams.IncludeBasisInContractPrice ? BasisPrice : 0);
 
         return Price - costExec - costSales - costNymex - basis;
     }
@@ -653,11 +651,11 @@ public partial class ValuationResult
                 var futureIndexId = GetFuturesDefaultIndex(Deal.ProductId!.Value);
                 PricerResult Current;
                 PricerResult New;
-                var isFirstDayOfMonth = Util.Date.FirstDayOfMonth(PositionStartDate) == Util.Date.FirstDayOfMonth(valParams.AsOfDate);
+                var isAsOfMonth = Util.Date.FirstDayOfMonth(PositionStartDate) == Util.Date.FirstDayOfMonth(valParams.AsOfDate);
                 // For a position later in the same month as the as-of date, prices are first read
                 // as of the as-of date. Each falls back to the position start date when that price
                 // is missing.
-                if (isFirstDayOfMonth && PositionStartDate > valParams.AsOfDate)
+                if (isAsOfMonth && PositionStartDate > valParams.AsOfDate)
                 {
                     New = pricer.GetPostedOrForwardPrice(Deal.PriceIndexId.GetValueOrDefault(), valParams.AsOfDate);
                     if (pricer.IsMissingPrice(New.Price))
@@ -910,7 +908,7 @@ public partial class ValuationResult
         var isBuyOrSell = physicalDealTypeId == (int)DealTypes.Buy || physicalDealTypeId == (int)DealTypes.Sell;
         if (isBuyOrSell)
         {
-            bool fixedPriceIsNo, fixedPriceIsYes, indexTypeIsFixed, bolMonthly;
+            bool fixedPriceIsNo, fixedPriceIsYes, indexTypeIsFixed, isNotWholeMonths;
 
 
             fixedPriceIsNo = fixedPriceButton == (int)FixedPriceButtons.No;
@@ -918,13 +916,13 @@ public partial class ValuationResult
             indexTypeIsFixed = indexTypeId == (int)PriceIndexTypes.Fixed;
             // True when the start is not the 1st of a month or the end is not a month end. A null
             // start also counts as not the 1st.
-            bolMonthly = startDate?.Day != 1 ||
+            isNotWholeMonths = startDate?.Day != 1 ||
                 endDate.GetValueOrDefault() != Util.Date.LastDayOfMonth(endDate.GetValueOrDefault());
             if (fixedPriceIsNo && indexTypeIsFixed)
             {
                 BaseOrSwingText = "Swing";
             }
-            else if (fixedPriceIsYes && bolMonthly)
+            else if (fixedPriceIsYes && isNotWholeMonths)
             {
                 BaseOrSwingText = "Swing";
             }
