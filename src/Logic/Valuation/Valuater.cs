@@ -2,16 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Fast.Database.Models;
 using Fast.Logic.Extensions;
 using Fast.Logic.Valuation.Pairs;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Hosting;
-using Serilog;
-using Serilog.Events;
 
 namespace Fast.Logic.Valuation
 {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Fast.Database.Models;
-using Fast.Logic.Valuation;
 using Fast.Logic.Valuation.Pairs;
 
 namespace Fast.Logic.Valuation;
