@@ -573,16 +573,16 @@ public partial class ValuationResult
                 break;
             case (int)TransactionTypes.BasisBuySwap:
                 // A missing swap price becomes -99999, and that marker is not converted.
-                ContractPrice = Convert.ToDouble(Deal.Basis ?? -99999);
+                ContractPrice = Deal.Basis ?? -99999;
                 ContractPrice = Deal.Basis == null ? ContractPrice : ConvertPrice(Deal.UnitBasisPriceId, ContractPrice);
                 break;
             case (int)TransactionTypes.FixedPriceSwap:
-                ContractPrice = Convert.ToDouble(Deal.FixedPrice ?? -99999);
+                ContractPrice = Deal.FixedPrice ?? -99999;
                 ContractPrice = Deal.FixedPrice == null ? ContractPrice : ConvertPrice(Deal.UnitFixedPriceId, ContractPrice);
                 break;
             case (int)TransactionTypes.Basis:
                 // A missing premium or discount counts as zero rather than as a missing price.
-                ContractPrice = Convert.ToDouble(Deal.PremiumOrDiscount ?? 0);
+                ContractPrice = Deal.PremiumOrDiscount ?? 0;
                 break;
             default:
                 throw new NotImplementedException("Implement me!");
