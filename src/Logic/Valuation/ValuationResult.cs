@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Fast.Database.Models;
-using Fast.Logic.Valuation;
 using Fast.Logic.Valuation.Pairs;
 
 namespace Fast.Logic.Valuation;
@@ -280,20 +279,17 @@ public partial class ValuationResult
 
     private double GetNotionalAmount()
     {
-        var NotionalAmount = Convert.ToDouble(PositionAmount) * InvoicePrice;
-        return NotionalAmount;
+        return PositionAmount * InvoicePrice;
     }
 
     private double GetMarketAmount()
     {
-        var MarketAmount = Convert.ToDouble(PositionAmount) * MarketPrice;
-        return MarketAmount;
+        return PositionAmount * MarketPrice;
     }
 
     private double GetContractValue()
     {
-        var ContractValue = Convert.ToDouble(PositionAmount) * ContractPrice;
-        return ContractValue;
+        return PositionAmount * ContractPrice;
     }
 
     private double GetPositionAmount()
@@ -317,14 +313,10 @@ public partial class ValuationResult
         switch (TransactionTypeId)
         {
             case (int)TransactionTypes.Physical:
-                var quantity = volume * BuyButton;
-
-                PositionAmount = quantity;
+                PositionAmount = volume * BuyButton;
                 break;
             case (int)TransactionTypes.FuturesEFP:
-                var futuresPos = volume * BuyButton;
-
-                PositionAmount = futuresPos;
+                PositionAmount = volume * BuyButton;
                 // Unit conversion is done only when both the deal unit and the target unit are
                 // set; otherwise the amount stays in the deal's own unit.
                 if (Deal.UnitOfCommodityMeasureId != null && toUnitOfMeasureId != null)
@@ -360,9 +352,7 @@ public partial class ValuationResult
                     break;
                 }
             case (int)TransactionTypes.CrudeFixedPrice:
-                var posAmt = volume * BuyButton;
-
-                PositionAmount = posAmt;
+                PositionAmount = volume * BuyButton;
                 break;
         }
 
@@ -470,35 +460,31 @@ public partial class ValuationResult
     /// </summary>
     private double GetFinalPhysicalContractPrice(double ContractPrice)
     {
-        double FinalContractPrice;
-        var CPP = valParams;
-
-        var exeutionMargin = Util.Nz(Deal.CostExecutionMargin);
+        var executionMargin = Util.Nz(Deal.CostExecutionMargin);
         var salesMargin = Util.Nz(Deal.CostSalesMargin);
         var nymexMargin = Util.Nz(Deal.CostNymexExecution);
 
         var costExec = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.ExecutionMarginBuySell, exeutionMargin);
+            valParams.ExecutionMarginBuySell, executionMargin);
 
         var costSales = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.MarginBuySell, salesMargin);
+            valParams.MarginBuySell, salesMargin);
 
         var costNymex = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.NymexExecutionBuySell, nymexMargin);
+            valParams.NymexExecutionBuySell, nymexMargin);
 
         var basis = GetPriceAdjustment(
             Deal.FixedPriceButton.GetValueOrDefault(), Deal.TransactionTypeId.GetValueOrDefault(), Deal.BuyButton.GetValueOrDefault(),
-            CPP.BasisBuySell, BasisPrice);
+            valParams.BasisBuySell, BasisPrice);
 
         // Basis can be added into the price and also deducted as a cost, depending on two
         // independent parameters. When both apply to the same deal, they cancel out.
-        var Price = ContractPrice + (CPP.IncludeBasisInContractPrice ? BasisPrice : 0);
+        var Price = ContractPrice + (valParams.IncludeBasisInContractPrice ? BasisPrice : 0);
 
-        FinalContractPrice = Price - costExec - costSales - costNymex - basis;
-        return FinalContractPrice;
+        return Price - costExec - costSales - costNymex - basis;
     }
 
     /// <summary>
@@ -559,10 +545,9 @@ public partial class ValuationResult
                     IsMonthlyIndexDeal = false;
                 }
 
-                // Type id 9 is compared as a literal number here. The tax credit is subtracted for
-                // a buyer (BuyButton 1) and added for a seller (-1), and is skipped when the price
-                // is the missing marker.
-                var bTaxCreditTransaction = TransactionTypeId == 9;
+                // The tax credit is subtracted for a buyer (BuyButton 1) and added for a seller
+                // (-1), and is skipped when the price is the missing marker.
+                var bTaxCreditTransaction = TransactionTypeId == (int)TransactionTypes.Freight;
                 if (bTaxCreditTransaction)
                 {
                     if (Deal.TaxCredit != null && ContractPrice != -99999)
@@ -588,16 +573,16 @@ public partial class ValuationResult
                 break;
             case (int)TransactionTypes.BasisBuySwap:
                 // A missing swap price becomes -99999, and that marker is not converted.
-                ContractPrice = Convert.ToDouble(Deal.Basis ?? -99999);
+                ContractPrice = Deal.Basis ?? -99999;
                 ContractPrice = Deal.Basis == null ? ContractPrice : ConvertPrice(Deal.UnitBasisPriceId, ContractPrice);
                 break;
             case (int)TransactionTypes.FixedPriceSwap:
-                ContractPrice = Convert.ToDouble(Deal.FixedPrice ?? -99999);
+                ContractPrice = Deal.FixedPrice ?? -99999;
                 ContractPrice = Deal.FixedPrice == null ? ContractPrice : ConvertPrice(Deal.UnitFixedPriceId, ContractPrice);
                 break;
             case (int)TransactionTypes.Basis:
                 // A missing premium or discount counts as zero rather than as a missing price.
-                ContractPrice = Convert.ToDouble(Deal.PremiumOrDiscount ?? 0);
+                ContractPrice = Deal.PremiumOrDiscount ?? 0;
                 break;
             default:
                 throw new NotImplementedException("Implement me!");
@@ -665,11 +650,11 @@ public partial class ValuationResult
                 var futureIndexId = GetFuturesDefaultIndex(Deal.ProductId!.Value);
                 PricerResult Current;
                 PricerResult New;
-                var isFirstDayOfMonth = Util.Date.FirstDayOfMonth(PositionStartDate) == Util.Date.FirstDayOfMonth(valParams.AsOfDate);
+                var isAsOfMonth = Util.Date.FirstDayOfMonth(PositionStartDate) == Util.Date.FirstDayOfMonth(valParams.AsOfDate);
                 // For a position later in the same month as the as-of date, prices are first read
                 // as of the as-of date. Each falls back to the position start date when that price
                 // is missing.
-                if (isFirstDayOfMonth && PositionStartDate > valParams.AsOfDate)
+                if (isAsOfMonth && PositionStartDate > valParams.AsOfDate)
                 {
                     New = pricer.GetPostedOrForwardPrice(Deal.PriceIndexId.GetValueOrDefault(), valParams.AsOfDate);
                     if (pricer.IsMissingPrice(New.Price))
@@ -753,8 +738,7 @@ public partial class ValuationResult
             Pricer.ThrowFuturesDefaultException(productId);
         }
 
-        var priceIndexId = futuresDefaultIndexes[productId];
-        return priceIndexId;
+        return futuresDefaultIndexes[productId];
     }
 
     /// <summary>
@@ -764,15 +748,13 @@ public partial class ValuationResult
     /// </summary>
     private double GetCrudeBasePrice()
     {
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         if (isCrudeFixedPricedTransaction == false)
         {
             return 0;
         }
 
-        var crudeBasePrice = invoicePrice.Value - PremOrDisc - crudeRollPrice.Value - crudeArgusAdj1.Value - crudeArgusAdj2.Value;
-
-        return crudeBasePrice;
+        return invoicePrice.Value - PremOrDisc - crudeRollPrice.Value - crudeArgusAdj1.Value - crudeArgusAdj2.Value;
     }
 
     /// <summary>
@@ -785,12 +767,12 @@ public partial class ValuationResult
     private double GetCrudeRollPrice()
     {
         double CrudeRollPrice = 0;
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         // An index id missing from the pricer's index table throws here, and a null table gives an
         // empty definition.
         var hybridDefinition = Deal.PriceIndexId == null ? "" : pricer.Indexes?[Deal.PriceIndexId.Value].HybridIndexDefinition ?? "";
-        // Type code 2 is compared as a literal number; only hybrid definitions are searched.
-        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == 2) && !string.IsNullOrWhiteSpace(hybridDefinition);
+        // Only hybrid definitions are searched.
+        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == (int)PriceIndexTypes.Hybrid) && !string.IsNullOrWhiteSpace(hybridDefinition);
         if (isCrudeFixedPricedTransaction == false || isHybridIndex == false)
         {
             return 0;
@@ -830,9 +812,9 @@ public partial class ValuationResult
     private double GetCrudeArgusAdj1()
     {
         double CrudeArgusAdj1 = 0;
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         var hybridDefinition = Deal.PriceIndexId == null ? "" : pricer.Indexes?[Deal.PriceIndexId.Value].HybridIndexDefinition ?? "";
-        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == 2) && !string.IsNullOrWhiteSpace(hybridDefinition);
+        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == (int)PriceIndexTypes.Hybrid) && !string.IsNullOrWhiteSpace(hybridDefinition);
         if (isCrudeFixedPricedTransaction == false || isHybridIndex == false)
         {
             return 0;
@@ -865,9 +847,9 @@ public partial class ValuationResult
     private double GetCrudeArgusAdj2()
     {
         double CrudeArgusAdj2 = 0;
-        var isCrudeFixedPricedTransaction = TransactionTypeId == 11; // CrudeFixedPrice
+        var isCrudeFixedPricedTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         var hybridDefinition = Deal.PriceIndexId == null ? "" : pricer.Indexes?[Deal.PriceIndexId.Value].HybridIndexDefinition ?? "";
-        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == 2) && !string.IsNullOrWhiteSpace(hybridDefinition);
+        var isHybridIndex = (Deal.PriceIndexId != null && Deal.PriceIndexType == (int)PriceIndexTypes.Hybrid) && !string.IsNullOrWhiteSpace(hybridDefinition);
         if (isCrudeFixedPricedTransaction == false || isHybridIndex == false)
         {
             return 0;
@@ -900,8 +882,8 @@ public partial class ValuationResult
 
     private string GetBaseOrSwingText()
     {
-        var isPhysicalTransaction = TransactionTypeId == 1; // Physical;
-        var isCrudeFixedPriceTransaction = TransactionTypeId == 11; // CrudeFixedPrice;
+        var isPhysicalTransaction = TransactionTypeId == (int)TransactionTypes.Physical;
+        var isCrudeFixedPriceTransaction = TransactionTypeId == (int)TransactionTypes.CrudeFixedPrice;
         if (isPhysicalTransaction == false && isCrudeFixedPriceTransaction == false)
         {
             return string.Empty;
@@ -925,7 +907,7 @@ public partial class ValuationResult
         var isBuyOrSell = physicalDealTypeId == (int)DealTypes.Buy || physicalDealTypeId == (int)DealTypes.Sell;
         if (isBuyOrSell)
         {
-            bool fixedPriceIsNo, fixedPriceIsYes, indexTypeIsFixed, bolMonthly;
+            bool fixedPriceIsNo, fixedPriceIsYes, indexTypeIsFixed, isNotWholeMonths;
 
 
             fixedPriceIsNo = fixedPriceButton == (int)FixedPriceButtons.No;
@@ -933,13 +915,13 @@ public partial class ValuationResult
             indexTypeIsFixed = indexTypeId == (int)PriceIndexTypes.Fixed;
             // True when the start is not the 1st of a month or the end is not a month end. A null
             // start also counts as not the 1st.
-            bolMonthly = startDate?.Day != 1 ||
+            isNotWholeMonths = startDate?.Day != 1 ||
                 endDate.GetValueOrDefault() != Util.Date.LastDayOfMonth(endDate.GetValueOrDefault());
             if (fixedPriceIsNo && indexTypeIsFixed)
             {
                 BaseOrSwingText = "Swing";
             }
-            else if (fixedPriceIsYes && bolMonthly)
+            else if (fixedPriceIsYes && isNotWholeMonths)
             {
                 BaseOrSwingText = "Swing";
             }
@@ -1002,7 +984,6 @@ public partial class ValuationResult
     /// </summary>
     private bool GetIsSettled()
     {
-        var AsOfDate = valParams.AsOfDate;
         switch (TransactionTypeId)
         {
             case (int)TransactionTypes.Physical:
@@ -1038,8 +1019,7 @@ public partial class ValuationResult
                 var startOfPeriodDate = Util.Date.FirstDayOfMonth(PositionStartDate);
                 var productId = Deal.ProductId!.Value;
                 var key = new IntegerDatePair(productId, startOfPeriodDate);
-                var isSettled = expiredContractMonths.ContainsKey(key);
-                return isSettled;
+                return expiredContractMonths.ContainsKey(key);
             default:
                 return IsPosted;
         }
