@@ -1,21 +1,7 @@
-using System.Security;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using DocumentFormat.OpenXml.Validation;
-
-
-
-using System.Data;
-using System.Linq.Expressions;
-using DocumentFormat.OpenXml.Drawing.Spreadsheet;
-using System.Text.Json;
-using CellValues = DocumentFormat.OpenXml.Spreadsheet.CellValues;
-using DocumentFormat.OpenXml.Office2010.ExcelAc;
-using Microsoft.AspNetCore.Mvc.Formatters;
 
 namespace Fast.Logic
 {

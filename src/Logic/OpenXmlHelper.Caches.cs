@@ -1,19 +1,7 @@
 using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Office2013.Excel;
-using DocumentFormat.OpenXml.Office2021.DocumentTasks;
-using DocumentFormat.OpenXml.Office2021.PowerPoint.Comment;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using DocumentFormat.OpenXml.Validation;
-using DocumentFormat.OpenXml.Vml;
-using Fast.Models;
-using Fast.Shared;
-using Serilog;
-using System.Collections.Concurrent;
-using System.Data;
 using System.Linq;
-using System.Linq.Expressions;
-using static Fast.Logic.OpenXmlHelper;
 
 namespace Fast.Logic
 {
