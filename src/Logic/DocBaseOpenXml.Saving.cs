@@ -47,7 +47,7 @@ namespace Fast.Logic
         /// </summary>
         public string Save(string outputFileName, bool useSharding = true)
         {
-            System.ObjectDisposedException.ThrowIf(disposed, this);
+            ObjectDisposedException.ThrowIf(disposed, this);
 
             if (wordprocessingDocument is null)
             {
@@ -63,7 +63,7 @@ namespace Fast.Logic
 
         public async Task<string> SaveAsync(string outputFileName, bool useSharding = true)
         {
-            System.ObjectDisposedException.ThrowIf(disposed, this);
+            ObjectDisposedException.ThrowIf(disposed, this);
 
             if (wordprocessingDocument is null)
             {
@@ -79,7 +79,7 @@ namespace Fast.Logic
 
         public MemoryStream SaveToMemoryStream()
         {
-            System.ObjectDisposedException.ThrowIf(disposed, this);
+            ObjectDisposedException.ThrowIf(disposed, this);
 
             if (wordprocessingDocument is null)
             {

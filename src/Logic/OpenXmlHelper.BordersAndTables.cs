@@ -186,7 +186,7 @@ namespace Fast.Logic
             // Table names allow only letters, digits and underscores here, and must not start with
             // a digit. Example: "Sales 2x" becomes "Sales_2x", and with id 3 the table is
             // "Sales_2x_Table3"; "2024" becomes "_2024".
-            var sanitizedSheet = System.Text.RegularExpressions.Regex.Replace(sheetName, "^(?=[0-9])|[^A-Za-z0-9_]", "_");
+            var sanitizedSheet = Regex.Replace(sheetName, "^(?=[0-9])|[^A-Za-z0-9_]", "_");
             string tableName = $"{sanitizedSheet}_Table{tableId}";
 
             // Build header names from first row

@@ -424,7 +424,7 @@ namespace Fast.Logic
                 string cellRef = colName + "1";
                 var cell = headerRow.Elements<Cell>()
                     .FirstOrDefault(c => string.Equals(c.CellReference?.Value, cellRef, StringComparison.OrdinalIgnoreCase));
-                var cellVal = OpenXmlHelper.GetCellValue(cell, doc!.WorkbookPart);
+                var cellVal = GetCellValue(cell, doc!.WorkbookPart);
                 // A missing header cell or one holding only whitespace ends the header, and that
                 // column and every column to its right are cleared in all rows.
                 if (cell == null || string.IsNullOrWhiteSpace(cellVal))

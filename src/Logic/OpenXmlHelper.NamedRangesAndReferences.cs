@@ -33,7 +33,7 @@ namespace Fast.Logic
             {
                 // Rows with no index are skipped. Bounds start at 1, so an empty sheet still names
                 // A1:A1.
-                if (row.RowIndex != null && (long)((uint)row.RowIndex) > maxRow)
+                if (row.RowIndex != null && (uint)row.RowIndex > maxRow)
                     maxRow = (int)row.RowIndex.Value;
 
                 foreach (var cell in row.Elements<Cell>())
@@ -139,7 +139,7 @@ namespace Fast.Logic
                 workbook.WorkbookProperties = workbookProperties;
             }
 
-            workbookProperties.RefreshAllConnections = new DocumentFormat.OpenXml.BooleanValue(true);
+            workbookProperties.RefreshAllConnections = new BooleanValue(true);
         }
 
         /// <summary>

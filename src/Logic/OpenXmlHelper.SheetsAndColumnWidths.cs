@@ -337,7 +337,7 @@ public partial class OpenXmlHelper
 
         // New ids are one above the highest existing id. This keeps them unique even after sheets
         // are removed, for example ids 1 and 3 give 4.
-        uint sheetId = (uint)(sheets.Elements<Sheet>().Any() ? sheets.Elements<Sheet>().Max(s => s.SheetId?.Value ?? 0) + 1 : 1);
+        uint sheetId = sheets.Elements<Sheet>().Any() ? sheets.Elements<Sheet>().Max(s => s.SheetId?.Value ?? 0) + 1 : 1;
 
         Sheet sheet = new Sheet()
         {

@@ -356,9 +356,9 @@ public partial class OpenXmlHelper
         // Lookbehind and RightToLeft select only the unanchored row digits that follow column
         // letters, so with rowIncrement 3, "A2+$B$2+C$2" becomes "A5+$B$2+C$2". Digits followed
         // by a letter, "_" or "(" end a function name, as in LOG10(A2), and stay.
-        var cellRefRegex = new System.Text.RegularExpressions.Regex(@"(?<=\$?[A-Z]+)(?<!\$)[0-9]+(?![\w(])", System.Text.RegularExpressions.RegexOptions.RightToLeft);
+        var cellRefRegex = new Regex(@"(?<=\$?[A-Z]+)(?<!\$)[0-9]+(?![\w(])", RegexOptions.RightToLeft);
         var matchesRight = cellRefRegex.Matches(result);
-        foreach (System.Text.RegularExpressions.Match m in matchesRight)
+        foreach (Match m in matchesRight)
         {
             string originalRowNum = m.Value;
             int rowNum = int.Parse(originalRowNum);

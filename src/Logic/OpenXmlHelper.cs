@@ -241,7 +241,7 @@ namespace Fast.Logic
                     {
                         Name = GetCellValue(cell, doc.WorkbookPart) ?? "",
                         ColumnIndex = GetColumnIndex(cell.CellReference?.Value ?? ""),
-                        StyleIndex = (uint)(cell.StyleIndex?.Value ?? 0)
+                        StyleIndex = cell.StyleIndex?.Value ?? 0
                     });
                 }
             }
@@ -419,7 +419,7 @@ namespace Fast.Logic
                     {
                         Name = GetCellValue(cell, doc.WorkbookPart) ?? "",
                         ColumnIndex = GetColumnIndex(cell.CellReference?.Value ?? ""),
-                        StyleIndex = (uint)(cell.StyleIndex?.Value ?? 0)
+                        StyleIndex = cell.StyleIndex?.Value ?? 0
                     });
                 }
             }
