@@ -37,8 +37,7 @@ namespace Fast.Logic
         {
             string dealString = "Deal #: " + dealNum + Environment.NewLine;
             string exceptionMessageString = Util.String.GetExceptionMessage(exception);
-            string fileText = dealString + exceptionMessageString;
-            return fileText;
+            return dealString + exceptionMessageString;
         }
 
         /// <summary>

@@ -160,8 +160,7 @@ namespace Fast.Shared.Logic
                 pdfBytesList.Add((fileName, pdfBytes));
             }
 
-            var mergedStream = await MergePdfsFromBytes(pdfBytesList);
-            return mergedStream;
+            return await MergePdfsFromBytes(pdfBytesList);
         }
 
         /// <summary>
