@@ -356,11 +356,11 @@ namespace Fast.Logic
                 cell.StyleIndex = styleIndex.Value;
             }
         }
-        private static Cell CreateCell(string header, uint row, object value, SharedStringCache sstCache, uint styleIndex)
+        private static Cell CreateCell(string columnLetter, uint row, object value, SharedStringCache sstCache, uint styleIndex)
         {
             var cell = new Cell
             {
-                CellReference = header + row.ToString()
+                CellReference = columnLetter + row.ToString()
             };
             SetCellValue(cell, value, sstCache, styleIndex);
             return cell;

@@ -186,7 +186,7 @@ namespace Fast.Logic
                 // renumbered from 1 in column order, whatever ids they had before.
                 table.TableColumns.RemoveAllChildren<TableColumn>();
 
-                var nameCounts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 uint nextColId = 1;
 
                 var headerCells = existingCells
@@ -205,12 +205,12 @@ namespace Fast.Logic
                     // Header names are matched case-insensitively, so a repeated name gets a
                     // counter suffix. Two "Name" cells become "Name" and "Name2", and a third
                     // becomes "Name3".
-                    while (nameCounts.Contains(colName))
+                    while (usedNames.Contains(colName))
                     {
                         counter++;
                         colName = $"{baseName}{counter}";
                     }
-                    nameCounts.Add(colName);
+                    usedNames.Add(colName);
 
                     var tableColumn = new TableColumn { Id = nextColId, Name = colName };
                     // Each rebuilt column gets a new random uppercase GUID in braces as its
