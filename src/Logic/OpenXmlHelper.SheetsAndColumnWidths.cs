@@ -375,8 +375,8 @@ public partial class OpenXmlHelper
     }
 
     public static Cell InsertCell(
-        int colIndex,           // 0-based column index
-        int rowIndex,           // 0-based row index
+        int colIndex,           // 1-based column index
+        int rowIndex,           // 1-based row index
         WorksheetPart wsPart,
         object value,
         CellValues? dataType = null)
