@@ -37,8 +37,7 @@ namespace Fast.Logic
         {
             string dealString = "Deal #: " + dealNum + Environment.NewLine;
             string exceptionMessageString = Util.String.GetExceptionMessage(exception);
-            string fileText = dealString + exceptionMessageString;
-            return fileText;
+            return dealString + exceptionMessageString;
         }
 
         /// <summary>
@@ -47,7 +46,7 @@ namespace Fast.Logic
         /// </summary>
         public string Save(string outputFileName, bool useSharding = true)
         {
-            System.ObjectDisposedException.ThrowIf(disposed, this);
+            ObjectDisposedException.ThrowIf(disposed, this);
 
             if (wordprocessingDocument is null)
             {
@@ -63,7 +62,7 @@ namespace Fast.Logic
 
         public async Task<string> SaveAsync(string outputFileName, bool useSharding = true)
         {
-            System.ObjectDisposedException.ThrowIf(disposed, this);
+            ObjectDisposedException.ThrowIf(disposed, this);
 
             if (wordprocessingDocument is null)
             {
@@ -79,7 +78,7 @@ namespace Fast.Logic
 
         public MemoryStream SaveToMemoryStream()
         {
-            System.ObjectDisposedException.ThrowIf(disposed, this);
+            ObjectDisposedException.ThrowIf(disposed, this);
 
             if (wordprocessingDocument is null)
             {

@@ -33,7 +33,7 @@ namespace Fast.Logic
             {
                 // Rows with no index are skipped. Bounds start at 1, so an empty sheet still names
                 // A1:A1.
-                if (row.RowIndex != null && (long)((uint)row.RowIndex) > maxRow)
+                if (row.RowIndex != null && (uint)row.RowIndex > maxRow)
                     maxRow = (int)row.RowIndex.Value;
 
                 foreach (var cell in row.Elements<Cell>())
@@ -139,7 +139,7 @@ namespace Fast.Logic
                 workbook.WorkbookProperties = workbookProperties;
             }
 
-            workbookProperties.RefreshAllConnections = new DocumentFormat.OpenXml.BooleanValue(true);
+            workbookProperties.RefreshAllConnections = new BooleanValue(true);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Fast.Logic
                 // renumbered from 1 in column order, whatever ids they had before.
                 table.TableColumns.RemoveAllChildren<TableColumn>();
 
-                var nameCounts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 uint nextColId = 1;
 
                 var headerCells = existingCells
@@ -205,12 +205,12 @@ namespace Fast.Logic
                     // Header names are matched case-insensitively, so a repeated name gets a
                     // counter suffix. Two "Name" cells become "Name" and "Name2", and a third
                     // becomes "Name3".
-                    while (nameCounts.Contains(colName))
+                    while (usedNames.Contains(colName))
                     {
                         counter++;
                         colName = $"{baseName}{counter}";
                     }
-                    nameCounts.Add(colName);
+                    usedNames.Add(colName);
 
                     var tableColumn = new TableColumn { Id = nextColId, Name = colName };
                     // Each rebuilt column gets a new random uppercase GUID in braces as its
