@@ -313,7 +313,7 @@ namespace Fast.Logic.Valuation
                     // share the same index, month and date.
                     var newQuery = db.MarketPrices
                         .Join(joined, q => new { q.IndexId, q.ContractMonth, q.PriceDate }, d => new { d.IndexId, d.ContractMonth, PriceDate = d.MaxPriceDate }, (q, d) => new { q, d })
-                        .Where(h__TransparentIdentifier0 => h__TransparentIdentifier0.q.MarketTypeId == forwardTypeId)
+                        .Where(x => x.q.MarketTypeId == forwardTypeId)
                         .Select(q => new { q.q.IndexId, q.q.ContractMonth, q.q.PriceDate, q.q.Price });
 
 
@@ -965,7 +965,7 @@ namespace Fast.Logic.Valuation
                     // Indexes, so it resolves to missing.
                     int indexId = 0;
                     bool canParse = false;
-                    string isMatch = match.Value;
+                    string token = match.Value;
                     string inner = Util.String.StripBrackets(match.Value);
                     string suffix = "";
                     if (inner.Contains("•"))
@@ -1001,14 +1001,14 @@ namespace Fast.Logic.Valuation
                             // matched and priced again on a later pass. The replacement uses the
                             // current culture's number format, so a comma decimal separator would
                             // break the expression.
-                            equation = Strings.Replace(equation, isMatch, priceDetail.PriceConverted.GetValueOrDefault().ToString(), 1, -1, CompareMethod.Text) ?? "";
+                            equation = Strings.Replace(equation, token, priceDetail.PriceConverted.GetValueOrDefault().ToString(), 1, -1, CompareMethod.Text) ?? "";
                         }
                         else
                         {
                             indexDetailsIncluded = true;
                             // The [Missing] marker has no digits and is not matched again by the
                             // regex loop, because NextMatch continues from the current position.
-                            equation = Strings.Replace(equation, isMatch, "[Missing]", 1, -1, CompareMethod.Text) ?? "";
+                            equation = Strings.Replace(equation, token, "[Missing]", 1, -1, CompareMethod.Text) ?? "";
                         }
                     }
                     if (includeIndexDetails)
@@ -1105,33 +1105,33 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double? GetAvgOfNonConvertedPrices(int indexId, string suffix, IEnumerable<DateOnly> dates, bool skipMissingValues)
             {
-                Nullable<double> d = 0;
+                Nullable<double> sum = 0;
                 int count = 0;
                 foreach (DateOnly date in dates)
                 {
-                    double? nullable3 = GetDailyOrMonthlyPrice(false, indexId, suffix, date, false).PriceConverted;
-                    if (!IsMissingPrice(nullable3))
+                    double? price = GetDailyOrMonthlyPrice(false, indexId, suffix, date, false).PriceConverted;
+                    if (!IsMissingPrice(price))
                     {
-                        d = d.GetValueOrDefault() + nullable3.GetValueOrDefault();
+                        sum = sum.GetValueOrDefault() + price.GetValueOrDefault();
                         count++;
                     }
                     else
                     {
                         if (!skipMissingValues)
                         {
-                            d = missingValue;
+                            sum = missingValue;
                             count = 1;
                             break;
                         }
                         continue;
                     }
                 }
-                double? num = missingValue;
-                if (d.HasValue && count > 0)
+                double? average = missingValue;
+                if (sum.HasValue && count > 0)
                 {
-                    num = d.GetValueOrDefault() / Convert.ToDouble(count);
+                    average = sum.GetValueOrDefault() / Convert.ToDouble(count);
                 }
-                return num;
+                return average;
             }
 
             private bool IsIndexMapped(int indexId)
