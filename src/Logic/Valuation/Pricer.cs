@@ -278,13 +278,11 @@ namespace Fast.Logic.Valuation
 
                 int[] indexIds = oldDict.Keys.Select(q => q.IndexId).Distinct().ToArray();
 
-                Dictionary<int, Dictionary<DateOnly, double>> retval = indexIds.Select(indexId => new
+                return indexIds.Select(indexId => new
                 {
                     indexId,
                     prices = oldDict.Where(q => q.Key.IndexId == indexId).Select(q => new { priceDate = q.Key.PriceDate, price = q.Value }).ToDictionary(x => x.priceDate, x => x.price)
                 }).Select(a => new { a.indexId, a.prices }).ToDictionary(x => x.indexId, x => x.prices);
-
-                return retval;
             }
 
             private void LoadForwardPrices()
@@ -476,10 +474,9 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double? ConvertPrice(int? FromUnitPriceId, double? PriceToConvert)
             {
-                Nullable<double> price = PriceToConvert;
                 if (FromUnitPriceId.HasValue && UnitPriceId.HasValue && !IsMissingPrice(PriceToConvert))
                 {
-                    return UnitConverter.GetPrice(FromUnitPriceId.Value, UnitPriceId.Value, price.GetValueOrDefault());
+                    return UnitConverter.GetPrice(FromUnitPriceId.Value, UnitPriceId.Value, PriceToConvert.GetValueOrDefault());
                 }
                 return PriceToConvert;
             }
@@ -1105,7 +1102,7 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double? GetAvgOfNonConvertedPrices(int indexId, string suffix, IEnumerable<DateOnly> dates, bool skipMissingValues)
             {
-                Nullable<double> sum = 0;
+                double? sum = 0;
                 int count = 0;
                 foreach (DateOnly date in dates)
                 {
@@ -1227,7 +1224,7 @@ namespace Fast.Logic.Valuation
                                 IsPosted = priceResult.IsPosted,
                                 PriceDate = DateOnly.MinValue,
                                 PriceOriginal = priceResult.Price,
-                                MappedIndexId = IsIndexMapped(IndexId) ? new int?(Indexes[IndexId].MappedIndexId) : null
+                                MappedIndexId = IsIndexMapped(IndexId) ? Indexes[IndexId].MappedIndexId : null
                             };
                         }
                         else
@@ -1277,7 +1274,7 @@ namespace Fast.Logic.Valuation
                 {
                     throw new ArgumentOutOfRangeException(nameof(date));
                 }
-                PricerResult res = GetHybridEquationPrice(equation, date, Fast.Models.Enums.ValPriceType.PostedOrForwardPrice, (int IndexId, string Suffix) =>
+                return GetHybridEquationPrice(equation, date, Fast.Models.Enums.ValPriceType.PostedOrForwardPrice, (int IndexId, string Suffix) =>
                 {
                     if (!Indexes.ContainsKey(IndexId))
                     {
@@ -1303,7 +1300,6 @@ namespace Fast.Logic.Valuation
                         return GetDailyOrMonthlyPrice(false, IndexId, Suffix, date);
                     }
                 });
-                return res;
             }
 
             public PricerResult GetPostedOrForwardPrice(int indexId, DateOnly date)
