@@ -943,7 +943,7 @@ namespace Fast.Logic.Valuation
                 // Business-day counts always come from product 3, whatever the indexes in the
                 // equation are. If that product month has no counts, the [BD..] tokens are left in
                 // place, are later read as index 0, and make the price missing.
-                IntegerDatePair integerDatePair = new IntegerDatePair(3, firstDayOfDealMonth);
+                IntegerDatePair integerDatePair = new IntegerDatePair((int)Product.CrudeOil, firstDayOfDealMonth);
                 if (equation.Contains("[BD") && ExpirationBusinessDayCounts.TryGetValue(integerDatePair, out var value))
                 {
                     equation = equation.Replace("[BD1]", value.BD1.ToString());
@@ -965,12 +965,12 @@ namespace Fast.Logic.Valuation
                     string token = match.Value;
                     string inner = Util.String.StripBrackets(match.Value);
                     string suffix = "";
-                    if (inner.Contains("•"))
+                    if (inner.Contains(bulletSymbol))
                     {
-                        canParse = int.TryParse(inner.Split("•")[0], out indexId);
+                        canParse = int.TryParse(inner.Split(bulletSymbol)[0], out indexId);
                         if (canParse)
                         {
-                            suffix = inner.Split("•")[1];
+                            suffix = inner.Split(bulletSymbol)[1];
                         }
                     }
                     else
