@@ -1,5 +1,4 @@
 using Flee.PublicTypes;
-using System.Data;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System;
@@ -9,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
 using Fast.Logic.Valuation.Pairs;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 using Microsoft.VisualBasic;
 
 namespace Fast.Logic.Valuation
