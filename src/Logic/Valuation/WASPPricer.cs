@@ -1,4 +1,5 @@
 using Fast.Database.Models;
+using Fast.Logic.DealModifier;
 
 namespace Fast.Logic.Valuation;
 
@@ -61,7 +62,7 @@ public class WASPPricer
                 // and were traded on or before the as-of date are included. Later changes to the
                 // database are not seen by this instance.
                 dealsByWaspNum = db.Deals.Join(db.Brokers, d => d.BrokerId, b => b.Id, (d, b) => new { d, b })
-                                        .Where(x => (x.d.TransactionTypeId == 3) && (x.d.IsPooledFutureDeal == 0) && (x.d.TradingDate <= asOfDate))
+                                        .Where(x => (x.d.TransactionTypeId == (int)TransactionTypeConstants.FUTURES) && (x.d.IsPooledFutureDeal == 0) && (x.d.TradingDate <= asOfDate))
                                         .Select(x => new WaspStructure
                                         {
                                             TicketNum = x.d.TicketNum ?? "",
@@ -160,7 +161,7 @@ public class WASPPricer
             // Commission is charged only on sell legs (BuyButton -1), per contract, doubled, and
             // spread over the volume each contract represents. When ProductId is null,
             // volumePerContract stays 0 and no commission is taken.
-            double weightedCommission = volumePerContract == 0 ? 0 : (relevantDeals.Sum(x => (x.BuyButton == -1 ? x.Commission : 0) * x.Contracts) / totalContracts) * 2 / volumePerContract;
+            double weightedCommission = volumePerContract == 0 ? 0 : (relevantDeals.Sum(x => (x.BuyButton == (int)BuyButtonConstants.SELL_COMPANY ? x.Commission : 0) * x.Contracts) / totalContracts) * 2 / volumePerContract;
 
             luPrice = weightedPrice - weightedHedgeFee - weightedCommission;
         }
@@ -176,7 +177,7 @@ public class WASPPricer
         long luMonthOffset = (AccountingMonth.Value.Year - asOfDate.Year) * 12 + (AccountingMonth.Value.Month - asOfDate.Month);
         double luHedgeFee;
         // A BuyButton of 1 means no hedge fee, whatever the month offset is.
-        if (BuyButton.GetValueOrDefault() == 1)
+        if (BuyButton.GetValueOrDefault() == (int)BuyButtonConstants.BUY_COMPANY)
         {
             luHedgeFee = 0;
         }
