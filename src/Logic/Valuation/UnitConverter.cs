@@ -71,9 +71,7 @@ namespace Fast.Logic.Valuation
             // Units are passed in reverse order because a price is per unit: with 10 units of the
             // from-unit in 1 of the to-unit, 2 per from-unit becomes 20 per to-unit. Currency is
             // not converted.
-            var convertedPrice = GetVolume(toUnitPriceCombination.UnitOfMeasureId, fromUnitPriceCombination.UnitOfMeasureId, priceToConvert);
-
-            return convertedPrice;
+            return GetVolume(toUnitPriceCombination.UnitOfMeasureId, fromUnitPriceCombination.UnitOfMeasureId, priceToConvert);
         }
 
 
@@ -185,7 +183,7 @@ namespace Fast.Logic.Valuation
                 {
                     FromUnitOfMeasureId = uvc.ToUnitOfMeasureId,
                     ToUnitOfMeasureId = uvc.FromUnitOfMeasureId,
-                    Factor = 1 / (double)uvc.ConversionFactor
+                    Factor = 1 / uvc.ConversionFactor
                 });
 
                 // A stored pair wins over a reverse made from the other direction (or from itself).
