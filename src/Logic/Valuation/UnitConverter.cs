@@ -170,7 +170,7 @@ namespace Fast.Logic.Valuation
             using (MyDbContext context = ProgramShared.CreateContext(false))
             {
                 var UOMData = context.UnitOfMeasureConversions.ToArray();
-                var ToToFrom = UOMData.Select(uvc => new MeasureConversionItem()
+                var storedConversions = UOMData.Select(uvc => new MeasureConversionItem()
                 {
                     FromUnitOfMeasureId = uvc.FromUnitOfMeasureId,
                     ToUnitOfMeasureId = uvc.ToUnitOfMeasureId,
@@ -179,7 +179,7 @@ namespace Fast.Logic.Valuation
 
                 // Adds the reverse direction as the reciprocal, e.g. a factor of 4 yields 0.25
                 // back. A zero factor gives infinity.
-                var FromToTo = UOMData.Select(uvc => new MeasureConversionItem()
+                var reverseConversions = UOMData.Select(uvc => new MeasureConversionItem()
                 {
                     FromUnitOfMeasureId = uvc.ToUnitOfMeasureId,
                     ToUnitOfMeasureId = uvc.FromUnitOfMeasureId,
@@ -187,7 +187,7 @@ namespace Fast.Logic.Valuation
                 });
 
                 // A stored pair wins over a reverse made from the other direction (or from itself).
-                IEnumerable<MeasureConversionItem> list = ToToFrom.Concat(FromToTo).Distinct(new VolumeConversionItemComparer());
+                IEnumerable<MeasureConversionItem> list = storedConversions.Concat(reverseConversions).Distinct(new VolumeConversionItemComparer());
 
                 // Use the custom comparer to create the Dictionary
                 measureConversions = list.ToDictionary(x => x, x => x.Factor, new VolumeConversionItemComparer());
