@@ -181,8 +181,7 @@ namespace Fast.Logic.Valuation
                 counterparty = counterparty.Substring(0, 5);
 
             // Every month's sequence starts at 1.
-            var result = counterparty + "-" + monthYear + "-1";
-            return result;
+            return counterparty + "-" + monthYear + "-1";
         }
 
 
@@ -303,7 +302,7 @@ namespace Fast.Logic.Valuation
         {
             //convert futures contracts to the equivalent daily physical volume
             var volPerFutures = Valuater.GetVolumePerContract(productId);
-            var daysInMonth = System.DateTime.DaysInMonth(startDate.Year, startDate.Month);
+            var daysInMonth = DateTime.DaysInMonth(startDate.Year, startDate.Month);
             // Spreads the monthly futures volume evenly over the calendar days of the start month.
             // For example, if a contract is 1000, then 10 contracts in a 30-day month gives
             // 333.33, which rounds to 333 per day.
