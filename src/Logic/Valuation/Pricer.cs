@@ -1,5 +1,4 @@
 using Flee.PublicTypes;
-using System.Data;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System;
@@ -9,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
 using Fast.Logic.Valuation.Pairs;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 using Microsoft.VisualBasic;
 
 namespace Fast.Logic.Valuation
@@ -278,13 +276,11 @@ namespace Fast.Logic.Valuation
 
                 int[] indexIds = oldDict.Keys.Select(q => q.IndexId).Distinct().ToArray();
 
-                Dictionary<int, Dictionary<DateOnly, double>> retval = indexIds.Select(indexId => new
+                return indexIds.Select(indexId => new
                 {
                     indexId,
                     prices = oldDict.Where(q => q.Key.IndexId == indexId).Select(q => new { priceDate = q.Key.PriceDate, price = q.Value }).ToDictionary(x => x.priceDate, x => x.price)
                 }).Select(a => new { a.indexId, a.prices }).ToDictionary(x => x.indexId, x => x.prices);
-
-                return retval;
             }
 
             private void LoadForwardPrices()
@@ -313,7 +309,7 @@ namespace Fast.Logic.Valuation
                     // share the same index, month and date.
                     var newQuery = db.MarketPrices
                         .Join(joined, q => new { q.IndexId, q.ContractMonth, q.PriceDate }, d => new { d.IndexId, d.ContractMonth, PriceDate = d.MaxPriceDate }, (q, d) => new { q, d })
-                        .Where(h__TransparentIdentifier0 => h__TransparentIdentifier0.q.MarketTypeId == forwardTypeId)
+                        .Where(x => x.q.MarketTypeId == forwardTypeId)
                         .Select(q => new { q.q.IndexId, q.q.ContractMonth, q.q.PriceDate, q.q.Price });
 
 
@@ -476,10 +472,9 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double? ConvertPrice(int? FromUnitPriceId, double? PriceToConvert)
             {
-                Nullable<double> price = PriceToConvert;
                 if (FromUnitPriceId.HasValue && UnitPriceId.HasValue && !IsMissingPrice(PriceToConvert))
                 {
-                    return UnitConverter.GetPrice(FromUnitPriceId.Value, UnitPriceId.Value, price.GetValueOrDefault());
+                    return UnitConverter.GetPrice(FromUnitPriceId.Value, UnitPriceId.Value, PriceToConvert.GetValueOrDefault());
                 }
                 return PriceToConvert;
             }
@@ -946,7 +941,7 @@ namespace Fast.Logic.Valuation
                 // Business-day counts always come from product 3, whatever the indexes in the
                 // equation are. If that product month has no counts, the [BD..] tokens are left in
                 // place, are later read as index 0, and make the price missing.
-                IntegerDatePair integerDatePair = new IntegerDatePair(3, firstDayOfDealMonth);
+                IntegerDatePair integerDatePair = new IntegerDatePair((int)Product.CrudeOil, firstDayOfDealMonth);
                 if (equation.Contains("[BD") && ExpirationBusinessDayCounts.TryGetValue(integerDatePair, out var value))
                 {
                     equation = equation.Replace("[BD1]", value.BD1.ToString());
@@ -965,15 +960,15 @@ namespace Fast.Logic.Valuation
                     // Indexes, so it resolves to missing.
                     int indexId = 0;
                     bool canParse = false;
-                    string isMatch = match.Value;
+                    string token = match.Value;
                     string inner = Util.String.StripBrackets(match.Value);
                     string suffix = "";
-                    if (inner.Contains("•"))
+                    if (inner.Contains(bulletSymbol))
                     {
-                        canParse = int.TryParse(inner.Split("•")[0], out indexId);
+                        canParse = int.TryParse(inner.Split(bulletSymbol)[0], out indexId);
                         if (canParse)
                         {
-                            suffix = inner.Split("•")[1];
+                            suffix = inner.Split(bulletSymbol)[1];
                         }
                     }
                     else
@@ -1001,14 +996,14 @@ namespace Fast.Logic.Valuation
                             // matched and priced again on a later pass. The replacement uses the
                             // current culture's number format, so a comma decimal separator would
                             // break the expression.
-                            equation = Strings.Replace(equation, isMatch, priceDetail.PriceConverted.GetValueOrDefault().ToString(), 1, -1, CompareMethod.Text) ?? "";
+                            equation = Strings.Replace(equation, token, priceDetail.PriceConverted.GetValueOrDefault().ToString(), 1, -1, CompareMethod.Text) ?? "";
                         }
                         else
                         {
                             indexDetailsIncluded = true;
                             // The [Missing] marker has no digits and is not matched again by the
                             // regex loop, because NextMatch continues from the current position.
-                            equation = Strings.Replace(equation, isMatch, "[Missing]", 1, -1, CompareMethod.Text) ?? "";
+                            equation = Strings.Replace(equation, token, "[Missing]", 1, -1, CompareMethod.Text) ?? "";
                         }
                     }
                     if (includeIndexDetails)
@@ -1105,33 +1100,33 @@ namespace Fast.Logic.Valuation
             /// </summary>
             private double? GetAvgOfNonConvertedPrices(int indexId, string suffix, IEnumerable<DateOnly> dates, bool skipMissingValues)
             {
-                Nullable<double> d = 0;
+                double? sum = 0;
                 int count = 0;
                 foreach (DateOnly date in dates)
                 {
-                    double? nullable3 = GetDailyOrMonthlyPrice(false, indexId, suffix, date, false).PriceConverted;
-                    if (!IsMissingPrice(nullable3))
+                    double? price = GetDailyOrMonthlyPrice(false, indexId, suffix, date, false).PriceConverted;
+                    if (!IsMissingPrice(price))
                     {
-                        d = d.GetValueOrDefault() + nullable3.GetValueOrDefault();
+                        sum = sum.GetValueOrDefault() + price.GetValueOrDefault();
                         count++;
                     }
                     else
                     {
                         if (!skipMissingValues)
                         {
-                            d = missingValue;
+                            sum = missingValue;
                             count = 1;
                             break;
                         }
                         continue;
                     }
                 }
-                double? num = missingValue;
-                if (d.HasValue && count > 0)
+                double? average = missingValue;
+                if (sum.HasValue && count > 0)
                 {
-                    num = d.GetValueOrDefault() / Convert.ToDouble(count);
+                    average = sum.GetValueOrDefault() / Convert.ToDouble(count);
                 }
-                return num;
+                return average;
             }
 
             private bool IsIndexMapped(int indexId)
@@ -1227,7 +1222,7 @@ namespace Fast.Logic.Valuation
                                 IsPosted = priceResult.IsPosted,
                                 PriceDate = DateOnly.MinValue,
                                 PriceOriginal = priceResult.Price,
-                                MappedIndexId = IsIndexMapped(IndexId) ? new int?(Indexes[IndexId].MappedIndexId) : null
+                                MappedIndexId = IsIndexMapped(IndexId) ? Indexes[IndexId].MappedIndexId : null
                             };
                         }
                         else
@@ -1277,7 +1272,7 @@ namespace Fast.Logic.Valuation
                 {
                     throw new ArgumentOutOfRangeException(nameof(date));
                 }
-                PricerResult res = GetHybridEquationPrice(equation, date, Fast.Models.Enums.ValPriceType.PostedOrForwardPrice, (int IndexId, string Suffix) =>
+                return GetHybridEquationPrice(equation, date, Fast.Models.Enums.ValPriceType.PostedOrForwardPrice, (int IndexId, string Suffix) =>
                 {
                     if (!Indexes.ContainsKey(IndexId))
                     {
@@ -1303,7 +1298,6 @@ namespace Fast.Logic.Valuation
                         return GetDailyOrMonthlyPrice(false, IndexId, Suffix, date);
                     }
                 });
-                return res;
             }
 
             public PricerResult GetPostedOrForwardPrice(int indexId, DateOnly date)

@@ -71,9 +71,7 @@ namespace Fast.Logic.Valuation
             // Units are passed in reverse order because a price is per unit: with 10 units of the
             // from-unit in 1 of the to-unit, 2 per from-unit becomes 20 per to-unit. Currency is
             // not converted.
-            var convertedPrice = GetVolume(toUnitPriceCombination.UnitOfMeasureId, fromUnitPriceCombination.UnitOfMeasureId, priceToConvert);
-
-            return convertedPrice;
+            return GetVolume(toUnitPriceCombination.UnitOfMeasureId, fromUnitPriceCombination.UnitOfMeasureId, priceToConvert);
         }
 
 
@@ -172,7 +170,7 @@ namespace Fast.Logic.Valuation
             using (MyDbContext context = ProgramShared.CreateContext(false))
             {
                 var UOMData = context.UnitOfMeasureConversions.ToArray();
-                var ToToFrom = UOMData.Select(uvc => new MeasureConversionItem()
+                var storedConversions = UOMData.Select(uvc => new MeasureConversionItem()
                 {
                     FromUnitOfMeasureId = uvc.FromUnitOfMeasureId,
                     ToUnitOfMeasureId = uvc.ToUnitOfMeasureId,
@@ -181,15 +179,15 @@ namespace Fast.Logic.Valuation
 
                 // Adds the reverse direction as the reciprocal, e.g. a factor of 4 yields 0.25
                 // back. A zero factor gives infinity.
-                var FromToTo = UOMData.Select(uvc => new MeasureConversionItem()
+                var reverseConversions = UOMData.Select(uvc => new MeasureConversionItem()
                 {
                     FromUnitOfMeasureId = uvc.ToUnitOfMeasureId,
                     ToUnitOfMeasureId = uvc.FromUnitOfMeasureId,
-                    Factor = 1 / (double)uvc.ConversionFactor
+                    Factor = 1 / uvc.ConversionFactor
                 });
 
                 // A stored pair wins over a reverse made from the other direction (or from itself).
-                IEnumerable<MeasureConversionItem> list = ToToFrom.Concat(FromToTo).Distinct(new VolumeConversionItemComparer());
+                IEnumerable<MeasureConversionItem> list = storedConversions.Concat(reverseConversions).Distinct(new VolumeConversionItemComparer());
 
                 // Use the custom comparer to create the Dictionary
                 measureConversions = list.ToDictionary(x => x, x => x.Factor, new VolumeConversionItemComparer());
