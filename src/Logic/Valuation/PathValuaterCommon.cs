@@ -199,7 +199,7 @@ public class PathValuaterCommon
             pathVal.DeliveryMeterId
         );
 
-        if (!transFuelPercentCache.TryGetValue(cacheKey, out decimal transRate))
+        if (!transFuelPercentCache.TryGetValue(cacheKey, out decimal transFuelPercent))
         {
             double? legRate = rateCalculator.GetFuelPercent(
                 pathVal.ReceiptPipeContractId,
@@ -208,11 +208,11 @@ public class PathValuaterCommon
                 pathVal.DeliveryMeterId);
 
             // A missing fuel percent is treated as 0 and cached, so it is not looked up again.
-            transRate = (decimal?)legRate ?? 0;
-            transFuelPercentCache[cacheKey] = transRate;
+            transFuelPercent = (decimal?)legRate ?? 0;
+            transFuelPercentCache[cacheKey] = transFuelPercent;
         }
 
-        return transRate;
+        return transFuelPercent;
     }
 
     /// <summary>
@@ -247,9 +247,7 @@ public class PathValuaterCommon
 
         // Fuel is the rounded receipt volume times the percent: 1020 * 0.02 = 20.4, which rounds
         // to 20.
-        decimal transEnergyAmount = Math.Round(pathVal.ReceiptNomVol * fuelPercent, 0, MidpointRounding.AwayFromZero);
-
-        return transEnergyAmount;
+        return Math.Round(pathVal.ReceiptNomVol * fuelPercent, 0, MidpointRounding.AwayFromZero);
     }
     #endregion
 
