@@ -519,8 +519,7 @@ public class PathValuaterGas
         valParams.CounterpartyIds = [];
         valParams.PipelineIds = [];
         var set = await valuater.GetValuationValues(valParams);
-        var all = set.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate)) ?? [];
-        return all;
+        return set.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate)) ?? [];
     }
 
     /// <summary>
