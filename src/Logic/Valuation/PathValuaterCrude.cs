@@ -139,7 +139,6 @@ namespace Fast.Logic.Valuation
             }
 
             List<ContractCrude> contractCrudes;
-            var today = Util.ToDateOnly(DateTime.Today);
 
             using (var db = ProgramShared.CreateContext())
             {
@@ -148,13 +147,11 @@ namespace Fast.Logic.Valuation
                     .OrderByDescending(q => q.EffectiveDate).ToListAsync();
             }
 
-            ContractData extraData = new()
+            return new ContractData
             {
                 DealToContractDict = dealContractDataDic,
                 ContractCrudes = contractCrudes,
             };
-
-            return extraData;
         }
 
         /// <summary>
@@ -165,13 +162,12 @@ namespace Fast.Logic.Valuation
         {
             var today = Util.ToDateOnly(DateTime.Today);
             using var db = ProgramShared.CreateContext();
-            var qualityBankData = await db.QualityBankAdjustments
+            return await db.QualityBankAdjustments
                 .Include(x => x.QualityBankAdjustmentDetails)
                 .Where(q => q.AsOfDate <= today)
                 .OrderByDescending(q => q.AsOfDate)
                 .AsNoTracking()
                 .ToListAsync();
-            return qualityBankData;
         }
 
 
@@ -411,7 +407,7 @@ namespace Fast.Logic.Valuation
 
             query = GetActualQueryWithFilters(query, valParams);
 
-            var actualsDic = await query.GroupBy(q => new
+            return await query.GroupBy(q => new
             {
                 q.ActualTypeId,
                 q.SupplyNomId,
@@ -419,7 +415,6 @@ namespace Fast.Logic.Valuation
                 q.LastTransferId
             }).Select(g => g.OrderByDescending(x => x.SaveDate).First())
                 .ToDictionaryAsync(x => (x.ActualTypeId, x.SupplyNomId, x.MarketNomId, x.LastTransferId));
-            return actualsDic;
         }
 
         private IQueryable<PathValuaterCommon.ActualItem> GetActualQueryWithFilters(IQueryable<PathValuaterCommon.ActualItem> query,
@@ -463,8 +458,7 @@ namespace Fast.Logic.Valuation
             query = GetPathQueryWithFilters(query, valParams);
             // A duplicate (day, delivery deal) pair makes this throw. Chain walking in
             // GetMultiLegNoms relies on this key being unique.
-            var vals = await query.ToDictionaryAsync(x => (x.Day, x.DeliveryDeal), x => x);
-            return vals;
+            return await query.ToDictionaryAsync(x => (x.Day, x.DeliveryDeal), x => x);
         }
 
         private IQueryable<PathValuationResult> GetPathQueryWithFilters(IQueryable<PathValuationResult> query,
@@ -507,9 +501,8 @@ namespace Fast.Logic.Valuation
             // The key is (deal id, position start date). A missing deal id becomes 0, and a
             // duplicate key throws. The null-coalesce never applies, because ToDictionary does not
             // return null.
-            var dealVals = vals.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate), x => x)
+            return vals.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate), x => x)
                 ?? new Dictionary<(int, DateOnly), ValuationResult>();
-            return dealVals;
         }
 
         
@@ -912,11 +905,9 @@ namespace Fast.Logic.Valuation
             List<PathValuationResult> newItems = [];
             foreach (var x in vals)
             {
-                PathValuationResult item = new();
-
                 // This row is changed in place, so it is the same object that came in from the
                 // input list.
-                item = x.OrderBy(q => q.Day).ThenBy(q => q.SupplyNomId).ThenBy(q => q.MarketNomId).First();
+                PathValuationResult item = x.OrderBy(q => q.Day).ThenBy(q => q.SupplyNomId).ThenBy(q => q.MarketNomId).First();
                 item.Day = Util.Date.FirstDayOfMonth(item.Day);
                 item.ReceiptNomVol = x.Sum(x => x.ReceiptNomVol);
                 item.DeliveryNomVol = x.Sum(x => x.DeliveryNomVol);
@@ -939,8 +930,7 @@ namespace Fast.Logic.Valuation
         {
             if (isBuyType)
             {
-                var result2 = $"Price: {pathVal.ReceiptContractPrice:n6}";
-                return result2;
+                return $"Price: {pathVal.ReceiptContractPrice:n6}";
             }
 
             StringBuilder sb = new();
