@@ -203,19 +203,19 @@ namespace Fast.Logic.Valuation
                 {
                     if (pathVal.DeliveryDealId != null)
                     {
-                        (int, DateOnly) key = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key, out var val))
+                        (int, DateOnly) receiptKey = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(receiptKey, out var receiptVal))
                         {
-                            pathVal.ReceiptPriceAdj = (decimal)(val.BasisPrice + val.PremOrDisc)
+                            pathVal.ReceiptPriceAdj = (decimal)(receiptVal.BasisPrice + receiptVal.PremOrDisc)
                                 + (pathVal.ReceiptPlaRate ?? decimal.Zero)
                                 + (pathVal.ReceiptPlaDeduct ?? decimal.Zero)
                                 + pathVal.ReceiptQbRate;
                         }
 
-                        (int, DateOnly) key2 = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key2, out var val2))
+                        (int, DateOnly) deliveryKey = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(deliveryKey, out var deliveryVal))
                         {
-                            pathVal.DeliveryPriceAdj = (decimal)(val2.BasisPrice + val2.PremOrDisc)
+                            pathVal.DeliveryPriceAdj = (decimal)(deliveryVal.BasisPrice + deliveryVal.PremOrDisc)
                                 + (pathVal.DeliveryPlaRate ?? decimal.Zero)
                                 + (pathVal.DeliveryPlaDeduct ?? decimal.Zero)
                                 + pathVal.DeliveryQbRate;
@@ -241,16 +241,16 @@ namespace Fast.Logic.Valuation
                 {
                     if (pathVal.DeliveryDealId != null)
                     {
-                        (int, DateOnly) key = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key, out var val))
+                        (int, DateOnly) receiptKey = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(receiptKey, out var receiptVal))
                         {
-                            pathVal.ReceiptBaseOrSwing = val.BaseOrSwingText;
+                            pathVal.ReceiptBaseOrSwing = receiptVal.BaseOrSwingText;
                         }
 
-                        (int, DateOnly) key2 = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key2, out var val2))
+                        (int, DateOnly) deliveryKey = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(deliveryKey, out var deliveryVal))
                         {
-                            pathVal.DeliveryBaseOrSwing = val2.BaseOrSwingText;
+                            pathVal.DeliveryBaseOrSwing = deliveryVal.BaseOrSwingText;
                         }
                     }
                 }
@@ -266,16 +266,16 @@ namespace Fast.Logic.Valuation
                 {
                     if (pathVal.DeliveryDealId != null)
                     {
-                        (int, DateOnly) key = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key, out var val))
+                        (int, DateOnly) receiptKey = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(receiptKey, out var receiptVal))
                         {
-                            SetReceiptContractPrices(pathVal, val);
+                            SetReceiptContractPrices(pathVal, receiptVal);
                         }
 
-                        (int, DateOnly) key2 = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key2, out var val2))
+                        (int, DateOnly) deliveryKey = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(deliveryKey, out var deliveryVal))
                         {
-                            SetDeliveryContractPrices(pathVal, val2);
+                            SetDeliveryContractPrices(pathVal, deliveryVal);
                         }
 
                         // On netback rows the receipt price mirrors the delivery price, and
@@ -520,7 +520,7 @@ namespace Fast.Logic.Valuation
             foreach (var nom in transfersThatEndWithMarkets)
             {
                 bool isTransferIteratorValid = true;
-                var receiptDealId = nom.ReceiptDeal;
+                var receiptDealNum = nom.ReceiptDeal;
                 DateOnly day = nom.Day;
                 List<TransportItem> transports = [];
                 transports.Add(common.GetTransportItem(nom, actualsDic));
@@ -531,7 +531,7 @@ namespace Fast.Logic.Valuation
                 // already visited would loop forever.
                 while (isTransferIteratorValid)
                 {
-                    var transferNomKey = (day, receiptDealId);
+                    var transferNomKey = (day, receiptDealNum);
                     if (allTransferNomsDic.TryGetValue(transferNomKey, out var transferNom))
                     {
                         // The volume moves down the chain. Each leg takes the receipt volume of
@@ -550,13 +550,13 @@ namespace Fast.Logic.Valuation
                         if (isTransferNomTicketType && isNomDeliveryNomValid)
                         {
                             transferNom.ReceiptTransports = transports;
-                            var nom2 = GetNewMultiLegNom(transferNom, nom);
-                            multiLegNoms.Add(nom2);
+                            var multiLegNom = GetNewMultiLegNom(transferNom, nom);
+                            multiLegNoms.Add(multiLegNom);
                             isTransferIteratorValid = false;
                         }
                         else
                         {
-                            receiptDealId = transferNom.ReceiptDeal;
+                            receiptDealNum = transferNom.ReceiptDeal;
                         }
                     }
                     else
@@ -903,17 +903,17 @@ namespace Fast.Logic.Valuation
                 });
 
             List<PathValuationResult> newItems = [];
-            foreach (var x in vals)
+            foreach (var monthGroup in vals)
             {
                 // This row is changed in place, so it is the same object that came in from the
                 // input list.
-                PathValuationResult item = x.OrderBy(q => q.Day).ThenBy(q => q.SupplyNomId).ThenBy(q => q.MarketNomId).First();
+                PathValuationResult item = monthGroup.OrderBy(q => q.Day).ThenBy(q => q.SupplyNomId).ThenBy(q => q.MarketNomId).First();
                 item.Day = Util.Date.FirstDayOfMonth(item.Day);
-                item.ReceiptNomVol = x.Sum(x => x.ReceiptNomVol);
-                item.DeliveryNomVol = x.Sum(x => x.DeliveryNomVol);
+                item.ReceiptNomVol = monthGroup.Sum(x => x.ReceiptNomVol);
+                item.DeliveryNomVol = monthGroup.Sum(x => x.DeliveryNomVol);
                 for (int i = 0; i < item.ReceiptTransports.Count; i++)
                 {
-                    var legs = x.Select(q => q.ReceiptTransports.ElementAtOrDefault(i)).OfType<TransportItem>().ToList();
+                    var legs = monthGroup.Select(q => q.ReceiptTransports.ElementAtOrDefault(i)).OfType<TransportItem>().ToList();
                     var leg = item.ReceiptTransports[i];
                     (leg.NomVol, leg.PipeAmount, leg.FuelAmount) = (legs.Sum(q => q.NomVol), legs.Sum(q => q.PipeAmount), legs.Sum(q => q.FuelAmount));
                 }
