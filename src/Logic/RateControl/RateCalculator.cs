@@ -39,10 +39,10 @@ public class RateCalculator
         // throws here, before any data loads.
         productId = product switch
         {
-            Product.NaturalGas => 1,
-            Product.CrudeOil => 3,
-            Product.Condensate => 4,
-            Product.Retrograde => 5,
+            Product.NaturalGas => (int)Product.NaturalGas,
+            Product.CrudeOil => (int)Product.CrudeOil,
+            Product.Condensate => (int)Product.Condensate,
+            Product.Retrograde => (int)Product.Retrograde,
             _ => throw new NotImplementedException("can't handle both gas and crude zones at the same time here")
         };
     }
@@ -279,7 +279,7 @@ public class RateCalculator
         {
             if (PipelineContractID.HasValue && pipelineContracts.ContainsKey(PipelineContractID.Value))
             {
-                FuelPercentRate = GetRate(PipelineContractID, GasDay, FromMeterID, ToMeterID, Models.Enums.TariffType.FuelLoss);
+                FuelPercentRate = GetRate(PipelineContractID, GasDay, FromMeterID, ToMeterID, TariffType.FuelLoss);
             }
         }
         return FuelPercentRate;
@@ -332,7 +332,7 @@ public class RateCalculator
                             var pTariff = pTariffs.Where(pt => pt.EffectiveDate == MaxTariffDate && pt.TariffTypeId == TariffTypeID).FirstOrDefault();
                             // Tariff type 4 takes its rate straight from the tariff row. Every
                             // other type reads zone-to-zone seasonal rows from the tariff data.
-                            if (TariffTypeID == 4)
+                            if (TariffTypeID == (int)TariffType.AnnualChargeAdjustment)
                             {
                                 ReturnValue = pTariff?.TariffRate;
                             }
