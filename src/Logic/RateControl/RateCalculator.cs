@@ -184,9 +184,7 @@ public class RateCalculator
                    equals (ld.MeterId, ld.EffectiveDate, ld.MaxDataDate)
                    select a;
 
-        var ReturnValue = rslt.ToList();
-
-        return ReturnValue;
+        return rslt.ToList();
     }
 
     private double? GetPtrPercentAsOf(DateOnly gasDay, int? dealId, int? transferDealId, int meterId, int pipelineContractId)
@@ -196,11 +194,10 @@ public class RateCalculator
         var dictionary = _PtrsAsOfDate.GetOrAdd(gasDay, (day) =>
         {
             using var db = ProgramShared.CreateContext(false);
-            var salesPtrs = db.GasSupplies
+            return db.GasSupplies
                 .AsNoTracking()
                 .Where(s => s.Date == gasDay && s.Ptr.HasValue)
                 .ToDictionary(x => new SupplyPtrKey { Date = x.Date, DealId = x.DealId, TransferDealId = x.TransferDealId, MeterID = x.MeterId.GetValueOrDefault(), PipelineContractId = x.PipelineContractId }, x => x.Ptr, new SupplyPtrComparer());
-            return salesPtrs;
         });
         // The comparer treats a null deal, transfer deal or contract id as 0. So a key with a null
         // id matches a stored key whose id is 0, and the other way round.
@@ -227,7 +224,6 @@ public class RateCalculator
             if (ptrsAndExcluded.RecentPtrs.TryGetValue(FromMeterID, out var ptr))
             {
                 bool isExcluded = false;
-                int ptrId = ptr.Id;
 
                 if (SupplyCounterpartyID is int cptId)
                 {
@@ -403,8 +399,6 @@ public class RateCalculator
         bool IsAgency)
     {
 
-        double ReturnValue;
-
         double CommodityChange = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.CommodityCharge));
         double Aca = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.AnnualChargeAdjustment));
         double Gathering = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.GatheringCharge));
@@ -414,8 +408,7 @@ public class RateCalculator
         double Electric = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.ElectricPower));
 
 
-        ReturnValue = CommodityChange + Aca + Gathering + Hurricane + CommodityOther + DemandCharge + Electric;
-        return ReturnValue;
+        return CommodityChange + Aca + Gathering + Hurricane + CommodityOther + DemandCharge + Electric;
     }
 
     /// <summary>
@@ -443,7 +436,7 @@ public class RateCalculator
                     {
                         var localDate = pipelineContract.DemandCharge;
                         var daysInMonth = (double)DateTime.DaysInMonth(NomDate.Year, NomDate.Month);
-                        ReturnValue = localDate == null ? null : (double?)((double)localDate / daysInMonth);
+                        ReturnValue = localDate == null ? null : (double)localDate / daysInMonth;
                     }
                 }
 
