@@ -169,18 +169,18 @@ public class RateCalculator
         var qryMtrPtr = meterPtrs
             .Where(v => v.EffectiveDate <= LastEffectiveDate);
 
-        var grouped = qryMtrPtr.GroupBy(a => a.MeterId)
+        var maxEffectiveDates = qryMtrPtr.GroupBy(a => a.MeterId)
             ?.Select(g => new { MeterID = g.Key, MaxEffectiveDate = g.Max(a => a.EffectiveDate) });
-        var rslt1 = from a in qryMtrPtr
-                    join ld in grouped on (
-                    a.MeterId, a.EffectiveDate) equals (ld.MeterID, ld.MaxEffectiveDate)
-                    select a;
+        var latestEffectivePtrs = from a in qryMtrPtr
+                                  join ld in maxEffectiveDates on (
+                                  a.MeterId, a.EffectiveDate) equals (ld.MeterID, ld.MaxEffectiveDate)
+                                  select a;
 
-        var grouped2 = rslt1.GroupBy(a => new { a.MeterId, a.EffectiveDate })
+        var maxDataDates = latestEffectivePtrs.GroupBy(a => new { a.MeterId, a.EffectiveDate })
             ?.Select(g => new { g.Key.MeterId, g.Key.EffectiveDate, MaxDataDate = g.Max(a => a.DataDate) });
 
-        var rslt = from a in rslt1
-                   join ld in grouped2 on (a.MeterId, a.EffectiveDate, a.DataDate)
+        var rslt = from a in latestEffectivePtrs
+                   join ld in maxDataDates on (a.MeterId, a.EffectiveDate, a.DataDate)
                    equals (ld.MeterId, ld.EffectiveDate, ld.MaxDataDate)
                    select a;
 
@@ -399,7 +399,7 @@ public class RateCalculator
         bool IsAgency)
     {
 
-        double CommodityChange = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.CommodityCharge));
+        double CommodityCharge = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.CommodityCharge));
         double Aca = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.AnnualChargeAdjustment));
         double Gathering = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.GatheringCharge));
         double Hurricane = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.HurricaneCharge));
@@ -408,7 +408,7 @@ public class RateCalculator
         double Electric = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.ElectricPower));
 
 
-        return CommodityChange + Aca + Gathering + Hurricane + CommodityOther + DemandCharge + Electric;
+        return CommodityCharge + Aca + Gathering + Hurricane + CommodityOther + DemandCharge + Electric;
     }
 
     /// <summary>
@@ -434,9 +434,9 @@ public class RateCalculator
                     }
                     else
                     {
-                        var localDate = pipelineContract.DemandCharge;
+                        var demandCharge = pipelineContract.DemandCharge;
                         var daysInMonth = (double)DateTime.DaysInMonth(NomDate.Year, NomDate.Month);
-                        ReturnValue = localDate == null ? null : (double)localDate / daysInMonth;
+                        ReturnValue = demandCharge == null ? null : (double)demandCharge / daysInMonth;
                     }
                 }
 
@@ -455,55 +455,55 @@ public class RateCalculator
         double? FinalRate = null;
         if (PipelineRateDiscounteds.TryGetValue(RateScheduleID, out var pipelineRateDiscounteds))
         {
-            var pipelineRateDiscounteds2 = pipelineRateDiscounteds
+            var candidateRates = pipelineRateDiscounteds
                 .Where(r => r.EffectiveDate <= GasDay && r.EndDate >= GasDay && r.TariffTypeId == TariffTypeID)
                 .OrderByDescending(r => r.EffectiveDate);
 
-            foreach (var rdFrom in pipelineRateDiscounteds2)
+            foreach (var discountedRate in candidateRates)
             {
                 bool FromValid = false;
                 bool ToValid = false;
                 var discountedFromTos = new List<PipelineRateDiscountedFromTo>();
-                if (PipelineRateDiscountedFromTos != null && PipelineRateDiscountedFromTos.TryGetValue(rdFrom.Id, out var frameTos))
+                if (PipelineRateDiscountedFromTos != null && PipelineRateDiscountedFromTos.TryGetValue(discountedRate.Id, out var fromTos))
                 {
-                    discountedFromTos = frameTos.ToList();
+                    discountedFromTos = fromTos.ToList();
                 }
 
                 // The from side matches in three ways. If all zones and all meters are selected,
                 // any meter matches. If only all meters are selected, a from row in the meter's
                 // zone must exist. Otherwise, a from row naming the meter itself must exist.
-                if (rdFrom.AreAllFromZonesSelected && rdFrom.AreAllFromMetersSelected)
+                if (discountedRate.AreAllFromZonesSelected && discountedRate.AreAllFromMetersSelected)
                 {
                     FromValid = true;
                 }
-                else if (rdFrom.AreAllFromMetersSelected)
+                else if (discountedRate.AreAllFromMetersSelected)
                 {
                     // Throws if the from meter has no zone for this product.
                     int ZoneID = zoneIdsByMeterId[FromMeterID];
-                    List<PipelineRateDiscountedFromTo> frameToList = new();
+                    List<PipelineRateDiscountedFromTo> fromToList = new();
                     if (discountedFromTos != null)
                     {
-                        frameToList = (from x in discountedFromTos
-                                       where x.IsFrom
-                                           && x.ZoneId == ZoneID
-                                       select x).ToList();
+                        fromToList = (from x in discountedFromTos
+                                      where x.IsFrom
+                                          && x.ZoneId == ZoneID
+                                      select x).ToList();
                     }
-                    if (frameToList != null && frameToList.Any())
+                    if (fromToList != null && fromToList.Any())
                     {
                         FromValid = true;
                     }
                 }
                 else
                 {
-                    List<PipelineRateDiscountedFromTo> frameToList = new();
+                    List<PipelineRateDiscountedFromTo> fromToList = new();
                     if (discountedFromTos != null)
                     {
-                        frameToList = (from x in discountedFromTos
-                                       where x.IsFrom
-                                           && x.MeterId == FromMeterID
-                                       select x).ToList();
+                        fromToList = (from x in discountedFromTos
+                                      where x.IsFrom
+                                          && x.MeterId == FromMeterID
+                                      select x).ToList();
                     }
-                    if (frameToList != null && frameToList.Count != 0)
+                    if (fromToList != null && fromToList.Count != 0)
                     {
                         FromValid = true;
                     }
@@ -513,31 +513,31 @@ public class RateCalculator
                 {
                     // The to side uses the same three-way rule, applied to rows where IsFrom is
                     // false. It is only checked once the from side has matched.
-                    if (rdFrom.AreAllToZonesSelected
-                        && rdFrom.AreAllToMetersSelected)
+                    if (discountedRate.AreAllToZonesSelected
+                        && discountedRate.AreAllToMetersSelected)
                     {
                         ToValid = true;
                     }
-                    else if (rdFrom.AreAllToMetersSelected && discountedFromTos != null)
+                    else if (discountedRate.AreAllToMetersSelected && discountedFromTos != null)
                     {
                         // Throws if the to meter has no zone for this product.
                         int ZoneID = zoneIdsByMeterId[ToMeterID];
-                        var frameToList = (from x in discountedFromTos
-                                           where !x.IsFrom
-                                               && x.ZoneId == ZoneID
-                                           select x).ToList();
-                        if (frameToList.Count != 0)
+                        var fromToList = (from x in discountedFromTos
+                                          where !x.IsFrom
+                                              && x.ZoneId == ZoneID
+                                          select x).ToList();
+                        if (fromToList.Count != 0)
                         {
                             ToValid = true;
                         }
                     }
                     else if (discountedFromTos != null)
                     {
-                        var frameToList = (from x in discountedFromTos
-                                           where !x.IsFrom
-                                               && x.MeterId == ToMeterID
-                                           select x).ToList();
-                        if (frameToList.Count != 0)
+                        var fromToList = (from x in discountedFromTos
+                                          where !x.IsFrom
+                                              && x.MeterId == ToMeterID
+                                          select x).ToList();
+                        if (fromToList.Count != 0)
                         {
                             ToValid = true;
                         }
@@ -546,7 +546,7 @@ public class RateCalculator
 
                 if (FromValid && ToValid)
                 {
-                    FinalRate = rdFrom.Rate;
+                    FinalRate = discountedRate.Rate;
                     break;
                 }
             }
