@@ -1,13 +1,8 @@
 using Fast.Database.Models;
-using Fast.Models;
 using Fast.Models.Enums;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 
 namespace Fast.Logic.RateControl;
 

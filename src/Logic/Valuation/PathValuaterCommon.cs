@@ -1,5 +1,4 @@
 using System.Text;
-using Fast.Database.Models;
 using Fast.Logic.RateControl;
 
 namespace Fast.Logic.Valuation;

@@ -1,6 +1,5 @@
 using Fast.Database.Models;
 using Fast.Logic.RateControl;
-using Fast.Models.Enums;
 using Fast.Shared;
 
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using Fast.Logic.RateControl;
-using Fast.Models.Enums;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
 using ActualItem = Fast.Logic.Valuation.PathValuaterCommon.ActualItem;
