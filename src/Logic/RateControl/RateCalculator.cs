@@ -1,13 +1,8 @@
 using Fast.Database.Models;
-using Fast.Models;
 using Fast.Models.Enums;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 
 namespace Fast.Logic.RateControl;
 
@@ -39,10 +34,10 @@ public class RateCalculator
         // throws here, before any data loads.
         productId = product switch
         {
-            Product.NaturalGas => 1,
-            Product.CrudeOil => 3,
-            Product.Condensate => 4,
-            Product.Retrograde => 5,
+            Product.NaturalGas => (int)Product.NaturalGas,
+            Product.CrudeOil => (int)Product.CrudeOil,
+            Product.Condensate => (int)Product.Condensate,
+            Product.Retrograde => (int)Product.Retrograde,
             _ => throw new NotImplementedException("can't handle both gas and crude zones at the same time here")
         };
     }
@@ -169,24 +164,22 @@ public class RateCalculator
         var qryMtrPtr = meterPtrs
             .Where(v => v.EffectiveDate <= LastEffectiveDate);
 
-        var grouped = qryMtrPtr.GroupBy(a => a.MeterId)
+        var maxEffectiveDates = qryMtrPtr.GroupBy(a => a.MeterId)
             ?.Select(g => new { MeterID = g.Key, MaxEffectiveDate = g.Max(a => a.EffectiveDate) });
-        var rslt1 = from a in qryMtrPtr
-                    join ld in grouped on (
-                    a.MeterId, a.EffectiveDate) equals (ld.MeterID, ld.MaxEffectiveDate)
-                    select a;
+        var latestEffectivePtrs = from a in qryMtrPtr
+                                  join ld in maxEffectiveDates on (
+                                  a.MeterId, a.EffectiveDate) equals (ld.MeterID, ld.MaxEffectiveDate)
+                                  select a;
 
-        var grouped2 = rslt1.GroupBy(a => new { a.MeterId, a.EffectiveDate })
+        var maxDataDates = latestEffectivePtrs.GroupBy(a => new { a.MeterId, a.EffectiveDate })
             ?.Select(g => new { g.Key.MeterId, g.Key.EffectiveDate, MaxDataDate = g.Max(a => a.DataDate) });
 
-        var rslt = from a in rslt1
-                   join ld in grouped2 on (a.MeterId, a.EffectiveDate, a.DataDate)
+        var rslt = from a in latestEffectivePtrs
+                   join ld in maxDataDates on (a.MeterId, a.EffectiveDate, a.DataDate)
                    equals (ld.MeterId, ld.EffectiveDate, ld.MaxDataDate)
                    select a;
 
-        var ReturnValue = rslt.ToList();
-
-        return ReturnValue;
+        return rslt.ToList();
     }
 
     private double? GetPtrPercentAsOf(DateOnly gasDay, int? dealId, int? transferDealId, int meterId, int pipelineContractId)
@@ -196,11 +189,10 @@ public class RateCalculator
         var dictionary = _PtrsAsOfDate.GetOrAdd(gasDay, (day) =>
         {
             using var db = ProgramShared.CreateContext(false);
-            var salesPtrs = db.GasSupplies
+            return db.GasSupplies
                 .AsNoTracking()
                 .Where(s => s.Date == gasDay && s.Ptr.HasValue)
                 .ToDictionary(x => new SupplyPtrKey { Date = x.Date, DealId = x.DealId, TransferDealId = x.TransferDealId, MeterID = x.MeterId.GetValueOrDefault(), PipelineContractId = x.PipelineContractId }, x => x.Ptr, new SupplyPtrComparer());
-            return salesPtrs;
         });
         // The comparer treats a null deal, transfer deal or contract id as 0. So a key with a null
         // id matches a stored key whose id is 0, and the other way round.
@@ -227,7 +219,6 @@ public class RateCalculator
             if (ptrsAndExcluded.RecentPtrs.TryGetValue(FromMeterID, out var ptr))
             {
                 bool isExcluded = false;
-                int ptrId = ptr.Id;
 
                 if (SupplyCounterpartyID is int cptId)
                 {
@@ -279,7 +270,7 @@ public class RateCalculator
         {
             if (PipelineContractID.HasValue && pipelineContracts.ContainsKey(PipelineContractID.Value))
             {
-                FuelPercentRate = GetRate(PipelineContractID, GasDay, FromMeterID, ToMeterID, Models.Enums.TariffType.FuelLoss);
+                FuelPercentRate = GetRate(PipelineContractID, GasDay, FromMeterID, ToMeterID, TariffType.FuelLoss);
             }
         }
         return FuelPercentRate;
@@ -332,7 +323,7 @@ public class RateCalculator
                             var pTariff = pTariffs.Where(pt => pt.EffectiveDate == MaxTariffDate && pt.TariffTypeId == TariffTypeID).FirstOrDefault();
                             // Tariff type 4 takes its rate straight from the tariff row. Every
                             // other type reads zone-to-zone seasonal rows from the tariff data.
-                            if (TariffTypeID == 4)
+                            if (TariffTypeID == (int)TariffType.AnnualChargeAdjustment)
                             {
                                 ReturnValue = pTariff?.TariffRate;
                             }
@@ -403,9 +394,7 @@ public class RateCalculator
         bool IsAgency)
     {
 
-        double ReturnValue;
-
-        double CommodityChange = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.CommodityCharge));
+        double CommodityCharge = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.CommodityCharge));
         double Aca = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.AnnualChargeAdjustment));
         double Gathering = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.GatheringCharge));
         double Hurricane = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.HurricaneCharge));
@@ -414,8 +403,7 @@ public class RateCalculator
         double Electric = Util.Nz(GetRate(ContractID, NomDate, FromMeterID, ToMeterID, TariffType.ElectricPower));
 
 
-        ReturnValue = CommodityChange + Aca + Gathering + Hurricane + CommodityOther + DemandCharge + Electric;
-        return ReturnValue;
+        return CommodityCharge + Aca + Gathering + Hurricane + CommodityOther + DemandCharge + Electric;
     }
 
     /// <summary>
@@ -441,9 +429,9 @@ public class RateCalculator
                     }
                     else
                     {
-                        var localDate = pipelineContract.DemandCharge;
+                        var demandCharge = pipelineContract.DemandCharge;
                         var daysInMonth = (double)DateTime.DaysInMonth(NomDate.Year, NomDate.Month);
-                        ReturnValue = localDate == null ? null : (double?)((double)localDate / daysInMonth);
+                        ReturnValue = demandCharge == null ? null : (double)demandCharge / daysInMonth;
                     }
                 }
 
@@ -462,55 +450,55 @@ public class RateCalculator
         double? FinalRate = null;
         if (PipelineRateDiscounteds.TryGetValue(RateScheduleID, out var pipelineRateDiscounteds))
         {
-            var pipelineRateDiscounteds2 = pipelineRateDiscounteds
+            var candidateRates = pipelineRateDiscounteds
                 .Where(r => r.EffectiveDate <= GasDay && r.EndDate >= GasDay && r.TariffTypeId == TariffTypeID)
                 .OrderByDescending(r => r.EffectiveDate);
 
-            foreach (var rdFrom in pipelineRateDiscounteds2)
+            foreach (var discountedRate in candidateRates)
             {
                 bool FromValid = false;
                 bool ToValid = false;
                 var discountedFromTos = new List<PipelineRateDiscountedFromTo>();
-                if (PipelineRateDiscountedFromTos != null && PipelineRateDiscountedFromTos.TryGetValue(rdFrom.Id, out var frameTos))
+                if (PipelineRateDiscountedFromTos != null && PipelineRateDiscountedFromTos.TryGetValue(discountedRate.Id, out var fromTos))
                 {
-                    discountedFromTos = frameTos.ToList();
+                    discountedFromTos = fromTos.ToList();
                 }
 
                 // The from side matches in three ways. If all zones and all meters are selected,
                 // any meter matches. If only all meters are selected, a from row in the meter's
                 // zone must exist. Otherwise, a from row naming the meter itself must exist.
-                if (rdFrom.AreAllFromZonesSelected && rdFrom.AreAllFromMetersSelected)
+                if (discountedRate.AreAllFromZonesSelected && discountedRate.AreAllFromMetersSelected)
                 {
                     FromValid = true;
                 }
-                else if (rdFrom.AreAllFromMetersSelected)
+                else if (discountedRate.AreAllFromMetersSelected)
                 {
                     // Throws if the from meter has no zone for this product.
                     int ZoneID = zoneIdsByMeterId[FromMeterID];
-                    List<PipelineRateDiscountedFromTo> frameToList = new();
+                    List<PipelineRateDiscountedFromTo> fromToList = new();
                     if (discountedFromTos != null)
                     {
-                        frameToList = (from x in discountedFromTos
-                                       where x.IsFrom
-                                           && x.ZoneId == ZoneID
-                                       select x).ToList();
+                        fromToList = (from x in discountedFromTos
+                                      where x.IsFrom
+                                          && x.ZoneId == ZoneID
+                                      select x).ToList();
                     }
-                    if (frameToList != null && frameToList.Any())
+                    if (fromToList != null && fromToList.Any())
                     {
                         FromValid = true;
                     }
                 }
                 else
                 {
-                    List<PipelineRateDiscountedFromTo> frameToList = new();
+                    List<PipelineRateDiscountedFromTo> fromToList = new();
                     if (discountedFromTos != null)
                     {
-                        frameToList = (from x in discountedFromTos
-                                       where x.IsFrom
-                                           && x.MeterId == FromMeterID
-                                       select x).ToList();
+                        fromToList = (from x in discountedFromTos
+                                      where x.IsFrom
+                                          && x.MeterId == FromMeterID
+                                      select x).ToList();
                     }
-                    if (frameToList != null && frameToList.Count != 0)
+                    if (fromToList != null && fromToList.Count != 0)
                     {
                         FromValid = true;
                     }
@@ -520,31 +508,31 @@ public class RateCalculator
                 {
                     // The to side uses the same three-way rule, applied to rows where IsFrom is
                     // false. It is only checked once the from side has matched.
-                    if (rdFrom.AreAllToZonesSelected
-                        && rdFrom.AreAllToMetersSelected)
+                    if (discountedRate.AreAllToZonesSelected
+                        && discountedRate.AreAllToMetersSelected)
                     {
                         ToValid = true;
                     }
-                    else if (rdFrom.AreAllToMetersSelected && discountedFromTos != null)
+                    else if (discountedRate.AreAllToMetersSelected && discountedFromTos != null)
                     {
                         // Throws if the to meter has no zone for this product.
                         int ZoneID = zoneIdsByMeterId[ToMeterID];
-                        var frameToList = (from x in discountedFromTos
-                                           where !x.IsFrom
-                                               && x.ZoneId == ZoneID
-                                           select x).ToList();
-                        if (frameToList.Count != 0)
+                        var fromToList = (from x in discountedFromTos
+                                          where !x.IsFrom
+                                              && x.ZoneId == ZoneID
+                                          select x).ToList();
+                        if (fromToList.Count != 0)
                         {
                             ToValid = true;
                         }
                     }
                     else if (discountedFromTos != null)
                     {
-                        var frameToList = (from x in discountedFromTos
-                                           where !x.IsFrom
-                                               && x.MeterId == ToMeterID
-                                           select x).ToList();
-                        if (frameToList.Count != 0)
+                        var fromToList = (from x in discountedFromTos
+                                          where !x.IsFrom
+                                              && x.MeterId == ToMeterID
+                                          select x).ToList();
+                        if (fromToList.Count != 0)
                         {
                             ToValid = true;
                         }
@@ -553,7 +541,7 @@ public class RateCalculator
 
                 if (FromValid && ToValid)
                 {
-                    FinalRate = rdFrom.Rate;
+                    FinalRate = discountedRate.Rate;
                     break;
                 }
             }

@@ -1,6 +1,5 @@
 using Fast.Database.Models;
 using Fast.Logic.RateControl;
-using Fast.Models.Enums;
 using Fast.Shared;
 
 using Microsoft.EntityFrameworkCore;
@@ -139,7 +138,6 @@ namespace Fast.Logic.Valuation
             }
 
             List<ContractCrude> contractCrudes;
-            var today = Util.ToDateOnly(DateTime.Today);
 
             using (var db = ProgramShared.CreateContext())
             {
@@ -148,13 +146,11 @@ namespace Fast.Logic.Valuation
                     .OrderByDescending(q => q.EffectiveDate).ToListAsync();
             }
 
-            ContractData extraData = new()
+            return new ContractData
             {
                 DealToContractDict = dealContractDataDic,
                 ContractCrudes = contractCrudes,
             };
-
-            return extraData;
         }
 
         /// <summary>
@@ -165,13 +161,12 @@ namespace Fast.Logic.Valuation
         {
             var today = Util.ToDateOnly(DateTime.Today);
             using var db = ProgramShared.CreateContext();
-            var qualityBankData = await db.QualityBankAdjustments
+            return await db.QualityBankAdjustments
                 .Include(x => x.QualityBankAdjustmentDetails)
                 .Where(q => q.AsOfDate <= today)
                 .OrderByDescending(q => q.AsOfDate)
                 .AsNoTracking()
                 .ToListAsync();
-            return qualityBankData;
         }
 
 
@@ -207,19 +202,19 @@ namespace Fast.Logic.Valuation
                 {
                     if (pathVal.DeliveryDealId != null)
                     {
-                        (int, DateOnly) key = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key, out var val))
+                        (int, DateOnly) receiptKey = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(receiptKey, out var receiptVal))
                         {
-                            pathVal.ReceiptPriceAdj = (decimal)(val.BasisPrice + val.PremOrDisc)
+                            pathVal.ReceiptPriceAdj = (decimal)(receiptVal.BasisPrice + receiptVal.PremOrDisc)
                                 + (pathVal.ReceiptPlaRate ?? decimal.Zero)
                                 + (pathVal.ReceiptPlaDeduct ?? decimal.Zero)
                                 + pathVal.ReceiptQbRate;
                         }
 
-                        (int, DateOnly) key2 = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key2, out var val2))
+                        (int, DateOnly) deliveryKey = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(deliveryKey, out var deliveryVal))
                         {
-                            pathVal.DeliveryPriceAdj = (decimal)(val2.BasisPrice + val2.PremOrDisc)
+                            pathVal.DeliveryPriceAdj = (decimal)(deliveryVal.BasisPrice + deliveryVal.PremOrDisc)
                                 + (pathVal.DeliveryPlaRate ?? decimal.Zero)
                                 + (pathVal.DeliveryPlaDeduct ?? decimal.Zero)
                                 + pathVal.DeliveryQbRate;
@@ -245,16 +240,16 @@ namespace Fast.Logic.Valuation
                 {
                     if (pathVal.DeliveryDealId != null)
                     {
-                        (int, DateOnly) key = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key, out var val))
+                        (int, DateOnly) receiptKey = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(receiptKey, out var receiptVal))
                         {
-                            pathVal.ReceiptBaseOrSwing = val.BaseOrSwingText;
+                            pathVal.ReceiptBaseOrSwing = receiptVal.BaseOrSwingText;
                         }
 
-                        (int, DateOnly) key2 = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key2, out var val2))
+                        (int, DateOnly) deliveryKey = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(deliveryKey, out var deliveryVal))
                         {
-                            pathVal.DeliveryBaseOrSwing = val2.BaseOrSwingText;
+                            pathVal.DeliveryBaseOrSwing = deliveryVal.BaseOrSwingText;
                         }
                     }
                 }
@@ -270,16 +265,16 @@ namespace Fast.Logic.Valuation
                 {
                     if (pathVal.DeliveryDealId != null)
                     {
-                        (int, DateOnly) key = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key, out var val))
+                        (int, DateOnly) receiptKey = new(pathVal.ReceiptDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(receiptKey, out var receiptVal))
                         {
-                            SetReceiptContractPrices(pathVal, val);
+                            SetReceiptContractPrices(pathVal, receiptVal);
                         }
 
-                        (int, DateOnly) key2 = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
-                        if (dealVals.TryGetValue(key2, out var val2))
+                        (int, DateOnly) deliveryKey = new(pathVal.DeliveryDealId!.Value, pathVal.Day);
+                        if (dealVals.TryGetValue(deliveryKey, out var deliveryVal))
                         {
-                            SetDeliveryContractPrices(pathVal, val2);
+                            SetDeliveryContractPrices(pathVal, deliveryVal);
                         }
 
                         // On netback rows the receipt price mirrors the delivery price, and
@@ -411,7 +406,7 @@ namespace Fast.Logic.Valuation
 
             query = GetActualQueryWithFilters(query, valParams);
 
-            var actualsDic = await query.GroupBy(q => new
+            return await query.GroupBy(q => new
             {
                 q.ActualTypeId,
                 q.SupplyNomId,
@@ -419,7 +414,6 @@ namespace Fast.Logic.Valuation
                 q.LastTransferId
             }).Select(g => g.OrderByDescending(x => x.SaveDate).First())
                 .ToDictionaryAsync(x => (x.ActualTypeId, x.SupplyNomId, x.MarketNomId, x.LastTransferId));
-            return actualsDic;
         }
 
         private IQueryable<PathValuaterCommon.ActualItem> GetActualQueryWithFilters(IQueryable<PathValuaterCommon.ActualItem> query,
@@ -463,8 +457,7 @@ namespace Fast.Logic.Valuation
             query = GetPathQueryWithFilters(query, valParams);
             // A duplicate (day, delivery deal) pair makes this throw. Chain walking in
             // GetMultiLegNoms relies on this key being unique.
-            var vals = await query.ToDictionaryAsync(x => (x.Day, x.DeliveryDeal), x => x);
-            return vals;
+            return await query.ToDictionaryAsync(x => (x.Day, x.DeliveryDeal), x => x);
         }
 
         private IQueryable<PathValuationResult> GetPathQueryWithFilters(IQueryable<PathValuationResult> query,
@@ -507,9 +500,8 @@ namespace Fast.Logic.Valuation
             // The key is (deal id, position start date). A missing deal id becomes 0, and a
             // duplicate key throws. The null-coalesce never applies, because ToDictionary does not
             // return null.
-            var dealVals = vals.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate), x => x)
+            return vals.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate), x => x)
                 ?? new Dictionary<(int, DateOnly), ValuationResult>();
-            return dealVals;
         }
 
         
@@ -527,7 +519,7 @@ namespace Fast.Logic.Valuation
             foreach (var nom in transfersThatEndWithMarkets)
             {
                 bool isTransferIteratorValid = true;
-                var receiptDealId = nom.ReceiptDeal;
+                var receiptDealNum = nom.ReceiptDeal;
                 DateOnly day = nom.Day;
                 List<TransportItem> transports = [];
                 transports.Add(common.GetTransportItem(nom, actualsDic));
@@ -538,7 +530,7 @@ namespace Fast.Logic.Valuation
                 // already visited would loop forever.
                 while (isTransferIteratorValid)
                 {
-                    var transferNomKey = (day, receiptDealId);
+                    var transferNomKey = (day, receiptDealNum);
                     if (allTransferNomsDic.TryGetValue(transferNomKey, out var transferNom))
                     {
                         // The volume moves down the chain. Each leg takes the receipt volume of
@@ -557,13 +549,13 @@ namespace Fast.Logic.Valuation
                         if (isTransferNomTicketType && isNomDeliveryNomValid)
                         {
                             transferNom.ReceiptTransports = transports;
-                            var nom2 = GetNewMultiLegNom(transferNom, nom);
-                            multiLegNoms.Add(nom2);
+                            var multiLegNom = GetNewMultiLegNom(transferNom, nom);
+                            multiLegNoms.Add(multiLegNom);
                             isTransferIteratorValid = false;
                         }
                         else
                         {
-                            receiptDealId = transferNom.ReceiptDeal;
+                            receiptDealNum = transferNom.ReceiptDeal;
                         }
                     }
                     else
@@ -910,19 +902,17 @@ namespace Fast.Logic.Valuation
                 });
 
             List<PathValuationResult> newItems = [];
-            foreach (var x in vals)
+            foreach (var monthGroup in vals)
             {
-                PathValuationResult item = new();
-
                 // This row is changed in place, so it is the same object that came in from the
                 // input list.
-                item = x.OrderBy(q => q.Day).ThenBy(q => q.SupplyNomId).ThenBy(q => q.MarketNomId).First();
+                PathValuationResult item = monthGroup.OrderBy(q => q.Day).ThenBy(q => q.SupplyNomId).ThenBy(q => q.MarketNomId).First();
                 item.Day = Util.Date.FirstDayOfMonth(item.Day);
-                item.ReceiptNomVol = x.Sum(x => x.ReceiptNomVol);
-                item.DeliveryNomVol = x.Sum(x => x.DeliveryNomVol);
+                item.ReceiptNomVol = monthGroup.Sum(x => x.ReceiptNomVol);
+                item.DeliveryNomVol = monthGroup.Sum(x => x.DeliveryNomVol);
                 for (int i = 0; i < item.ReceiptTransports.Count; i++)
                 {
-                    var legs = x.Select(q => q.ReceiptTransports.ElementAtOrDefault(i)).OfType<TransportItem>().ToList();
+                    var legs = monthGroup.Select(q => q.ReceiptTransports.ElementAtOrDefault(i)).OfType<TransportItem>().ToList();
                     var leg = item.ReceiptTransports[i];
                     (leg.NomVol, leg.PipeAmount, leg.FuelAmount) = (legs.Sum(q => q.NomVol), legs.Sum(q => q.PipeAmount), legs.Sum(q => q.FuelAmount));
                 }
@@ -939,8 +929,7 @@ namespace Fast.Logic.Valuation
         {
             if (isBuyType)
             {
-                var result2 = $"Price: {pathVal.ReceiptContractPrice:n6}";
-                return result2;
+                return $"Price: {pathVal.ReceiptContractPrice:n6}";
             }
 
             StringBuilder sb = new();

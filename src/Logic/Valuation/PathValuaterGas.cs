@@ -1,5 +1,4 @@
 using Fast.Logic.RateControl;
-using Fast.Models.Enums;
 using Fast.Shared;
 using Microsoft.EntityFrameworkCore;
 using ActualItem = Fast.Logic.Valuation.PathValuaterCommon.ActualItem;
@@ -519,8 +518,7 @@ public class PathValuaterGas
         valParams.CounterpartyIds = [];
         valParams.PipelineIds = [];
         var set = await valuater.GetValuationValues(valParams);
-        var all = set.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate)) ?? [];
-        return all;
+        return set.ToDictionary(x => (x.DealId.GetValueOrDefault(), x.PositionStartDate)) ?? [];
     }
 
     /// <summary>
