@@ -4,9 +4,7 @@ using Fast.Shared.Logic.FileService;
 using Fast.Web.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json;
 using System.Linq;
-using System.Net.Http.Headers;
 
 namespace Fast.Web.Logic;
 

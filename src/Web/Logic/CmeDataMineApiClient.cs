@@ -1,4 +1,3 @@
-using Fast.Database.Models;
 using Fast.Shared.Logic.FileService;
 using Fast.Web.Models;
 using Microsoft.AspNetCore.Hosting;

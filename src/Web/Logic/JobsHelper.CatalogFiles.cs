@@ -1,12 +1,7 @@
 using Fast.Database.Models;
 using Fast.Logic;
 using Fast.Shared;
-using Fast.Shared.Logic.FileService;
-using Hangfire;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
-using System.Collections.Concurrent;
-using System.Net.Http;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;

@@ -1,7 +1,5 @@
 using Fast.Database.Models;
 using Fast.Shared;
-using Hangfire;
-using Hangfire.Common;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;

@@ -1,8 +1,6 @@
 using Fast.Database.Models;
 using Fast.Shared;
-using Hangfire;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
 using System.Linq;
 using System.Threading.Tasks;
 

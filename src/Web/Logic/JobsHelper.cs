@@ -1,11 +1,7 @@
-using Fast.Database.Models;
 using Fast.Shared;
 using Fast.Shared.Logic.FileService;
 using Microsoft.AspNetCore.Hosting;
-using Serilog;
-using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
-using DocumentFormat.OpenXml.Vml.Spreadsheet;
 
 namespace Fast.Web.Logic
 {
