@@ -31,13 +31,13 @@ namespace Fast.Web.Logic
         public async Task CreateDealTicketsCatalog()
         {
             // Each job creates and disposes its own context.
-            using var x = ProgramShared.CreateContext();
+            using var db = ProgramShared.CreateContext();
 
             // Inner join keeps only confirmations whose ticket number matches a deal; a
             // confirmation with no deal is left out, and a deal with several confirmations appears
             // once per confirmation.
-            var list = x.DealConfirmations
-                .Join(x.Deals, dc => dc.TicketNum, d => d.TicketNum, (dc, d) => new { dc, d })
+            var list = db.DealConfirmations
+                .Join(db.Deals, dc => dc.TicketNum, d => d.TicketNum, (dc, d) => new { dc, d })
                 .Where(h => h.dc.TicketFile != null && h.dc.TicketFile != "")
                 .Select(h => new
                 {
@@ -60,10 +60,10 @@ namespace Fast.Web.Logic
 
         public async Task CreateGasInvoicesCatalog()
         {
-            using var x = ProgramShared.CreateContext();
+            using var db = ProgramShared.CreateContext();
             // Unlike deal tickets, invoices are not filtered on file name, so rows without a
             // stored file still appear.
-            var list = x.InvoiceGas.Select(q => new
+            var list = db.InvoiceGas.Select(q => new
             {
                 InvoiceNum = q.InvoiceNum,
                 Month = q.Month,
@@ -77,8 +77,8 @@ namespace Fast.Web.Logic
 
         public async Task CreateCrudeInvoicesCatalog()
         {
-            using var x = ProgramShared.CreateContext();
-            var list = x.InvoiceCrudes.Select(q => new
+            using var db = ProgramShared.CreateContext();
+            var list = db.InvoiceCrudes.Select(q => new
             {
                 InvoiceNum = q.InvoiceNum,
                 Month = q.Month,
