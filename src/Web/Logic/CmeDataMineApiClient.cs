@@ -84,9 +84,7 @@ public class CmeDataMineApiClient
             // do not start with a date, so the reprocess step would not pick them up as they are.
             await fileService.WriteAllBytesAsync("CmePrices", $"{fid}.csv", Encoding.UTF8.GetBytes(content));
 
-            List<DataMineSettlementRecord> records = GetRecordsFromFileText(content);
-
-            return records;
+            return GetRecordsFromFileText(content);
         }
     }
 
