@@ -206,7 +206,7 @@ public class Cme
                     {
                         string sym = record.Sym;
                         double settlePrice = Convert.ToDouble(record.SettlePrice.GetValueOrDefault());
-                        DateOnly contractMonth = DateOnly.FromDateTime(record.MMY.GetValueOrDefault().ToDateTime(TimeOnly.MinValue));
+                        DateOnly contractMonth = record.MMY.GetValueOrDefault();
 
                         if (expirationProductsBySymbol.ContainsKey(sym) && record.MatDt.HasValue)
                         {
@@ -222,7 +222,7 @@ public class Cme
                                     ProductId = expirationProductId,
                                     BenchmarkId = expirationBenchmarkId,
                                     ContractMonth = contractMonth,
-                                    ExpirationDate = DateOnly.FromDateTime(record.MatDt.GetValueOrDefault().ToDateTime(TimeOnly.MinValue))
+                                    ExpirationDate = record.MatDt.GetValueOrDefault()
                                 };
                                 db.ProductExpirations.Add(productExpiration);
                             }
