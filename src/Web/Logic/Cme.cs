@@ -162,9 +162,9 @@ public class Cme
         // tracked. Each symbol needs an entry in both maps.
         Dictionary<string, int> expirationProductsBySymbol = new()
         {
-            { "NG",1 }, // Natural Gas
-            { "CL",3 }, // NYMEX Crude Oil
-            { "BZ",3 } // Brent Crude Oil
+            { "NG", (int)Fast.Logic.Product.NaturalGas }, // Natural Gas
+            { "CL", (int)Fast.Logic.Product.CrudeOil }, // NYMEX Crude Oil
+            { "BZ", (int)Fast.Logic.Product.CrudeOil } // Brent Crude Oil
         };
 
         Dictionary<string, int> expirationBenchmarksBySymbol = new()
