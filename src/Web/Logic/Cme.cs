@@ -4,9 +4,7 @@ using Fast.Shared.Logic.FileService;
 using Fast.Web.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json;
 using System.Linq;
-using System.Net.Http.Headers;
 
 namespace Fast.Web.Logic;
 
@@ -164,9 +162,9 @@ public class Cme
         // tracked. Each symbol needs an entry in both maps.
         Dictionary<string, int> expirationProductsBySymbol = new()
         {
-            { "NG",1 }, // Natural Gas
-            { "CL",3 }, // NYMEX Crude Oil
-            { "BZ",3 } // Brent Crude Oil
+            { "NG", (int)Fast.Logic.Product.NaturalGas }, // Natural Gas
+            { "CL", (int)Fast.Logic.Product.CrudeOil }, // NYMEX Crude Oil
+            { "BZ", (int)Fast.Logic.Product.CrudeOil } // Brent Crude Oil
         };
 
         Dictionary<string, int> expirationBenchmarksBySymbol = new()
@@ -208,7 +206,7 @@ public class Cme
                     {
                         string sym = record.Sym;
                         double settlePrice = Convert.ToDouble(record.SettlePrice.GetValueOrDefault());
-                        DateOnly contractMonth = DateOnly.FromDateTime(record.MMY.GetValueOrDefault().ToDateTime(TimeOnly.MinValue));
+                        DateOnly contractMonth = record.MMY.GetValueOrDefault();
 
                         if (expirationProductsBySymbol.ContainsKey(sym) && record.MatDt.HasValue)
                         {
@@ -224,7 +222,7 @@ public class Cme
                                     ProductId = expirationProductId,
                                     BenchmarkId = expirationBenchmarkId,
                                     ContractMonth = contractMonth,
-                                    ExpirationDate = DateOnly.FromDateTime(record.MatDt.GetValueOrDefault().ToDateTime(TimeOnly.MinValue))
+                                    ExpirationDate = record.MatDt.GetValueOrDefault()
                                 };
                                 db.ProductExpirations.Add(productExpiration);
                             }
