@@ -34,10 +34,10 @@ public class RateCalculator
         // throws here, before any data loads.
         productId = product switch
         {
-            Product.NaturalGas => (int)Product.NaturalGas,
-            Product.CrudeOil => (int)Product.CrudeOil,
-            Product.Condensate => (int)Product.Condensate,
-            Product.Retrograde => (int)Product.Retrograde,
+            Product.NaturalGas => 1,
+            Product.CrudeOil => 3,
+            Product.Condensate => 4,
+            Product.Retrograde => 5,
             _ => throw new NotImplementedException("can't handle both gas and crude zones at the same time here")
         };
     }
