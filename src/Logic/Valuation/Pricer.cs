@@ -296,19 +296,19 @@ namespace Fast.Logic.Valuation
 
                     int forwardTypeId = Convert.ToInt32(IndexType.Forward);
 
-                    var forwardMax = db.MarketPrices
+                    var forwardPricesInWindow = db.MarketPrices
                         .Where(q => q.PriceDate <= asOfDate && q.MarketTypeId == forwardTypeId && q.PriceDate >= minPositionDate);
 
                     // Only the newest curve per index and contract month, as of asOfDate, is kept.
                     // The join back selects that row's price.
-                    var joined = forwardMax
+                    var latestCurveDates = forwardPricesInWindow
                         .GroupBy(q => new { q.IndexId, q.ContractMonth })
                         .Select(g => new { g.Key.IndexId, g.Key.ContractMonth, MaxPriceDate = g.Max(x => x.PriceDate) });
 
                     // The join repeats the forward-type filter because other market types can
                     // share the same index, month and date.
-                    var newQuery = db.MarketPrices
-                        .Join(joined, q => new { q.IndexId, q.ContractMonth, q.PriceDate }, d => new { d.IndexId, d.ContractMonth, PriceDate = d.MaxPriceDate }, (q, d) => new { q, d })
+                    var latestForwardPrices = db.MarketPrices
+                        .Join(latestCurveDates, q => new { q.IndexId, q.ContractMonth, q.PriceDate }, d => new { d.IndexId, d.ContractMonth, PriceDate = d.MaxPriceDate }, (q, d) => new { q, d })
                         .Where(x => x.q.MarketTypeId == forwardTypeId)
                         .Select(q => new { q.q.IndexId, q.q.ContractMonth, q.q.PriceDate, q.q.Price });
 
@@ -316,7 +316,7 @@ namespace Fast.Logic.Valuation
                     // A missing IndexId becomes 0, which never matches a loaded index. Two rows
                     // with the same index, contract month and newest date would make ToDictionary
                     // throw.
-                    ForwardPrices = newQuery
+                    ForwardPrices = latestForwardPrices
                         .AsNoTracking()
                         .AsEnumerable()
                         .ToDictionary(q => new IndexDatePair(q.IndexId.GetValueOrDefault(), q.ContractMonth), q => new DoubleDatePair(q.Price, q.PriceDate), new IndexDateComparer());
@@ -365,14 +365,14 @@ namespace Fast.Logic.Valuation
 
                     // When one index and date carry prices for several contract months, only the
                     // earliest contract month is kept. This makes the (index, date) key unique.
-                    var loadNew = newItems
+                    var earliestContractMonths = newItems
                         .GroupBy(q => new { q.IndexId, q.PriceDate })
                         .Select(g => new { g.Key.IndexId, g.Key.PriceDate, MinContractMonth = g.Min(x => x.ContractMonth) });
 
-                    var deleteOld = newItems.Join(loadNew, q => new { q.IndexId, q.PriceDate, q.ContractMonth },
+                    var earliestContractMonthPrices = newItems.Join(earliestContractMonths, q => new { q.IndexId, q.PriceDate, q.ContractMonth },
                         d => new { d.IndexId, d.PriceDate, ContractMonth = d.MinContractMonth }, (q, d) => q);
 
-                    DailyPrices = deleteOld.Select(q => new { key = new IndexDatePair(q.IndexId.GetValueOrDefault(), q.PriceDate), value = q.Price }).ToDictionary(x => x.key, x => x.value, new IndexDateComparer());
+                    DailyPrices = earliestContractMonthPrices.Select(q => new { key = new IndexDatePair(q.IndexId.GetValueOrDefault(), q.PriceDate), value = q.Price }).ToDictionary(x => x.key, x => x.value, new IndexDateComparer());
                 }
             }
 
